@@ -39,7 +39,7 @@ namespace Sd
 			{
 				// Identification runs at low clock in SDR mode. The configured speed is applied
 				// only after the bus switch at the end of Run.
-				_api.ClockSpeed = SdClock.LowClock;
+				_api.ClockSpeed = SdClock.Slow;
 				_api.DataMode = SdDataMode.SdrMode;
 
 				for (int i = 0; i < 5; i++)

@@ -11,7 +11,7 @@ namespace Sd
         {
             CommandResponseClocks = 64;
             ClockDelay = 250;
-            DataWidth = SdDataWidth._8bit;
+            DataWidth = SdDataWidth.Bits8;
             SizeInPages = 0;
             // Default block size is 512 bytes, the unit used for byte addressing on cards that are
             // not high capacity.
@@ -19,7 +19,7 @@ namespace Sd
             Rca = 0;
             SdHc = false;
             Sd20 = false;
-            IoVoltage = SdVoltage.Vio1V8;
+            IoVoltage = SdVoltage.Low;
             // Timeouts are in milliseconds and measured with the wall clock in the init loop.
             BusyTimeoutMs = 500;
             InitTimeoutMs = 3000;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
 
 namespace Sd

@@ -1,0 +1,134 @@
+// Stand-in for the host platform's driver interface (DataIO.Viper.DriverInterface.Driver):
+// the interfaces, attributes and types a driver is loaded and run through, with the members
+// the drivers and the host use.
+using System.Collections.ObjectModel;
+
+namespace DataIO.Viper.DriverInterface.Driver
+{
+    public interface IOperation
+    {
+        bool Enabled { get; set; }
+        string Name { get; }
+        bool ModifiesDevice { get; }
+        bool Validate(Collection<DriverValidationError> errors);
+        string Put(string cmd);
+    }
+
+    /// <summary>A step the host runs once per device.</summary>
+    public interface IRun : IOperation
+    {
+        void Run();
+        byte[] PutData(byte[] dat);
+    }
+
+    /// <summary>A region operation: the host calls it per range of slices.</summary>
+    public interface ISliceOperation : IOperation
+    {
+        long SliceSize { get; }
+        void BeginRange(IMemoryRegion region, long startSliceIndex);
+        void EndRange();
+    }
+
+    /// <summary>Takes the image data (program, verify).</summary>
+    public interface IConsumeData : ISliceOperation
+    {
+        void BeginWrite(IMultiSlice slice);
+        void EndWrite(IMultiSlice slice);
+    }
+
+    /// <summary>Gives data read from the device.</summary>
+    public interface IProduceData : ISliceOperation
+    {
+        void Read(IMultiSlice dataSlice);
+    }
+
+    /// <summary>A batch of consecutive slices and their data.</summary>
+    public interface IMultiSlice
+    {
+        long NumberOfSlices { get; }
+        long SliceOffset { get; }
+        byte[] Data { get; }
+    }
+
+    public interface IMemoryRegion
+    {
+        string Name { get; }
+        long SizeInPages { get; }
+        long SliceSizeBytes { get; }
+        IList<ISliceOperation> Operations { get; }
+    }
+
+    /// <summary>A part of the image that lies in one memory region.</summary>
+    public class MemoryRange
+    {
+        public int MemoryRegionIndex { get; set; }
+        public long StartByteOffset { get; set; }
+        public long ByteLength { get; set; }
+        /// <summary>The pieces of the range that hold data.</summary>
+        public IList<MemoryRange> SubRangeIndexes { get; set; } = new List<MemoryRange>();
+    }
+
+    public interface IDriver
+    {
+        void Init();
+        bool Validate(ref Collection<DriverValidationError> errors);
+        string Put(string cmd);
+    }
+
+    /// <summary>What the host lists of a driver.</summary>
+    public interface IDriverV2
+    {
+        string Name { get; }
+        string DeviceMenuName { get; }
+        UInt64 DriverId { get; }
+        string FootNotes { get; }
+    }
+
+    public interface IDriverVersioning { }
+
+    public interface IDriverPerformance { }
+
+    public interface IPinResource
+    {
+        string PinName { get; }
+    }
+
+    public enum DriverReleaseStatus { Development, Released }
+
+    public enum DriverFamilyFlag { Full }
+
+    public class DriverValidationError
+    {
+        public DriverValidationError(int code, string message)
+        {
+            Code = code;
+            Message = message;
+        }
+
+        public int Code { get; }
+        public string Message { get; }
+
+        public override string ToString() => $"{Code}: {Message}";
+    }
+
+    [Flags]
+    public enum ConfigurationAccess
+    {
+        AdminReadEngineer = 1,
+        AdminReadWriteEngineer = 2,
+        AdminReadWriteEngineerOperator = 4,
+        AdminReadWriteEngineerDisabledOperator = 8,
+    }
+
+    public enum ConfigurationPresentation { Default, DropdownDriverManufacturer, Hex, Page }
+
+    /// <summary>Marks a property the host's settings screen shows and sets.</summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public class ConfigurableAttribute : Attribute
+    {
+        public ConfigurableAttribute(ConfigurationAccess access) { }
+
+        public ConfigurableAttribute(string caption, ConfigurationAccess access, string description,
+            ConfigurationPresentation presentation = ConfigurationPresentation.Default) { }
+    }
+}

@@ -1,0 +1,62 @@
+// Stand-ins for the host platform's logger, exceptions, error codes and FPGA interface
+// (DataIO.Logger, ViperExceptions, AlgoFoundation, DataIO.Viper.Fpga).
+using DataIO.Viper.DriverInterface.Driver;
+
+namespace DataIO.Logger
+{
+    /// <summary>Writes the log to standard output.</summary>
+    public class DAIOLogger
+    {
+        internal DAIOLogger(string name) { }
+
+        public void Info(string format, params object[] args) => Write("INFO", format, args);
+
+        public void Error(string format, params object[] args) => Write("ERROR", format, args);
+
+        static void Write(string level, string format, object[] args) =>
+            Console.WriteLine("{0}: {1}", level, args.Length == 0 ? format : string.Format(format, args));
+    }
+
+    public static class DAIOLogManager
+    {
+        public static DAIOLogger GetCurrentClassLogger() =>
+            new DAIOLogger(new System.Diagnostics.StackFrame(1).GetMethod()?.DeclaringType?.Name);
+    }
+}
+
+namespace AlgoFoundation
+{
+    public enum ErrorCodes
+    {
+        AlgoOperationFail,
+        OperationVerifyError,
+    }
+}
+
+namespace ViperExceptions
+{
+    /// <summary>Thrown by an operation to fail the device in the socket.</summary>
+    public class ViperException : Exception
+    {
+        public ViperException(AlgoFoundation.ErrorCodes code, string message) : base(message)
+        {
+            Code = code;
+        }
+
+        public AlgoFoundation.ErrorCodes Code { get; }
+    }
+}
+
+namespace DataIO.Viper.Fpga
+{
+    /// <summary>The lists the host runs against the device in the socket.</summary>
+    public interface IDutFpga
+    {
+        IRun PowerUp { get; }
+        IList<IRun> PreRegionOperations { get; }
+        IList<IMemoryRegion> MemoryRegions { get; }
+        IList<MemoryRange> MemoryRanges { get; set; }
+        IList<IRun> PostRegionOperations { get; }
+        IRun PowerDown { get; }
+    }
+}
