@@ -210,7 +210,7 @@ namespace Example
 
         static void Step(IRun op)
         {
-            if (op == null || !op.Enabled)
+            if (op == null || (op.Optional && !op.Enabled))
             {
                 return;
             }

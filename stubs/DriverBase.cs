@@ -6,10 +6,11 @@ namespace DataIO.Viper.DriverBase.Driver
 {
     public class MemoryRegion : IMemoryRegion
     {
-        public MemoryRegion(string name, long sizeInPages, long pageSize, long startPage, byte blankState)
+        public MemoryRegion(string name, long pages, long pageSize, long memoryAddressOffset, byte blank,
+            long minPageProgrammingSize = 0, bool workOnFollowingSlice = false, long extraEraseSizeBytes = 0)
         {
             Name = name;
-            SizeInPages = sizeInPages;
+            SizeInPages = pages;
             SliceSizeBytes = pageSize;
         }
 
@@ -17,6 +18,14 @@ namespace DataIO.Viper.DriverBase.Driver
         public long SizeInPages { get; }
         public long SliceSizeBytes { get; }
         public IList<ISliceOperation> Operations { get; } = new List<ISliceOperation>();
+    }
+
+    /// <summary>A memory region of the newer platform interface; the same surface here.</summary>
+    public class MemoryRegionV3 : MemoryRegion
+    {
+        public MemoryRegionV3(string name, long pages, long pageSize, long memoryAddressOffset, byte blank,
+            long minPageProgrammingSize, bool workOnFollowingSlice, long extraEraseSizeBytes)
+            : base(name, pages, pageSize, memoryAddressOffset, blank, minPageProgrammingSize, workOnFollowingSlice, extraEraseSizeBytes) { }
     }
 
     public class AlgoVersioning : IDriverVersioning { }

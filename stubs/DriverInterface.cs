@@ -7,6 +7,8 @@ namespace DataIO.Viper.DriverInterface.Driver
 {
     public interface IOperation
     {
+        /// <summary>An optional operation runs only while Enabled; a required one always runs.</summary>
+        bool Optional { get; }
         bool Enabled { get; set; }
         string Name { get; }
         bool ModifiesDevice { get; }
@@ -97,6 +99,14 @@ namespace DataIO.Viper.DriverInterface.Driver
 
     public enum DriverFamilyFlag { Full }
 
+    public enum DriverValidationErrorType
+    {
+        Reserved = 0,
+        InvalidVersionSetting = 111,
+        ImageData = 1000017,
+        SettingParameter = 1000018,
+    }
+
     public class DriverValidationError
     {
         public DriverValidationError(int code, string message)
@@ -104,6 +114,13 @@ namespace DataIO.Viper.DriverInterface.Driver
             Code = code;
             Message = message;
         }
+
+        public DriverValidationError(DriverValidationErrorType type, string message) : this((int)type, message) { }
+
+        public DriverValidationError(PropertyName property, string message) : this((int)property, message) { }
+
+        /// <summary>The setting an entry is about.</summary>
+        public enum PropertyName { Ecsd17PsaEnableDisableSelection = 17 }
 
         public int Code { get; }
         public string Message { get; }
@@ -118,9 +135,18 @@ namespace DataIO.Viper.DriverInterface.Driver
         AdminReadWriteEngineer = 2,
         AdminReadWriteEngineerOperator = 4,
         AdminReadWriteEngineerDisabledOperator = 8,
+        Mandatory = 0x10,
+        Edit = 0x20,
+        Advanced = 0x40,
+        Cookies = 0x80,
+        SpecialFlags = 0x100,
+        ReadWrite = 0x200,
+        ReadWriteAlways = 0x400,
+        ReadWriteOnly = 0x800,
+        ReadWritePreTest = 0x1000,
     }
 
-    public enum ConfigurationPresentation { Default, DropdownDriverManufacturer, Hex, Page }
+    public enum ConfigurationPresentation { Default, DropdownDriverManufacturer, Hex, HexInt, Hexadecimal, Page }
 
     /// <summary>Marks a property the host's settings screen shows and sets.</summary>
     [AttributeUsage(AttributeTargets.Property)]
@@ -129,6 +155,6 @@ namespace DataIO.Viper.DriverInterface.Driver
         public ConfigurableAttribute(ConfigurationAccess access) { }
 
         public ConfigurableAttribute(string caption, ConfigurationAccess access, string description,
-            ConfigurationPresentation presentation = ConfigurationPresentation.Default) { }
+            ConfigurationPresentation presentationType = ConfigurationPresentation.Default) { }
     }
 }

@@ -28,8 +28,30 @@ namespace AlgoFoundation
 {
     public enum ErrorCodes
     {
+        AccessError,
         AlgoOperationFail,
+        BadInputs,
+        BlankCheckTimeout,
+        CardErase,
+        DeviceTestFailed,
+        EmmcDeviceSwitchError,
+        EmmcVerifyFailed,
+        EraseError,
+        EraseTimeoutError,
+        Error,
+        InvalidResult,
+        NotAllowed,
         OperationVerifyError,
+        SizeError,
+        SwitchError,
+        TimeoutError,
+        ValueMisMatch,
+    }
+
+    /// <summary>The manufacturers the host's device list knows.</summary>
+    public static class ManufacturerList
+    {
+        public static DataIO.Viper.DriverBase.Driver.DeviceManufacturer Toshiba { get; } = new("Toshiba", "TOS", 0x98);
     }
 }
 
@@ -58,5 +80,16 @@ namespace DataIO.Viper.Fpga
         IList<MemoryRange> MemoryRanges { get; set; }
         IList<IRun> PostRegionOperations { get; }
         IRun PowerDown { get; }
+    }
+}
+
+namespace DataIO.LumenX.Utilities
+{
+    /// <summary>Binary size units.</summary>
+    public static class MemoryUnit
+    {
+        public static long Kibi(long count) => count * 1024;
+
+        public static long Mebi(long count) => count * 1024 * 1024;
     }
 }

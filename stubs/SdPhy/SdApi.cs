@@ -9,7 +9,7 @@ namespace SdPhy
 
     public enum SdResponseStatus { Success, Timeout }
 
-    public enum SdClock { Slow, HighSpeed, HighClock }
+    public enum SdClock { Slow, Standard, HighSpeed, HighClock }
 
     public enum SdDataMode { SdrMode, DdrMode, FourBits }
 
@@ -27,7 +27,13 @@ namespace SdPhy
     public class SdApiResponse
     {
         public bool Fail { get; set; }
+        public long ResponseValue { get; set; }
         public string ResponseString { get; set; }
+    }
+
+    public class SdApiRxFifoOp
+    {
+        public bool Fail { get; set; }
     }
 
     /// <summary>The bus to the device in the socket.</summary>
@@ -44,6 +50,12 @@ namespace SdPhy
         bool WaitForCardNotBusy(long timeoutMs);
 
         SdApiResponse ReadData(long numberOfSlices, long sliceSize, byte[] buffer, long timeoutMs);
+        /// <summary>Reads the extended CSD block that CMD8 sends.</summary>
+        SdApiResponse ReadDataEcsd(long numberOfSlices, long sliceSize, byte[] buffer, long timeoutMs);
+        /// <summary>Sends one data block (after a write command such as CMD56).</summary>
+        void WriteDataFifo(byte[] data);
+        /// <summary>Receives one data block (after a read command such as CMD56).</summary>
+        SdApiRxFifoOp ReadPageWithFifo(out byte[] data);
         SdApiResponse BeginWriteData(long numberOfSlices, long pageSize);
         SdApiResponse EndWriteData(long timeoutMs);
         SdApiResponse BeginVerifyData(long numberOfSlices, long pageSize, long sliceSize, long sliceOffset);
@@ -67,6 +79,9 @@ namespace SdPhy
         public ISdApi SdApi { get; set; }
 
         public int DutId { get; set; }
+
+        /// <summary>The host's job process; 0 for a production run.</summary>
+        public int JobProcessEnum { get; set; }
 
         /// <summary>The interposer pins the driver uses.</summary>
         public string[] PinResourceFilter { get; set; }

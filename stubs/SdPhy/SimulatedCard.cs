@@ -47,6 +47,7 @@ namespace SdPhy
         long _readSector, _writeSector, _eraseStart, _eraseEnd;
         byte[] _dataOut;       // a register or status block waiting to be read
         byte[] _hostData;      // the batch the host put into the bus
+        byte[] _generalBlock = new byte[512];   // the CMD56 data block
         SdApiResponse _lastTransfer = new SdApiResponse();
 
         public SimulatedCard(CardDescription part)
@@ -176,8 +177,12 @@ namespace SdPhy
                 case 55:
                     _appCmd = true;
                     break;
+                case 56 when (arg & 1) == 1:
+                    _dataOut = (byte[])_generalBlock.Clone();
+                    break;
                 case 13:
                 case 16:
+                case 56:
                 case 23:
                     break;
                 default:
@@ -224,6 +229,7 @@ namespace SdPhy
         void Reset()
         {
             Ecsd[179] &= 0xF8;
+            Ecsd[34] = 0;
             Ecsd[183] = 0;
             Ecsd[185] = 0;
         }
@@ -271,6 +277,17 @@ namespace SdPhy
             bool ok = Transfer(Ecsd[179] & 7, _readSector, buffer, length, false);
             _readSector += length / SectorSize;
             return Result(!ok, $"read past the end of the partition at sector 0x{_readSector:X}");
+        }
+
+        public SdApiResponse ReadDataEcsd(long numberOfSlices, long sliceSize, byte[] buffer, long timeoutMs) =>
+            ReadData(numberOfSlices, sliceSize, buffer, timeoutMs);
+
+        public void WriteDataFifo(byte[] data) => _generalBlock = (byte[])data.Clone();
+
+        public SdApiRxFifoOp ReadPageWithFifo(out byte[] data)
+        {
+            data = new byte[512];
+            return new SdApiRxFifoOp { Fail = ReadData(1, 512, data, 0).Fail };
         }
 
         public SdApiResponse BeginWriteData(long numberOfSlices, long pageSize)

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
 using Viper = ViperExceptions.ViperException;
 
@@ -15,7 +15,7 @@ namespace eMMC
     public class EmmcAlgo500EraseOperationFull : IRun, IOperation
     {
         
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private const uint ERASE = 0x00;
         private const uint TRIM = 0x01;
@@ -89,7 +89,7 @@ namespace eMMC
         /// <exception cref="Viper">Thrown when an error occurs executing the command.</exception>
         public void Run()
         {
-            if (parms.JobType == EcsdJobOperation.SetFileTypeOnly)
+            if (parms.JobType == EcsdJobOperation.Read)
             {
                 return;
             }
@@ -103,10 +103,10 @@ namespace eMMC
             // The four bytes at eCSD 212..215 are read little-endian, so bytes 0x00,0x10,0x00,0x00
             // give 4096; the total must not exceed the configured page count or the run stops
             // before anything is erased.
-            _usableUserPages = _EmmcEcsd.EcsdData[212] +
+            _usableUserPages = (uint)(_EmmcEcsd.EcsdData[212] +
                              (_EmmcEcsd.EcsdData[213] * 256) +
                              (_EmmcEcsd.EcsdData[214] * 65536) +
-                             (_EmmcEcsd.EcsdData[215] * 16777216);
+                             (_EmmcEcsd.EcsdData[215] * 16777216));
             {
                 if (_usableUserPages > parms.NumUserPages)
                 {
@@ -418,7 +418,7 @@ namespace eMMC
         void ResetPsaCmd56()
         {
             var emmcEmisc = new byte[512];
-            _api.ClockSpeed = SdClock.Khz400;
+            _api.ClockSpeed = SdClock.Slow;
             var response = _api.SendCommand(EmmcCommand.Cmd56GenCmd, 0x0, SdPhy.SdResponseType.R1);
             if (response.Status != SdPhy.SdResponseStatus.Success)
             {
@@ -484,18 +484,18 @@ namespace eMMC
             // Compute erase group size
             uint eraseGroupSize = ((uint)_EmmcEcsd.EcsdData[221] * (uint)_EmmcEcsd.EcsdData[224] * 1024);
             /// Set up partition array sizes
-            _partitionsSize[0] = _EmmcEcsd.EcsdData[212] +
+            _partitionsSize[0] = (uint)(_EmmcEcsd.EcsdData[212] +
                              (_EmmcEcsd.EcsdData[213] * 256) +
                              (_EmmcEcsd.EcsdData[214] * 65536) +
-                             (_EmmcEcsd.EcsdData[215] * 16777216);
+                             (_EmmcEcsd.EcsdData[215] * 16777216));
 
             // Both boot partitions take their size from eCSD 226 times 256.
-            _partitionsSize[1] = _EmmcEcsd.EcsdData[226] * 256;
-            _partitionsSize[2] = _EmmcEcsd.EcsdData[226] * 256;
-            _partitionsSize[3] = ((_EmmcEcsd.EcsdData[143] + (_EmmcEcsd.EcsdData[144] * 256) + (_EmmcEcsd.EcsdData[145] * 65536))) * eraseGroupSize;
-            _partitionsSize[4] = ((_EmmcEcsd.EcsdData[146] + (_EmmcEcsd.EcsdData[147] * 256) + (_EmmcEcsd.EcsdData[148] * 65536))) * eraseGroupSize;
-            _partitionsSize[5] = ((_EmmcEcsd.EcsdData[149] + (_EmmcEcsd.EcsdData[150] * 256) + (_EmmcEcsd.EcsdData[151] * 65536))) * eraseGroupSize;
-            _partitionsSize[6] = ((_EmmcEcsd.EcsdData[152] + (_EmmcEcsd.EcsdData[153] * 256) + (_EmmcEcsd.EcsdData[154] * 65536))) * eraseGroupSize;
+            _partitionsSize[1] = _EmmcEcsd.EcsdData[226] * 256u;
+            _partitionsSize[2] = _EmmcEcsd.EcsdData[226] * 256u;
+            _partitionsSize[3] = (uint)((_EmmcEcsd.EcsdData[143] + (_EmmcEcsd.EcsdData[144] * 256) + (_EmmcEcsd.EcsdData[145] * 65536))) * eraseGroupSize;
+            _partitionsSize[4] = (uint)((_EmmcEcsd.EcsdData[146] + (_EmmcEcsd.EcsdData[147] * 256) + (_EmmcEcsd.EcsdData[148] * 65536))) * eraseGroupSize;
+            _partitionsSize[5] = (uint)((_EmmcEcsd.EcsdData[149] + (_EmmcEcsd.EcsdData[150] * 256) + (_EmmcEcsd.EcsdData[151] * 65536))) * eraseGroupSize;
+            _partitionsSize[6] = (uint)((_EmmcEcsd.EcsdData[152] + (_EmmcEcsd.EcsdData[153] * 256) + (_EmmcEcsd.EcsdData[154] * 65536))) * eraseGroupSize;
         }
 
         private void SelectPartition(uint partNumber)

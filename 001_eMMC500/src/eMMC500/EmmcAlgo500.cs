@@ -21,7 +21,7 @@ namespace Emmc500
             Name = "Standard 5.00 eMMC support";
             EmmcVersion = eMMC.eMMCVersionType.eMMC500;
             //Default NAND memory type settings as needed - Please keep in mind that some feature compatibility might be checked at validation phase.
-            EmmcNandMemType = eMMC.EmmcNandMemoryType.tlcType;
+            EmmcNandMemType = eMMC.EmmcNandMemoryType.TLCModeCapability;
             SkipClockPin = false;
             IncludeAllPartitionsInPsaSize = false;
             FullEnhancedFromFactory = false;
@@ -45,7 +45,7 @@ namespace Emmc500
 
             ChipId = new byte[] { 0x11, 0x00, 0x30, 0x30, 0x34, 0x47, 0x45, 0x30 };
             EraseMethod = eMMC.EmmcEraseMethod.EmmcSanitise;
-            IoVoltage = SdVoltage.V_1_V8;
+            IoVoltage = SdVoltage.Low;
 
             PartNamesString = "THGBMBG5D1KBAIT";
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
@@ -315,14 +315,14 @@ namespace Emmc500
                 SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
                 // Reading must not change any ECSD settings, so the job type is cleared before the
                 // command is passed down.
-                Parameters.JobType = eMMC.EcsdJobOperation.OperatonModeNone;
-                Parameters.LoadType = eMMC.LoadOperationFlag.LoadFromEmbedded;
+                Parameters.JobType = eMMC.EcsdJobOperation.Read;
+                Parameters.LoadType = eMMC.LoadOperationFlag.Read;
                 retValue = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
             }
             if (cmd == "algo_lfm")
             {
                 SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
-                Parameters.JobType = eMMC.EcsdJobOperation.OperatonModeNone;
+                Parameters.JobType = eMMC.EcsdJobOperation.Read;
                 // This matches the read setup except that the data source is the master device.
                 Parameters.LoadType = eMMC.LoadOperationFlag.LoadFromMaster;
                 retValue = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);

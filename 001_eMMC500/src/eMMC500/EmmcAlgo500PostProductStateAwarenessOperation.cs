@@ -58,12 +58,12 @@ namespace Emmc500
             switch (_parms.JobType)
             {
                 #region Load_Operations
-                case EcsdJobOperation.Load:
+                case EcsdJobOperation.Disabled:
                     break;
                 #endregion Load_Operations
 
                 #region Programming_Operations
-                case EcsdJobOperation.Programming:
+                case EcsdJobOperation.Program:
                     Logger.Info("DUT{0}   PSA - Post Setup for Programming and Verify. PSA-Flash: 0x{1}", _parms.DutId, psaFlags);
                     #region Programming_Operations_Setup
                     // Only 0x01, which switches state now, and 0x03, which is left to the device,
@@ -136,11 +136,11 @@ namespace Emmc500
                     break;
                 #endregion Verify_Operations
 
-                case EcsdJobOperation.Custom_Operation:
+                case EcsdJobOperation.Read:
                     #region PreErase_Operations
                     // For erase jobs this turns the operation on or off according to the current
                     // eCSD[133] in EcsdData, not the temporary buffer.
-                    if (_parms.LoadType == LoadOperationFlag.Erase)
+                    if (_parms.LoadType == LoadOperationFlag.LoadFromMaster)
                     {
                         if (_emmcEcsd.EcsdData[133] != 0x00)
                         {

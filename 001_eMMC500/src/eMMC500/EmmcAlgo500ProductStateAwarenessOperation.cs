@@ -345,12 +345,12 @@ namespace Emmc500
                             _parms.DutId, _parms.PsaModeFlags);
                         break;
 
-                    case EcsdJobOperation.Erase:
+                    case EcsdJobOperation.Disabled:
                         break;
 
-                    case EcsdJobOperation.InitializeAlgo:
+                    case EcsdJobOperation.Read:
 
-                        if (_parms.LoadType == LoadOperationFlag.Master)
+                        if (_parms.LoadType == LoadOperationFlag.LoadFromMaster)
                         {
                             Logger.Info(
                                 "   DUT{0} - Read PSA setting from Master: eCSD[17]=0x{1:X} - eCSD[133]=0x{2:X} ",

@@ -113,7 +113,7 @@ public class EmmcAlgo500ReadEcsd : IRun
 
             // Only production jobs log the register, and the Enabled setting is not consulted
             // here. In other job types the step still polls until the revision is valid.
-            if (_parms.JobType == JobTypes.Production)
+            if (_parms.JobType == EcsdJobOperation.Program)
             {
                 PrintExtCsd ();
             }

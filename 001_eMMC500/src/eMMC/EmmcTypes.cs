@@ -1,0 +1,83 @@
+using System;
+using Sd;
+
+namespace eMMC
+{
+    /// <summary>EXT_CSD_REV (eCSD[192]) of the eMMC version a driver supports.</summary>
+    public enum eMMCVersionType : byte
+    {
+        eMMC500 = 7,
+    }
+
+    public enum EmmcNandMemoryType
+    {
+        Slc,
+        TLCModeCapability,
+    }
+
+    /// <summary>
+    /// How a job treats the eCSD settings; the eMMC side of <see cref="CsdJobOperation"/>, with the
+    /// same values for the same meanings.
+    /// </summary>
+    public enum EcsdJobOperation
+    {
+        /// <summary>No eCSD action: a read or load-from-master job (set by the driver's Put).</summary>
+        Read = 0x00,
+        /// <summary>Ignore all eCSD settings.</summary>
+        Disabled = 0x10,
+        /// <summary>Program and verify all enabled eCSD settings.</summary>
+        Program = 0x20,
+        /// <summary>Verify all enabled eCSD settings only.</summary>
+        Verify = 0x30,
+        /// <summary>Not selected yet.</summary>
+        NotDefined = 0xFF,
+    }
+
+    /// <summary>Where a read job's data and settings come from (set by the driver's Put).</summary>
+    public enum LoadOperationFlag
+    {
+        Read,
+        LoadFromMaster,
+    }
+
+    /// <summary>
+    /// Bits 7..0 pick the method: 1 erase, 2 trim, 3 discard, 4 secure erase, 5 secure trim, 6 to 8
+    /// erase, trim or discard each followed by a sanitize. Bits 31..8 are the step in erase groups;
+    /// 0 erases a whole partition with one command.
+    /// </summary>
+    public enum EmmcEraseMethod : uint
+    {
+        EmmcSanitise = 6,
+    }
+
+    /// <summary>eMMC command indexes; the SD names stand for the commands both share.</summary>
+    public class EmmcCommand : SdCommand
+    {
+        public static byte Cmd6SwitchFunc => 6;
+        public static byte Cmd8SendExtCsd => 8;
+        public static byte Cmd12StopTrans => 12;
+        public static byte Cmd13SendStatus => 13;
+        public static byte Cmd18ReadMultiBlock => 18;
+        public static byte Cmd35EraseGroupStart => 35;
+        public static byte Cmd36EraseGroupEnd => 36;
+        public static byte Cmd38Erase => 38;
+        public static byte Cmd56GenCmd => 56;
+    }
+
+    /// <summary>The eCSD register as read from the device, shared by a driver's operations.</summary>
+    [Serializable]
+    public class EmmcEcsdAndCo
+    {
+        /// <summary>The register read before the regions (EmmcAlgo500ReadEcsd).</summary>
+        public byte[] EcsdData { get; private set; } = new byte[512];
+
+        /// <summary>Read-backs after a switch.</summary>
+        public byte[] EcsdTempData { get; private set; } = new byte[512];
+
+        public void Init()
+        {
+            EcsdData = new byte[512];
+            EcsdTempData = new byte[512];
+        }
+    }
+}

@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using AlgoFoundation;
+using DataIO.Viper.DriverInterface.Driver;
+using eMMC;
+using SdPhy;
+using ViperExceptions;
+
+namespace Emmc450
+{
+    /// <summary>
+    /// Partitions the device: the general-purpose partition sizes (eCSD[154:143]), the enhanced
+    /// user area (eCSD[139:136] start, eCSD[142:140] size), the partition attributes (eCSD[156])
+    /// and the extended partition attributes (eCSD[53:52]). A Program job writes them, completes
+    /// them with PARTITION_SETTING_COMPLETED (eCSD[155]) and cycles the power so that they take
+    /// effect; a Verify job reads them back. A device partitioned already is not written again:
+    /// the pre-check accepts the same partitioning and rejects another.
+    /// </summary>
+    [Serializable]
+    public class Emmc450Ecsd52_136_156PartitionConfig : EmmcEcsdOperation
+    {
+        readonly IRun _powerDown;
+        readonly IRun _powerUp;
+        readonly IRun _initCard;
+
+        public Emmc450Ecsd52_136_156PartitionConfig(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, IRun powerDown, IRun powerUp, IRun initCard)
+            : base(api, parms, emmcEcsd)
+        {
+            _powerDown = powerDown;
+            _powerUp = powerUp;
+            _initCard = initCard;
+        }
+
+        public override string Name => "eCSD[52,136-156] - Partition Configuration";
+
+        [Configurable("eCSD[145:143] - GP_SIZE_MULT_1", ConfigurationAccess.ReadWrite, "General purpose partition 1 size in write-protect groups")]
+        public uint GenPurposePartSize1 { get; set; }
+
+        [Configurable("eCSD[148:146] - GP_SIZE_MULT_2", ConfigurationAccess.ReadWrite, "General purpose partition 2 size in write-protect groups")]
+        public uint GenPurposePartSize2 { get; set; }
+
+        [Configurable("eCSD[151:149] - GP_SIZE_MULT_3", ConfigurationAccess.ReadWrite, "General purpose partition 3 size in write-protect groups")]
+        public uint GenPurposePartSize3 { get; set; }
+
+        [Configurable("eCSD[154:152] - GP_SIZE_MULT_4", ConfigurationAccess.ReadWrite, "General purpose partition 4 size in write-protect groups")]
+        public uint GenPurposePartSize4 { get; set; }
+
+        [Configurable("eCSD[139:136] - ENH_START_ADDR", ConfigurationAccess.ReadWrite, "Start of the enhanced user area")]
+        public uint EnhancedUserStart { get; set; }
+
+        [Configurable("eCSD[142:140] - ENH_SIZE_MULT", ConfigurationAccess.ReadWrite, "Enhanced user area size in write-protect groups")]
+        public uint EnhancedUserSize { get; set; }
+
+        [Configurable("eCSD[156] - PARTITIONS_ATTRIBUTE", ConfigurationAccess.ReadWrite, "Bit 0: enhanced user area, bits 1..4: enhanced general purpose partitions")]
+        public byte PartitionsAttribute { get; set; }
+
+        [Configurable("eCSD[53:52] - EXT_PARTITIONS_ATTRIBUTE", ConfigurationAccess.ReadWrite, "4 bits a general purpose partition: 0 default, 1 system code, 2 non-persistent")]
+        public ushort ExtPartitionsAttribute { get; set; }
+
+        /// <summary>Whether the device's current partitioning is checked before writing.</summary>
+        protected virtual bool PreCheck => true;
+
+        protected override IEnumerable<(int Index, byte Value)> Settings =>
+            Bytes(52, 2, ExtPartitionsAttribute)
+                .Concat(Bytes(136, 4, EnhancedUserStart)).Concat(Bytes(140, 3, EnhancedUserSize))
+                .Concat(Bytes(143, 3, GenPurposePartSize1)).Concat(Bytes(146, 3, GenPurposePartSize2))
+                .Concat(Bytes(149, 3, GenPurposePartSize3)).Concat(Bytes(152, 3, GenPurposePartSize4))
+                .Append((156, PartitionsAttribute));
+
+        static IEnumerable<(int, byte)> Bytes(int index, int count, uint value) =>
+            Enumerable.Range(0, count).Select(i => (index + i, (byte)(value >> (8 * i))));
+
+        public override void Run()
+        {
+            if (Parms.Simulate || Settings.All(s => s.Value == 0))
+            {
+                return;
+            }
+            if (Parms.JobType == EcsdJobOperation.Program && !(PreCheck && AlreadyPartitioned()))
+            {
+                // Partition sizes count in high-capacity groups: ERASE_GROUP_DEF (eCSD[175]) first.
+                Parms.WriteCmd6(Api, 0x03AF0100);
+                WriteSettings();
+                Logger.Info("DUT{0}: CMD6: PARTITION_SETTING_COMPLETED - eCSD[155] = 0x01 - cycle power", Parms.DutId);
+                Parms.WriteCmd6(Api, 0x039B0100);
+                _powerDown.Run();
+                _powerUp.Run();
+                _initCard.Run();
+            }
+            if (Parms.JobType == EcsdJobOperation.Program || Parms.JobType == EcsdJobOperation.Verify)
+            {
+                VerifySettings();
+            }
+        }
+
+        /// <summary>True when the device holds this partitioning already; throws on another one.</summary>
+        bool AlreadyPartitioned()
+        {
+            Parms.ReadExtCsd(Api, EmmcEcsd.EcsdTempData);
+            if (EmmcEcsd.EcsdTempData[155] == 0)
+            {
+                return false;
+            }
+            if (Settings.Any(s => EmmcEcsd.EcsdTempData[s.Index] != s.Value))
+            {
+                throw new ViperException(ErrorCodes.NotAllowed, $"DUT{Parms.DutId}: The device is partitioned already, in another way (eCSD[155] = 1).");
+            }
+            Logger.Info("DUT{0}: The device is partitioned already as configured", Parms.DutId);
+            return true;
+        }
+
+        public override bool Validate(Collection<DriverValidationError> errors)
+        {
+            if (Enabled && Parms.EnhUserDataAreaMaxSize != 0 && EnhancedUserSize > Parms.EnhUserDataAreaMaxSize)
+            {
+                errors.Add(new DriverValidationError(DriverValidationErrorType.SettingParameter,
+                    $"eCSD[142:140] - ENH_SIZE_MULT 0x{EnhancedUserSize:X} is larger than MAX_ENH_SIZE_MULT 0x{Parms.EnhUserDataAreaMaxSize:X}."));
+                return true;
+            }
+            return false;
+        }
+    }
+}
