@@ -34,6 +34,7 @@ namespace eMMC
 
         public virtual bool Optional => true;
 
+        [Configurable("Enable", ConfigurationAccess.ReadWrite, "To enable or disable the operation")]
         public bool Enabled { get; set; }
 
         public bool ModifiesDevice => true;
