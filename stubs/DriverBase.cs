@@ -24,7 +24,7 @@ namespace DataIO.Viper.DriverBase.Driver
     public class MemoryRegionV3 : MemoryRegion
     {
         public MemoryRegionV3(string name, long pages, long pageSize, long memoryAddressOffset, byte blank,
-            long minPageProgrammingSize, bool workOnFollowingSlice, long extraEraseSizeBytes)
+            long minPageProgrammingSize, bool workOnFollowingSlice = false, long extraEraseSizeBytes = 0)
             : base(name, pages, pageSize, memoryAddressOffset, blank, minPageProgrammingSize, workOnFollowingSlice, extraEraseSizeBytes) { }
     }
 

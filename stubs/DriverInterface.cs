@@ -107,6 +107,11 @@ namespace DataIO.Viper.DriverInterface.Driver
         SettingParameter = 1000018,
     }
 
+    public enum ValidationRule
+    {
+        DependantOperationSequence = 111,
+    }
+
     public class DriverValidationError
     {
         public DriverValidationError(int code, string message)
@@ -144,6 +149,10 @@ namespace DataIO.Viper.DriverInterface.Driver
         ReadWriteAlways = 0x400,
         ReadWriteOnly = 0x800,
         ReadWritePreTest = 0x1000,
+        UserRead = 0x2000,
+        UserWrite = 0x4000,
+        FactorySetting = 0x8000,
+        SetupWrite = 0x10000,
     }
 
     public enum ConfigurationPresentation { Default, DropdownDriverManufacturer, Hex, HexInt, Hexadecimal, Page }

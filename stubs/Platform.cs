@@ -39,19 +39,26 @@ namespace AlgoFoundation
         EraseError,
         EraseTimeoutError,
         Error,
+        ExternalToolError,
+        FtiConnectionError,
         InvalidResult,
         NotAllowed,
         OperationVerifyError,
+        PropertyValueError,
+        ReadFromFlashFailure,
         SizeError,
         SwitchError,
         TimeoutError,
         ValueMisMatch,
+        WriteError,
     }
 
     /// <summary>The manufacturers the host's device list knows.</summary>
     public static class ManufacturerList
     {
         public static DataIO.Viper.DriverBase.Driver.DeviceManufacturer Toshiba { get; } = new("Toshiba", "TOS", 0x98);
+        public static DataIO.Viper.DriverBase.Driver.DeviceManufacturer Issi { get; } = new("ISSI", "ISS", 0x9D);
+        public static DataIO.Viper.DriverBase.Driver.DeviceManufacturer Nornetra { get; } = new("Nornetra", "NOR", 0x13);
     }
 }
 

@@ -70,6 +70,16 @@ namespace eMMC
             }
         }
 
+        /// <summary>CMD13: throws when the card status (R1) reports an error.</summary>
+        public void CheckCardStatus(ISdApi api, ErrorCodes code, long page)
+        {
+            uint errors = GetErrorCodeValue(api.SendCommand(EmmcCommand.Cmd13SendStatus, Rca, SdResponseType.R1));
+            if (errors != 0)
+            {
+                throw new ViperException(code, $"Page: {page} - card status error 0x{errors:X8}");
+            }
+        }
+
         /// <summary>Selects a partition by the eCSD[179] access value (0 is the user area).</summary>
         public void SelectPartition(ISdApi api, int partition)
         {

@@ -47,7 +47,17 @@ namespace eMMC
     /// </summary>
     public enum EmmcEraseMethod : uint
     {
+        Discard = 3,
+        EraseMethod4 = 4,
+        TrimAndSecureErase = 5,
         EmmcSanitise = 6,
+    }
+
+    /// <summary>Versions of the operations' behaviour, for drivers that need a later one.</summary>
+    public enum EmmcAlgo500Versions
+    {
+        /// <summary>Also checks the card status (R1) after each batch of a write.</summary>
+        V24 = 24,
     }
 
     /// <summary>eMMC command indexes; the SD names stand for the commands both share.</summary>
@@ -79,5 +89,16 @@ namespace eMMC
             EcsdData = new byte[512];
             EcsdTempData = new byte[512];
         }
+    }
+}
+
+namespace AlgoEmmc
+{
+    /// <summary>eCSD byte indexes.</summary>
+    public enum EcsdFieldOffset
+    {
+        PRODUCT_STATE_AWARENESS_ENABLEMENT = 17,
+        PSA_PRE_LOADING_DATA_SIZE = 22,
+        PRODUCT_STATE_AWARENESS = 133,
     }
 }

@@ -122,4 +122,12 @@ namespace Emmc450
             return false;
         }
     }
+
+    /// <summary>The partition configuration without the check of the device's current partitioning.</summary>
+    [Serializable]
+    public class Emmc450Ecsd52_136_156PartitionConfigSkipPreCheck(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, IRun powerDown, IRun powerUp, IRun initCard)
+        : Emmc450Ecsd52_136_156PartitionConfig(api, parms, emmcEcsd, powerDown, powerUp, initCard)
+    {
+        protected override bool PreCheck => false;
+    }
 }

@@ -1,8 +1,8 @@
 using AlgoFoundation;
 using Emmc450;
 using eMMC;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
 using System;
 using System.Collections.ObjectModel;
@@ -40,7 +40,7 @@ namespace Emmc500
             HighCapEraseUnitSize = 1;
             ChipId = new Byte[] { 0x9D, 0x00, 0x49, 0x53, 0x30, 0x30, 0x34, 0x47 }; // IS21ES04G-JQ
             EraseMethod = EmmcEraseMethod.EraseMethod4;
-            IoVoltage = SdVoltage.Sd3P3V;
+            IoVoltage = SdVoltage.High;
             PartNamesString = "IS21ES04G-JQ,IS22ES04G-JQ";
 
             // Must come after DeviceId is set, because the ID feeds the driver ID.
@@ -78,7 +78,7 @@ namespace Emmc500
             }
             // The condition is inverted: Initialize is chosen when no TurboBoost license exists,
             // and Standard only when one does.
-            ClockSpeed = !DoubleSpeedLicense ? SdClock.Initialize : SdClock.Standard;
+            ClockSpeed = !DoubleSpeedLicense ? SdClock.Slow : SdClock.Standard;
 
             // Built after ClockSpeed and the chip data are set, because every operation below gets
             // this same Parameters object. Put changes JobType and LoadType on it later, and those
@@ -265,7 +265,7 @@ namespace Emmc500
             Boolean errPending = OverallValidate(ref errors);
 
             // Only eMMC 5.00 is accepted; any other version is reported as an error.
-            if (EmmcVersion != eMMCVersionType.EmmcVersion500)
+            if (EmmcVersion != eMMCVersionType.eMMC500)
             {
                 errors.Add(new DriverValidationError((Int32)ValidationRule.DependantOperationSequence, $"This Algo supports only version eMMC 5.00 "));
                 errPending = true;
@@ -318,8 +318,8 @@ namespace Emmc500
                 SdFpgaDesign.Logger.Info($"  ALGO --> Setup Algo for device 'Read' operation");
                 // JobType None keeps the ECSD-changing operations from writing during a read.
                 // ForceNormalOp selects a direct read from the device.
-                Parameters.JobType = EcsdJobOperation.None;
-                Parameters.LoadType = LoadOperationFlag.ForceNormalOp;
+                Parameters.JobType = EcsdJobOperation.Read;
+                Parameters.LoadType = LoadOperationFlag.Read;
                 stringReturn = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
             }
 
@@ -327,8 +327,8 @@ namespace Emmc500
             {
                 SdFpgaDesign.Logger.Info($"  ALGO --> Setup Algo for 'Load from Master' device read operation");
                 // Same as algo_read, but ForceLfmOp selects the load-from-master path.
-                Parameters.JobType = EcsdJobOperation.None;
-                Parameters.LoadType = LoadOperationFlag.ForceLfmOp;
+                Parameters.JobType = EcsdJobOperation.Read;
+                Parameters.LoadType = LoadOperationFlag.LoadFromMaster;
                 stringReturn = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
             }
             return stringReturn;

@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using AlgoFoundation;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.LumenX.Utilities;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using eMMC;
 using Emmc450;
 using SdPhy;
-using SdPhy.SdFpgaDesign;
 
 namespace Emmc500
 {
@@ -49,7 +48,7 @@ namespace Emmc500
       // Chip ID 13 00 51 32 4A 39 35 45
       ChipId = new byte[] { 0x13, 0x00, 0x51, 0x32, 0x4A, 0x39, 0x35, 0x45 };
       EraseMethod = EmmcEraseMethod.Discard;
-      IoVoltage = SdVoltage.Voltage1_8V;
+      IoVoltage = SdVoltage.Low;
 
       PartNamesString = "MT29TZZZ8D5JKERL-107 W.95E";
 
@@ -95,8 +94,8 @@ namespace Emmc500
       // Parameters below copies ClockSpeed, so the clock has to be chosen before that object is
       // built.
       ClockSpeed = DoubleSpeedLicense
-                   ? SdClock.ClockSpeedTurboBoost
-                   : SdClock.ClockSpeedDefault;
+                   ? SdClock.HighSpeed
+                   : SdClock.Standard;
 
       // Every operation created below gets this same Parameters instance. Put later changes
       // JobType and LoadType on it, and all operations see that change.
@@ -313,7 +312,7 @@ namespace Emmc500
       bool errorOccured = OverallValidate(ref errors);
 
 
-      if (EmmcVersion != eMMCVersionType.eMMC_5_00)
+      if (EmmcVersion != eMMCVersionType.eMMC500)
       {
         errors.Add(new DriverValidationError(111, "This Algo supports only version eMMC 5.00 "));
         errorOccured = true;
@@ -375,7 +374,7 @@ namespace Emmc500
         // stored on the shared Parameters before the command is handed down, so every operation
         // sees them.
         Parameters.JobType = EcsdJobOperation.Read;
-        Parameters.LoadType = LoadOperationFlag.DeviceToRamReadOnly;
+        Parameters.LoadType = LoadOperationFlag.Read;
         returnCode = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
       }
 
@@ -384,7 +383,7 @@ namespace Emmc500
       {
         Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
         Parameters.JobType = EcsdJobOperation.Read;
-        Parameters.LoadType = LoadOperationFlag.DeviceToRamLoadFlag;
+        Parameters.LoadType = LoadOperationFlag.LoadFromMaster;
         returnCode = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
       }
 

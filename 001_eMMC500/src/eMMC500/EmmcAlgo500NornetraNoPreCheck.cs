@@ -1,10 +1,9 @@
 using AlgoFoundation;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using eMMC;
 using Emmc450;
 using SdPhy;
-using SdPhy.SdFpgaDesign;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -60,7 +59,7 @@ namespace Emmc500
       ChipId = new byte[] { 0x13, 0x00, 0x52, 0x31, 0x4A, 0x35, 0x35, 0x41 };
 
       EraseMethod = EmmcEraseMethod.TrimAndSecureErase;
-      IoVoltage = SdVoltage.Voltage_180;
+      IoVoltage = SdVoltage.Low;
 
       // For user information only
 
@@ -116,7 +115,7 @@ namespace Emmc500
 
       // ClockSpeed has to be decided before Parameters is built, because the initializer copies it
       // in. Without the license the bus runs at default speed.
-      ClockSpeed = DoubleSpeedLicense ? SdClock.HighSpeed : SdClock.DefaultSpeed;
+      ClockSpeed = DoubleSpeedLicense ? SdClock.HighSpeed : SdClock.Standard;
 
       // This object is built from the properties as they stand at this point. It is then passed to
       // every operation created below, so any property that is changed later does not reach it
@@ -156,14 +155,14 @@ namespace Emmc500
 
       // ...user data area, always available
       User = new MemoryRegionV3(
-      regionName: "User Data Area",
-      sizeInPages: NumUserPages,
+      name: "User Data Area",
+      pages: NumUserPages,
       pageSize: PageSize,
-      fillPattern: 0,  // not used when blankState = device-erased
-      blankState: BlankState,
-      minimumProgrammingPageSize: MinimumProgrammingPageSize,
-      pageDivisibilityFlag: false,
-      sizeInBytes: 0  // not used when blankState = device-erased
+      memoryAddressOffset: 0,  // not used when blankState = device-erased
+      blank: BlankState,
+      minPageProgrammingSize: MinimumProgrammingPageSize,
+      workOnFollowingSlice: false,
+      extraEraseSizeBytes: 0  // not used when blankState = device-erased
       );
 
       // ...boot partition 1 or
@@ -173,14 +172,14 @@ namespace Emmc500
         // the operation lists check the same condition, so all three places have to stay in step,
         // or a null region would be used.
         Boot1 = new EmmcBoot1MemoryRegion(
-        regionName: "Boot Area Partition 1",
-        sizeInPages: NumBoot1Pages,
+        name: "Boot Area Partition 1",
+        pages: NumBoot1Pages,
         pageSize: PageSize,
-        fillPattern: 0,  // not used when blankState = device-erased
-        blankState: BlankState,
-        minimumProgrammingPageSize: MinimumProgrammingPageSize,
-        pageDivisibilityFlag: false,
-        sizeInBytes: 0  // not used when blankState = device-erased
+        memoryAddressOffset: 0,  // not used when blankState = device-erased
+        blank: BlankState,
+        minPageProgrammingSize: MinimumProgrammingPageSize,
+        workOnFollowingSlice: false,
+        extraEraseSizeBytes: 0  // not used when blankState = device-erased
         );
       }
 
@@ -188,62 +187,62 @@ namespace Emmc500
       if (NumBoot2Pages != 0)
       {
         Boot2 = new EmmcBoot2MemoryRegion(
-        regionName: "Boot Area Partition 2",
-        sizeInPages: NumBoot2Pages,
+        name: "Boot Area Partition 2",
+        pages: NumBoot2Pages,
         pageSize: PageSize,
-        fillPattern: 0,  // not used when blankState = device-erased
-        blankState: BlankState,
-        minimumProgrammingPageSize: MinimumProgrammingPageSize,
-        pageDivisibilityFlag: false,
-        sizeInBytes: 0  // not used when blankState = device-erased
+        memoryAddressOffset: 0,  // not used when blankState = device-erased
+        blank: BlankState,
+        minPageProgrammingSize: MinimumProgrammingPageSize,
+        workOnFollowingSlice: false,
+        extraEraseSizeBytes: 0  // not used when blankState = device-erased
         );
       }
 
       // ...GP1, GP2, GP3 and GP4
       GeneralUser1 = new EmmcGeneralUser1MemoryRegion(
-        regionName: "General User Partition 1 (max. size)",
-        sizeInPages: NumUserPages,  // Temp. value
+        name: "General User Partition 1 (max. size)",
+        pages: NumUserPages,  // Temp. value
         pageSize: PageSize,
-        fillPattern: 0,  // not used when blankState = device-erased
-        blankState: BlankState,
-        minimumProgrammingPageSize: MinimumProgrammingPageSize,
-        pageDivisibilityFlag: false,
-        sizeInBytes: 0  // not used when blankState = device-erased
+        memoryAddressOffset: 0,  // not used when blankState = device-erased
+        blank: BlankState,
+        minPageProgrammingSize: MinimumProgrammingPageSize,
+        workOnFollowingSlice: false,
+        extraEraseSizeBytes: 0  // not used when blankState = device-erased
         );
 
       // Each general user partition starts with the full user page count as its size. The size
       // actually used comes from the partition setup done during the pre-region operations.
       GeneralUser2 = new EmmcGeneralUser2MemoryRegion(
-        regionName: "General User Partition 2 (max. size)",
-        sizeInPages: NumUserPages,  // Temp. value
+        name: "General User Partition 2 (max. size)",
+        pages: NumUserPages,  // Temp. value
         pageSize: PageSize,
-        fillPattern: 0,  // not used when blankState = device-erased
-        blankState: BlankState,
-        minimumProgrammingPageSize: MinimumProgrammingPageSize,
-        pageDivisibilityFlag: false,
-        sizeInBytes: 0  // not used when blankState = device-erased
+        memoryAddressOffset: 0,  // not used when blankState = device-erased
+        blank: BlankState,
+        minPageProgrammingSize: MinimumProgrammingPageSize,
+        workOnFollowingSlice: false,
+        extraEraseSizeBytes: 0  // not used when blankState = device-erased
         );
 
       GeneralUser3 = new EmmcGeneralUser3MemoryRegion(
-        regionName: "General User Partition 3 (max. size)",
-        sizeInPages: NumUserPages,  // Temp. value
+        name: "General User Partition 3 (max. size)",
+        pages: NumUserPages,  // Temp. value
         pageSize: PageSize,
-        fillPattern: 0,  // not used when blankState = device-erased
-        blankState: BlankState,
-        minimumProgrammingPageSize: MinimumProgrammingPageSize,
-        pageDivisibilityFlag: false,
-        sizeInBytes: 0  // not used when blankState = device-erased
+        memoryAddressOffset: 0,  // not used when blankState = device-erased
+        blank: BlankState,
+        minPageProgrammingSize: MinimumProgrammingPageSize,
+        workOnFollowingSlice: false,
+        extraEraseSizeBytes: 0  // not used when blankState = device-erased
         );
 
       GeneralUser4 = new EmmcGeneralUser4MemoryRegion(
-        regionName: "General User Partition 4 (max. size)",
-        sizeInPages: NumUserPages,  // Temp. value
+        name: "General User Partition 4 (max. size)",
+        pages: NumUserPages,  // Temp. value
         pageSize: PageSize,
-        fillPattern: 0,  // not used when blankState = device-erased
-        blankState: BlankState,
-        minimumProgrammingPageSize: MinimumProgrammingPageSize,
-        pageDivisibilityFlag: false,
-        sizeInBytes: 0  // not used when blankState = device-erased
+        memoryAddressOffset: 0,  // not used when blankState = device-erased
+        blank: BlankState,
+        minPageProgrammingSize: MinimumProgrammingPageSize,
+        workOnFollowingSlice: false,
+        extraEraseSizeBytes: 0  // not used when blankState = device-erased
         );
 
       // Add the memory regions that where created above...
@@ -435,8 +434,8 @@ namespace Emmc500
         Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
         // For a device read, the ECSD job is cleared and the load type is set before the command
         // is handed down, so the operations see the read setup when they handle it.
-        Parameters.JobType = EcsdJobOperation.EcsdNone;
-        Parameters.LoadType = LoadOperationFlag.Load_For_Device_Read;
+        Parameters.JobType = EcsdJobOperation.Read;
+        Parameters.LoadType = LoadOperationFlag.Read;
         response = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
       }
       // This is a separate if rather than an else-if. The two command strings are different, so at
@@ -444,10 +443,10 @@ namespace Emmc500
       if (cmd == "algo_lfm")
       {
         Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
-        Parameters.JobType = EcsdJobOperation.EcsdNone;
+        Parameters.JobType = EcsdJobOperation.Read;
         // This branch matches the read branch except for the load type, which marks the read as
         // load from master.
-        Parameters.LoadType = LoadOperationFlag.Load_From_Master;
+        Parameters.LoadType = LoadOperationFlag.LoadFromMaster;
         response = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2); // New PSA 3.2
       }
 

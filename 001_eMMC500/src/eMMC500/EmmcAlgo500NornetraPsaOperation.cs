@@ -5,7 +5,6 @@ using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface;
 
 using AlgoFoundation;
-using AlgoEmmc450;
 using AlgoEmmc;
 using eMMC;
 using SdPhy;
@@ -134,9 +133,9 @@ namespace Emmc500
                 uint arg;
                 switch (_parms.JobType)
                 {
-                    case EcsdJobOperation.Program:
+                    case EcsdJobOperation.Disabled:
                         break;
-                    case EcsdJobOperation.Erase:
+                    case EcsdJobOperation.Program:
                         Console.WriteLine("DUT{0}   PSA  - Setup, Size: 0x{1:X} ",
                             _parms.DutId, _psaDatasize);
                         Logger.Info("DUT{0}   PSA - Setup for Programming and Verify - Amount of pages for PSA:{1:X}-{2:X}-{3:X}-{4:X}",
@@ -235,7 +234,7 @@ namespace Emmc500
                         {
                             // Manual Mode:
                             arg = 0x03000000u + ((uint)EcsdFieldOffset.PRODUCT_STATE_AWARENESS << 16);
-                            arg += (uint)PsaMode.PsaModeManual << 8;
+                            arg += (uint)Ecsd17ManualUserModeSupportedMask << 8;
                             Logger.Info("DUT{0}: CMD6: Set PSA Mode to Manual - eCSD[133] = 0x01", _parms.DutId);
                         }
                         else
@@ -332,10 +331,10 @@ namespace Emmc500
                         Logger.Info("DUT{0}: Verify Only - Set PSA Mode Flags set to 0x{1:X}",
                             _parms.DutId, _parms.PsaModeFlags);
                         break;
-                    case EcsdJobOperation.GetSettings:
+                    case EcsdJobOperation.Read:
                         // Settings are read back from the master image only for symbol loads.
                         // Other load types leave the properties unchanged.
-                        if (_parms.LoadType == LoadOperationFlag.Symbol)
+                        if (_parms.LoadType == LoadOperationFlag.LoadFromMaster)
                         {
                             Logger.Info("   DUT{0} - Read PSA setting from Master: eCSD[17]=0x{1:X} - eCSD[133]=0x{2:X} ",
                                     _parms.DutId, _emmcEcsd.EcsdData[(int)EcsdFieldOffset.PRODUCT_STATE_AWARENESS_ENABLEMENT],
