@@ -221,14 +221,14 @@ namespace Example
         static T Property<T>(object target, string name) where T : class =>
             target.GetType().GetProperty(name)?.GetValue(target) as T;
 
-        /// <summary>Sets a Configurable property from Name=Value, as the host's settings screen does.</summary>
+        /// <summary>Sets a Configurable (or process) property from Name=Value, as the host's settings screen does.</summary>
         public static void Set(object target, string setting)
         {
             string name = setting.Substring(0, setting.IndexOf('=')), text = setting.Substring(name.Length + 1);
             PropertyInfo property = target.GetType().GetProperty(name);
-            if (property == null || !property.IsDefined(typeof(ConfigurableAttribute), true))
+            if (property == null || !(property.IsDefined(typeof(ConfigurableAttribute), true) || property.IsDefined(typeof(ProcessAttributesAttribute), true)))
             {
-                throw new ArgumentException($"{target.GetType().Name} has no Configurable property '{name}'");
+                throw new ArgumentException($"{target.GetType().Name} has no Configurable or process property '{name}'");
             }
             Type type = property.PropertyType;
             object value = type.IsEnum ? Enum.Parse(type, text)

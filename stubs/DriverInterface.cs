@@ -153,9 +153,23 @@ namespace DataIO.Viper.DriverInterface.Driver
         UserWrite = 0x4000,
         FactorySetting = 0x8000,
         SetupWrite = 0x10000,
+        Offline = 0x20000,
+        Production = 0x40000,
+        Normal = 0x80000,
+        ReadOnly = 0x100000,
+        ChangeUnloaded = 0x200000,
+        DutReadWrite = 0x400000,
+        DriverReadWrite = 0x800000,
     }
 
-    public enum ConfigurationPresentation { Default, DropdownDriverManufacturer, Hex, HexInt, Hexadecimal, Page }
+    public enum ConfigurationPresentation { Default, DropdownDriverManufacturer, Hex, Hex32, HexInt, Hexadecimal, Page }
+
+    /// <summary>Marks a property that a process step of the host reads, for the operations of a type.</summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public class ProcessAttributesAttribute : Attribute
+    {
+        public ProcessAttributesAttribute(string caption, string description, Type appliesTo) { }
+    }
 
     /// <summary>Marks a property the host's settings screen shows and sets.</summary>
     [AttributeUsage(AttributeTargets.Property)]

@@ -29,6 +29,13 @@ namespace AlgoFoundation
     public enum ErrorCodes
     {
         AccessError,
+        ErrorInReceivedData,
+        AlgoDriverSpecificError,
+        DutCommandFailure,
+        IncorrectState,
+        DutTimeout,
+        BadParameter,
+        IdCompareError,
         AlgoOperationFail,
         BadInputs,
         BlankCheckTimeout,
@@ -57,6 +64,9 @@ namespace AlgoFoundation
     public static class ManufacturerList
     {
         public static DataIO.Viper.DriverBase.Driver.DeviceManufacturer Toshiba { get; } = new("Toshiba", "TOS", 0x98);
+        public static DataIO.Viper.DriverBase.Driver.DeviceManufacturer Samsung { get; } = new("Samsung", "SAM", 0x15);
+        public static DataIO.Viper.DriverBase.Driver.DeviceManufacturer SanDisk { get; } = new("SanDisk", "SDK", 0x45);
+        public static DataIO.Viper.DriverBase.Driver.DeviceManufacturer SwissBit { get; } = new("Swissbit", "SWB", 0xDA);
         public static DataIO.Viper.DriverBase.Driver.DeviceManufacturer Issi { get; } = new("ISSI", "ISS", 0x9D);
         public static DataIO.Viper.DriverBase.Driver.DeviceManufacturer Nornetra { get; } = new("Nornetra", "NOR", 0x13);
     }

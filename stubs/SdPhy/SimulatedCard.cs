@@ -49,6 +49,7 @@ namespace SdPhy
         byte[] _hostData;      // the batch the host put into the bus
         byte[] _generalBlock = new byte[512];   // the CMD56 data block
         SdApiResponse _lastTransfer = new SdApiResponse();
+        long _preLoaded;       // sectors written to the user area in automatic PSA mode
 
         public SimulatedCard(CardDescription part)
         {
@@ -216,6 +217,10 @@ namespace SdPhy
                 _errors |= 0x80;                            // SWITCH_ERROR: read-only field
                 return;
             }
+            if (index == 133)
+            {
+                _preLoaded = 0;
+            }
             Ecsd[index] = access switch
             {
                 1 => (byte)(Ecsd[index] | value),
@@ -296,6 +301,13 @@ namespace SdPhy
             bool ok = _hostData != null && _hostData.Length >= length && Transfer(Ecsd[179] & 7, _writeSector, _hostData, length, true);
             _lastTransfer = Result(!ok, $"ADDRESS_OUT_OF_RANGE or no data at sector 0x{_writeSector:X}");
             _writeSector += length / SectorSize;
+            // Automatic PSA mode (eCSD[17] bits 5 and 4, eCSD[133] = 3) ends once the pre-loading
+            // data size (eCSD[25:22]) has been written to the user area.
+            if (ok && (Ecsd[179] & 7) == 0 && Ecsd[133] == 3 && (Ecsd[17] & 0x30) == 0x30
+                && (_preLoaded += length / SectorSize) >= LittleEndian(22, 4))
+            {
+                Ecsd[133] = 0;
+            }
             return _lastTransfer;
         }
 

@@ -55,10 +55,10 @@ namespace eMMC
         public long EnhanceUserAreaMaxSize { get; set; }
 
         [Configurable("HC_WP_GRP_SIZE", ConfigurationAccess.AdminReadWriteEngineer, "eCSD[221]")]
-        public int HighCapWriteProtGroupeSize { get; set; }
+        public long HighCapWriteProtGroupeSize { get; set; }
 
         [Configurable("HC_ERASE_GRP_SIZE", ConfigurationAccess.AdminReadWriteEngineer, "eCSD[224]")]
-        public int HighCapEraseUnitSize { get; set; }
+        public long HighCapEraseUnitSize { get; set; }
 
         [Configurable(ConfigurationAccess.AdminReadWriteEngineer)]
         public long MinimumProgrammingPageSize { get; set; }

@@ -28,9 +28,9 @@ namespace eMMC
         /// <summary>MAX_ENH_SIZE_MULT, eCSD[159:157].</summary>
         public long EnhUserDataAreaMaxSize { get; set; }
         /// <summary>HC_WP_GRP_SIZE, eCSD[221].</summary>
-        public int HighCapWriteProtGroupeSize { get; set; }
+        public long HighCapWriteProtGroupeSize { get; set; }
         /// <summary>HC_ERASE_GRP_SIZE, eCSD[224].</summary>
-        public int HighCapEraseUnitSize { get; set; }
+        public long HighCapEraseUnitSize { get; set; }
         /// <summary>MAX_PRE_LOADING_DATA_SIZE in pages; 0 turns its checks off.</summary>
         public long MaxPreLoadSize { get; set; }
         public byte WriteReliabilitySettingDefaultValue { get; set; }

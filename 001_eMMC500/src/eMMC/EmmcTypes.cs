@@ -47,10 +47,14 @@ namespace eMMC
     /// </summary>
     public enum EmmcEraseMethod : uint
     {
+        HighCapacityEraseGroup = 1,
+        Arased = 1,
         Discard = 3,
         EraseMethod4 = 4,
         TrimAndSecureErase = 5,
         EmmcSanitise = 6,
+        NormalAndPhysicalErase = 6,
+        Method07 = 7,
     }
 
     /// <summary>Versions of the operations' behaviour, for drivers that need a later one.</summary>

@@ -130,4 +130,13 @@ namespace Emmc450
     {
         protected override bool PreCheck => false;
     }
+
+    /// <summary>The partition configuration without the enhanced user area (eCSD[142:136], eCSD[156] bit 0).</summary>
+    [Serializable]
+    public class Emmc450Ecsd52_136_156PartitionConfigNoUserEnhancement(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, IRun powerDown, IRun powerUp, IRun initCard)
+        : Emmc450Ecsd52_136_156PartitionConfig(api, parms, emmcEcsd, powerDown, powerUp, initCard)
+    {
+        protected override IEnumerable<(int Index, byte Value)> Settings =>
+            base.Settings.Where(s => s.Index < 136 || s.Index > 142).Select(s => s.Index == 156 ? (s.Index, (byte)(s.Value & 0xFE)) : s);
+    }
 }

@@ -1,12 +1,11 @@
 using AlgoFoundation;
 using eMMC;
 using SdPhy;
-using SdPhy.SdFpgaDesign;
 using ViperExceptions;
 using System;
 using System.Collections.ObjectModel;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 
 namespace Emmc500
 {
@@ -17,7 +16,7 @@ namespace Emmc500
     [Serializable]
     public class EmmcAlgo500IdCheckOperationDualFw : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private string _err;
         private readonly ISdApi _api;
         private readonly EmmcParameters _parms;

@@ -1,12 +1,11 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using Emmc450;
 using Emmc500;
 using eMMC;
 using SdPhy;
-using SdPhy.SdFpgaDesign;
 
 namespace Emmc500;
 
@@ -21,7 +20,7 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 	public EmmcAlgo500PSlc()
 	{
 		Name = "Standard 5.00 eMMC support";
-		EmmcVersion = eMMCVersionType.v5Dot0;
+		EmmcVersion = eMMCVersionType.eMMC500;
 		EmmcNandMemType = EmmcNandMemoryType.Slc;
 
 		// BitWise Flags to represent optional Algo Features
@@ -31,7 +30,7 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 		// which will be displayed in the GUI for the user to select.
 		DeviceId = 0xEB29;
 		MemorySize = "4GByte";
-		Manufacturer = ManufacturerList.SwissBit;
+		Manufacturer = AlgoFoundation.ManufacturerList.SwissBit;
 		DeviceMenuName = "SFEM4096B1EA1TO-I-GE-111-E02";
 		DevicePackage = "BGA153";
 
@@ -65,7 +64,7 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 		EraseMethod = EmmcEraseMethod.Method07;
 
 		// Set Voltage
-		IoVoltage = SdVoltage.V180;
+		IoVoltage = SdVoltage.Low;
 
 		PartNamesString = "SFEM4096B1EA1TO-I-GE-111-E02";
 
@@ -155,7 +154,7 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 		};
 
 		// Create User Area Memory Region and add any operations.
-		User = new AlbeRo.Viper.DriverBase.Driver.MemoryRegionV3("User Data Area", NumUserPages,
+		User = new DataIO.Viper.DriverBase.Driver.MemoryRegionV3("User Data Area", NumUserPages,
 			PageSize, 0, BlankState, MinimumProgrammingPageSize, false, 0);
 
 		// Create Boot 1& 2 Memory Regions and add any operations.
@@ -299,7 +298,7 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 		// Only supports JEDEC eMMC version 5.00, The P-SLC + eMMC P/N is under development.
 		// So the Algo will allow the user to manually change the configuration like a vanilla eMMC, 
 		// which is not intended.  
-		if (EmmcVersion != eMMCVersionType.v5Dot0)
+		if (EmmcVersion != eMMCVersionType.eMMC500)
 		{
 			errors.Add(new DriverValidationError(111, $"This Algo supports only version eMMC 5.00 "));
 			isError = true;
@@ -329,6 +328,11 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 		}
 
 		if (ValidateOperations(ref errors, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2))
+		{
+			isError = true;
+		}
+
+		if (MaxPreLoadDataSizeCheck(ref errors, allDataSize, allFilteSize, Parameters))
 		{
 			isError = true;
 		}
@@ -364,7 +368,7 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 			Parameters.JobType = EcsdJobOperation.Read;
 			// JobType and LoadType are written into the shared Parameters object, so they stay in
 			// effect for later jobs until changed again.
-			Parameters.LoadType = LoadOperationFlag.NormalDevice;
+			Parameters.LoadType = LoadOperationFlag.Read;
 			// Only one of the two command branches can match; any other string returns "unknown
 			// command" without touching Parameters.
 			result = HandDownStringCommand(cmd,

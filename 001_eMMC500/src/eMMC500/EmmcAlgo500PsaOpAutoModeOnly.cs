@@ -160,12 +160,12 @@ namespace Emmc500
             {
                 // Verify jobs send no commands to the device. They only mark the PSA settings as
                 // valid.
-                case EcsdJobOperation.PageModePsaVerify :  // Read mode
+                case EcsdJobOperation.Verify:  // Read mode
                     _parms.PsaModeFlags = 0x03;  // Confirm that PSA settings is valid
                     Logger.Info("DUT{0}: Verify Only - Set PSA Mode Flasg set to 0x{1:X}", _parms.DutId, _parms.PsaModeFlags);
                     return;
 
-                case EcsdJobOperation.PageModePsaSetup:  // First programming pass
+                case EcsdJobOperation.Program:  // First programming pass
                     Console.WriteLine("DUT{0}   PSA  - Setup, Size: 0x{1:X} ", _parms.DutId, _psaDatasize);
                     Logger.Info("DUT{0}   PSA - Setup for Programming and Verify - Amount of pages for PSA:{1:X}-{2:X}-{3:X}-{4:X}", _parms.DutId, byteBuffer[3],
                         byteBuffer[2], byteBuffer[1], byteBuffer[0]);
@@ -293,11 +293,11 @@ namespace Emmc500
                     Logger.Info("DUT{0}: Set PSA Mode Flasg set to 0x{1:X}", _parms.DutId, _parms.PsaModeFlags);
                     break;
 
-                case EcsdJobOperation.Program: // Normal HDE programming operation
+                case EcsdJobOperation.Read:
                     // When reading a master, the settings are taken from the master's eCSD. They
                     // are first reset to disabled, and enabled only when eCSD[133] reads 0x03.
                     // Other Program load types leave the settings untouched.
-                    if (_parms.LoadType == LoadOperationFlag.ReadMaster)
+                    if (_parms.LoadType == LoadOperationFlag.LoadFromMaster)
                     {
                         Logger.Info(
                             "   DUT{0} - Read PSA setting from Master: eCSD[17]=0x{1:X} - eCSD[133]=0x{2:X} ",
@@ -483,7 +483,7 @@ namespace Emmc500
             _api.SendCommand(EmmcCommand.Cmd8SendExtCsd, SdResponseType.None, false);
             // Reads one 512-byte block into EcsdTempData. A failed transfer is reported as a
             // timeout.
-            SdTransferResult xferResult = _api.ReadDataEcsd(1, 512, _emmcEcsd.EcsdTempData, _parms.BusyTimeoutMs);
+            SdApiResponse xferResult = _api.ReadDataEcsd(1, 512, _emmcEcsd.EcsdTempData, _parms.BusyTimeoutMs);
             if (xferResult.Fail)
             {
                 throw new ViperException(ErrorCodes.DutTimeout, string.Format("DUT{0}: CMD8 - Read eCSD - Time out error.", _parms.DutId));

@@ -2,14 +2,13 @@ using Emmc450;
 using AlgoFoundation;
 using eMMC;
 using ViperExceptions;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.LumenX.Utilities;
+using DataIO.Logger;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.LumenX.Utilities;
 using System.Collections.ObjectModel;
 using System.Linq;
 using SdPhy;
-using SdPhy.SdFpgaDesign;
 
 namespace Emmc500
 {
@@ -50,7 +49,7 @@ namespace Emmc500
             // to 7.
             ChipId = new byte[] { 0x15, 0x00, 0x41, 0x57, 0x50, 0x44, 0x33, 0x52};
             EraseMethod = EmmcEraseMethod.NormalAndPhysicalErase;
-            IoVoltage = SdVoltage.V18;
+            IoVoltage = SdVoltage.Low;
             PartNamesString = "KLMAG2WEPD-B031";
             // DeviceId must be set before this line, because it feeds the driver id.
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
@@ -81,7 +80,7 @@ namespace Emmc500
 
             // ClockSpeed must be chosen before Parameters is built, because the value is copied
             // into it there.
-            ClockSpeed = DoubleSpeedLicense ? SdClock.High : SdClock.HalfHigh;
+            ClockSpeed = DoubleSpeedLicense ? SdClock.HighSpeed : SdClock.Standard;
 
             // Every operation below gets this one Parameters object. A change made by one
             // operation, such as the job type set in Put or the pre-load size set by the ID check,
@@ -227,7 +226,7 @@ namespace Emmc500
         {
             bool retVal = OverallValidate(ref errors);
 
-            if (EmmcVersion != eMMCVersionType.Ver500)
+            if (EmmcVersion != eMMCVersionType.eMMC500)
             {
                 errors.Add(new DriverValidationError(111,
                     "This Algo supports only version eMMC 5.00 "));
@@ -283,7 +282,7 @@ namespace Emmc500
                 Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
                 // The job type and load type are set on the shared Parameters before the command
                 // goes down, so the operations read the new mode.
-                Parameters.JobType = EcsdJobOperation.ReadOnly;
+                Parameters.JobType = EcsdJobOperation.Read;
                 Parameters.LoadType = LoadOperationFlag.Read;
                 resultValue = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
             }
@@ -291,7 +290,7 @@ namespace Emmc500
             if (cmd == "algo_lfm")
             {
                 Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
-                Parameters.JobType = EcsdJobOperation.ReadOnly;
+                Parameters.JobType = EcsdJobOperation.Read;
                 Parameters.LoadType = LoadOperationFlag.LoadFromMaster;
                 resultValue = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
             }

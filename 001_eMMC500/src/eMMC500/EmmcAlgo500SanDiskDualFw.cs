@@ -1,10 +1,9 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using AlgoFoundation;
-using AlgoSdCardBasic;
 using Emmc450;
 using eMMC;
 using SdPhy;
@@ -42,7 +41,7 @@ public class EmmcAlgo500SanDiskDualFw : EmmcAlgo500
          
         ChipId = new byte[] { 0x45, 0x00, 0x53, 0x44, 0x57, 0x31, 0x36, 0x47 };    // 8 values
         EraseMethod = EmmcEraseMethod.HighCapacityEraseGroup; 
-        IoVoltage = SdVoltage.V330; 
+        IoVoltage = SdVoltage.High; 
 
 
         
@@ -89,7 +88,7 @@ public class EmmcAlgo500SanDiskDualFw : EmmcAlgo500
         }
         // Without the license, the clock falls back to validation speed. Parameters copies
         // ClockSpeed below, so this must be set first.
-        ClockSpeed = DoubleSpeedLicense ? SdClock.DoubleSpeed : SdClock.ValidationSpeed;
+        ClockSpeed = DoubleSpeedLicense ? SdClock.HighSpeed : SdClock.Standard;
 
 
         Parameters = new EmmcParameters
@@ -236,7 +235,7 @@ public class EmmcAlgo500SanDiskDualFw : EmmcAlgo500
         // returning early, so all the errors are collected in one pass.
         var foundErrors = OverallValidate(ref errors);
 
-        if (EmmcVersion != eMMCVersionType.Version500)
+        if (EmmcVersion != eMMCVersionType.eMMC500)
         {
             errors.Add(new DriverValidationError(0x6f,
                                                  "This Algo supports only version eMMC 5.00 "));
@@ -298,7 +297,7 @@ public class EmmcAlgo500SanDiskDualFw : EmmcAlgo500
         {
             SdFpgaDesign.Logger.Info("  ALGO --> Setup Algo for device \'Read\' operation");
             // preperation of the ALGO
-            Parameters.JobType = EcsdJobOperation.DoNothing;
+            Parameters.JobType = EcsdJobOperation.Read;
             Parameters.LoadType = LoadOperationFlag.Read;
 
             // Any command other than algo_read or algo_lfm is not passed down and returns "unknown
@@ -315,8 +314,8 @@ public class EmmcAlgo500SanDiskDualFw : EmmcAlgo500
             SdFpgaDesign.Logger.Info(
                 "  ALGO --> Setup Algo for \'Load from Master\' device read operation");
             // preperation of the ALGO
-            Parameters.JobType = EcsdJobOperation.DoNothing;
-            Parameters.LoadType = LoadOperationFlag.Lfm;
+            Parameters.JobType = EcsdJobOperation.Read;
+            Parameters.LoadType = LoadOperationFlag.LoadFromMaster;
 
             result = HandDownStringCommand(cmd, PreRegionOperations,  PreRegionOperationsSet2,PostRegionOperations,PostRegionOperationsSet2);
         }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using eMMC;
-using DNS = AlbeRo.Viper.DriverInterface.Driver;
+using DNS = DataIO.Viper.DriverInterface.Driver;
 using PSD = Emmc450;
 
 namespace Emmc500
@@ -21,7 +21,7 @@ namespace Emmc500
         /// </summary>
         public EmmcAlgo500SdcTlc()
         {
-            EmmcNandMemType = EmmcNandMemoryType.Tlc;
+            EmmcNandMemType = EmmcNandMemoryType.TLCModeCapability;
 
             // Passed to both TLC check operations; when true, a TLC status fails the job and an
             // image over the pre-loading limit fails validation.
@@ -72,7 +72,7 @@ namespace Emmc500
             //<<<<<eMMC specific:
             //(Configurations bits in brackets mean supported as of eMMC Specification 5.00)
             EraseMethod = EmmcEraseMethod.Arased;      // New 'High Capacity Erase Commands' method is supported
-            IoVoltage = SdPhy.SdVoltage.V18;
+            IoVoltage = SdPhy.SdVoltage.Low;
 
             //<<<<<Flash strings for tester:
 
@@ -131,7 +131,7 @@ namespace Emmc500
             }
 
             // Establish the speed (clock) ...
-            ClockSpeed = DoubleSpeedLicense ? SdPhy.SdClock.TurboClock : SdPhy.SdClock.Standard; // Full speed option
+            ClockSpeed = DoubleSpeedLicense ? SdPhy.SdClock.HighSpeed : SdPhy.SdClock.Standard; // Full speed option
 
             // One Parameters object is shared by every operation, so a later change to it, such as
             // JobType in Put, reaches all of them.
@@ -175,7 +175,7 @@ namespace Emmc500
 
             // Regions
 
-            User = new AlbeRo.Viper.DriverBase.Driver.MemoryRegionV3("User Data Area", NumUserPages, PageSize, 0, BlankState, MinimumProgrammingPageSize, false, 0);
+            User = new DataIO.Viper.DriverBase.Driver.MemoryRegionV3("User Data Area", NumUserPages, PageSize, 0, BlankState, MinimumProgrammingPageSize, false, 0);
 
             // A boot region exists only when its page count is nonzero; the same test guards its
             // registration and its operations below, so all three checks must stay in step.
@@ -409,8 +409,8 @@ namespace Emmc500
                 //Debug Print
                 Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
 
-                Parameters.JobType = EcsdJobOperation.ReadDeviceJob;
-                Parameters.LoadType = LoadOperationFlag.NoRemoteDeviceOperation;
+                Parameters.JobType = EcsdJobOperation.Read;
+                Parameters.LoadType = LoadOperationFlag.Read;
                 
                 retVal = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
             }
@@ -420,8 +420,8 @@ namespace Emmc500
                 //Debug Print
                 Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
 
-                Parameters.JobType = EcsdJobOperation.ReadDeviceJob;
-                Parameters.LoadType = LoadOperationFlag.SingleDeviceDebugAlwaysLoadFromMaster;
+                Parameters.JobType = EcsdJobOperation.Read;
+                Parameters.LoadType = LoadOperationFlag.LoadFromMaster;
                 
                 retVal = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
             }

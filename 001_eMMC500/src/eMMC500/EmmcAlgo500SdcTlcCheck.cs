@@ -1,11 +1,10 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using eMMC;
 using SdPhy;
-using SdPhy.SdFpgaDesign;
 
 namespace Emmc500
 {
@@ -82,9 +81,9 @@ namespace Emmc500
 				// through.
 				switch (_parms.JobType)
 				{
-					case EcsdJobOperation.ProgramDeviceJob:
-					case EcsdJobOperation.BistJob:
-					case EcsdJobOperation.VerifyDeviceJob:
+					case EcsdJobOperation.Program:
+					case EcsdJobOperation.Disabled:
+					case EcsdJobOperation.Verify:
 						{
 
 							// Byte 85 of the ECSD held in EcsdData must equal 1; any other value
@@ -151,7 +150,7 @@ namespace Emmc500
 			return retVal;
 		}
 
-		protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+		protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 	}
 }

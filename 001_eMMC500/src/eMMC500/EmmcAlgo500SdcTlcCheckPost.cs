@@ -1,11 +1,10 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using eMMC;
 using SdPhy;
-using SdPhy.SdFpgaDesign;
 
 namespace Emmc500
 {
@@ -79,9 +78,9 @@ namespace Emmc500
 			{
 				switch (_parms.JobType)
 				{
-					case EcsdJobOperation.ProgramDeviceJob:
-					case EcsdJobOperation.BistJob:
-					case EcsdJobOperation.VerifyDeviceJob:
+					case EcsdJobOperation.Program:
+					case EcsdJobOperation.Disabled:
+					case EcsdJobOperation.Verify:
 						{
 							// Unlike the pre check, the log line and the ECSD read happen only
 							// when the option is on, so the device sees no command when it is off.
@@ -164,7 +163,7 @@ namespace Emmc500
 			}
 		}
 
-		protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+		protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 	}
 }

@@ -1,0 +1,41 @@
+namespace Emmc500
+{
+    /// <summary>eCSD byte indexes, by field.</summary>
+    public enum Emmc5Ecsd
+    {
+        MaxPreLoadingDataSize0 = 18,
+        MaxPreLoadingDataSize1 = 19,
+        MaxPreLoadingDataSize2 = 20,
+        MaxPreLoadingDataSize3 = 21,
+        EnhancedUserAreaSizeMult0 = 140,
+        EnhancedUserAreaSizeMult1 = 141,
+        EnhancedUserAreaSizeMult2 = 142,
+        CsdStructureRevision = 192,
+        HighCapacityWriteProtectGroupSize = 221,
+        HighCapacityEraseGroupSize = 224,
+        BootSizeMult = 226,
+    }
+
+    /// <summary>eCSD byte indexes of the 5.00 product state awareness fields.</summary>
+    public static class Emmc500Constants
+    {
+        public const int Byte17398Ecsd17 = 17;
+        public const int Byte18398Ecsd18 = 18;
+        public const int Byte19398Ecsd19 = 19;
+        public const int Byte20398Ecsd20 = 20;
+        public const int Byte21398Ecsd21 = 21;
+        public const int Byte22398Ecsd22 = 22;
+        public const int Byte23398Ecsd23 = 23;
+        public const int Byte24398Ecsd24 = 24;
+        public const int Byte25398Ecsd25 = 25;
+        public const int Byte133398Ecsd133 = 133;
+    }
+
+    /// <summary>The codes of driver validation entries.</summary>
+    public static class ValidationErrorCodes
+    {
+        public const int Success = 0;
+        public const int AlgoNotCorrectForDevice = 111;
+        public const int GenericAlgoSpecificValidationError = 1000018;
+    }
+}
