@@ -35,11 +35,14 @@ namespace Example
         /// <summary>The card in the socket; made to match the first driver's part if none was given.</summary>
         public SimulatedCard Card { get; private set; }
 
+        /// <summary>The driver class by its name, or by its full name where two share a name.</summary>
         public static Type DriverType(string className)
         {
-            return DriverAssemblies.Select(Assembly.Load).SelectMany(a => a.GetTypes())
-                .FirstOrDefault(t => t.Name == className && typeof(IDriver).IsAssignableFrom(t))
-                ?? throw new ArgumentException($"no driver class '{className}'");
+            Type[] found = DriverAssemblies.Select(Assembly.Load).SelectMany(a => a.GetTypes())
+                .Where(t => (t.FullName == className || t.Name == className) && typeof(IDriver).IsAssignableFrom(t)).ToArray();
+            return found.FirstOrDefault(t => t.FullName == className) ?? (found.Length == 1 ? found[0]
+                : throw new ArgumentException(found.Length == 0 ? $"no driver class '{className}'"
+                    : $"several driver classes are named '{className}': {string.Join(", ", found.Select(t => t.FullName))}"));
         }
 
         /// <summary>Step 1: the driver, with its Configurable properties set (Name=Value).</summary>

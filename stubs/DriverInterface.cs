@@ -160,9 +160,15 @@ namespace DataIO.Viper.DriverInterface.Driver
         ChangeUnloaded = 0x200000,
         DutReadWrite = 0x400000,
         DriverReadWrite = 0x800000,
+        Write = 0x1000000,
+        Visible = 0x2000000,
+        SettableByRunProcedure = 0x4000000,
+        SettableByTester = 0x8000000,
+        Developer = 0x10000000,
+        Hidden = 0x20000000,
     }
 
-    public enum ConfigurationPresentation { Default, DropdownDriverManufacturer, Hex, Hex32, HexInt, Hexadecimal, Page }
+    public enum ConfigurationPresentation { Default, DropdownDriverManufacturer, Hex, Hex32, HexInt, Hexadecimal, Manual, Page }
 
     /// <summary>Marks a property that a process step of the host reads, for the operations of a type.</summary>
     [AttributeUsage(AttributeTargets.Property)]

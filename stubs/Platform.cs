@@ -29,6 +29,8 @@ namespace AlgoFoundation
     public enum ErrorCodes
     {
         AccessError,
+        EraseTimeout,
+        DeviceMismatch,
         ErrorInReceivedData,
         AlgoDriverSpecificError,
         DutCommandFailure,

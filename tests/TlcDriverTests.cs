@@ -12,7 +12,7 @@ public class TlcDriverTests
 
     [Theory]
     [InlineData("EmmcAlgo500PSlc")]
-    [InlineData("EmmcAlgo500SamTlc")]
+    [InlineData("Emmc500.EmmcAlgo500SamTlc")]
     [InlineData("EmmcAlgo500SanDiskDualFw")]
     [InlineData("EmmcAlgo500SdcTlc")]
     public void ProgramJob(string driver)
@@ -29,7 +29,7 @@ public class TlcDriverTests
 
     [Theory]
     [InlineData("EmmcAlgo500PSlc", 1000018)]
-    [InlineData("EmmcAlgo500SamTlc", 0)]
+    [InlineData("Emmc500.EmmcAlgo500SamTlc", 0)]
     [InlineData("EmmcAlgo500SanDiskDualFw", 1000018)]
     [InlineData("EmmcAlgo500SdcTlc", 1000018)]
     public void ValidateChecksVersionAndPreLoadSize(string driver, int noteCode)

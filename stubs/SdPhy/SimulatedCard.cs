@@ -221,6 +221,10 @@ namespace SdPhy
             {
                 _preLoaded = 0;
             }
+            if (index == 165)
+            {
+                return;                                     // SANITIZE_START: what erases covered is blank already
+            }
             Ecsd[index] = access switch
             {
                 1 => (byte)(Ecsd[index] | value),

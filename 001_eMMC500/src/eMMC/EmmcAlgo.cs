@@ -84,6 +84,21 @@ namespace eMMC
         [Configurable(ConfigurationAccess.AdminReadWriteEngineer)]
         public byte InterfaceDriveStrength { get; set; }
 
+        [Configurable(ConfigurationAccess.AdminReadWriteEngineer)]
+        public bool BlanckCheck { get; set; }
+
+        [Configurable(ConfigurationAccess.AdminReadWriteEngineer)]
+        public bool GeneralUserPartition1Enabled { get; set; }
+
+        [Configurable(ConfigurationAccess.AdminReadWriteEngineer)]
+        public bool GeneralUserPartition2Enabled { get; set; }
+
+        [Configurable(ConfigurationAccess.AdminReadWriteEngineer)]
+        public bool GeneralUserPartition3Enabled { get; set; }
+
+        [Configurable(ConfigurationAccess.AdminReadWriteEngineer)]
+        public bool GeneralUserPartition4Enabled { get; set; }
+
         [Configurable("WR_REL_SET default", ConfigurationAccess.AdminReadWriteEngineer, "eCSD[167]")]
         public byte WriteReliabilitySettingDefaultValue { get; set; }
 
@@ -126,12 +141,12 @@ namespace eMMC
             return ((UInt64)deviceId << 40) + ((UInt64)version << 32) + ((UInt64)algoTypeVersion << 20) + ((UInt64)algoFlavor << 8);
         }
 
-        public static List<UInt32> CreateAdapterListFromAdapterString(string adapters)
+        public List<UInt32> CreateAdapterListFromAdapterString(string adapters)
         {
             return Split(adapters).Select(UInt32.Parse).ToList();
         }
 
-        public static List<string> CreatePartNamesListFromPartNamesString(string partNames)
+        public List<string> CreatePartNamesListFromPartNamesString(string partNames)
         {
             return Split(partNames).ToList();
         }

@@ -94,7 +94,7 @@ namespace eMMC
             public void Run()
             {
                 // possible T-pad test - return
-                if (parms.JobType == JobTypes.TestMode)
+                if (parms.JobType == EcsdJobOperation.Read)
                 {
                     return;
                 }

@@ -104,9 +104,20 @@ namespace eMMC
         public override string Name => "eCSD[163] - Background Operations Enable";
 
         [Configurable("eCSD[163] - BKOPS_EN", ConfigurationAccess.ReadWrite, "Bit 0: manual background operations enabled, bit 1: automatic")]
-        public byte BkopsEnable { get; set; } = 0x01;
+        public byte BkopsEnable { get; set; } = parms.BkOpsDefaultValue;
 
         protected override IEnumerable<(int, byte)> Settings => [(163, BkopsEnable)];
+    }
+
+    [Serializable]
+    public class EmmcEcsd167WriteRelSetting(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd) : EmmcEcsdOperation(api, parms, emmcEcsd)
+    {
+        public override string Name => "eCSD[167] - Write Reliability Setting";
+
+        [Configurable("eCSD[167] - WR_REL_SET", ConfigurationAccess.ReadWrite, "Bit 0: user area, bits 1..4: general purpose partitions written reliably")]
+        public byte WriteReliabilitySetting { get; set; } = parms.WriteReliabilitySettingDefaultValue;
+
+        protected override IEnumerable<(int, byte)> Settings => [(167, WriteReliabilitySetting)];
     }
 
     [Serializable]
@@ -137,6 +148,47 @@ namespace eMMC
         // eCSD[178] is written last: its protection bits would lock eCSD[179].
         protected override IEnumerable<(int, byte)> Settings =>
             [(177, BootBusConditions), (179, (byte)(PartitionConfig & 0xF8)), (178, BootConfigProtection)];
+    }
+
+    /// <summary>Boot area write protection (BOOT_WP, eCSD[173]), after the data; logs BOOT_WP_STATUS (eCSD[174]).</summary>
+    [Serializable]
+    public class EmmcEcsd173174WpConfig(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd) : EmmcEcsdOperation(api, parms, emmcEcsd)
+    {
+        public override string Name => "eCSD[173-174] - Boot Area Write Protection";
+
+        [Configurable("eCSD[173] - BOOT_WP", ConfigurationAccess.ReadWrite, "Bit 0: power-on, bit 2: permanent write protection of the boot areas")]
+        public byte BootWriteProtection { get; set; } = 0x01;
+
+        protected override IEnumerable<(int, byte)> Settings => [(173, BootWriteProtection)];
+
+        public override void Run()
+        {
+            base.Run();
+            if (!Parms.Simulate && Parms.JobType is EcsdJobOperation.Program or EcsdJobOperation.Verify)
+            {
+                Logger.Info("DUT{0}: eCSD[174] - BOOT_WP_STATUS: 0x{1:X2}", Parms.DutId, EmmcEcsd.EcsdTempData[174]);
+            }
+        }
+    }
+
+    /// <summary>HS_TIMING (eCSD[185]) = 1, then the bus runs at the driver's clock.</summary>
+    [Serializable]
+    public class EmmcSetHighSpeedModeOperation(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd) : EmmcEcsdOperation(api, parms, emmcEcsd)
+    {
+        public override string Name => "eCSD[185] - High Speed Mode";
+
+        public override bool Optional => false;
+
+        protected override IEnumerable<(int, byte)> Settings => [(185, 0x01)];
+
+        public override void Run()
+        {
+            if (!Parms.Simulate)
+            {
+                WriteSettings();
+                Api.ClockSpeed = Parms.ClockSpeed;
+            }
+        }
     }
 
     /// <summary>POWER_OFF_NOTIFICATION (eCSD[34]) = POWERED_ON, for the notification at the end.</summary>

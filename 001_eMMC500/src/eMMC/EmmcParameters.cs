@@ -34,6 +34,13 @@ namespace eMMC
         /// <summary>MAX_PRE_LOADING_DATA_SIZE in pages; 0 turns its checks off.</summary>
         public long MaxPreLoadSize { get; set; }
         public byte WriteReliabilitySettingDefaultValue { get; set; }
+        /// <summary>General purpose partition sizes (GP_SIZE_MULT), the partition configuration's defaults.</summary>
+        public uint GenPurposePartSize1 { get; set; }
+        public uint GenPurposePartSize2 { get; set; }
+        public uint GenPurposePartSize3 { get; set; }
+        public uint GenPurposePartSize4 { get; set; }
+        /// <summary>The default of BKOPS_EN, eCSD[163].</summary>
+        public byte BkOpsDefaultValue { get; set; } = 0x01;
         public byte InterfaceDriveStrength { get; set; }
         public bool FullEnhancedFromFactory { get; set; }
         public bool ResetPsaCmd56 { get; set; }

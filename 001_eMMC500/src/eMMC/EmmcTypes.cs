@@ -47,14 +47,27 @@ namespace eMMC
     /// </summary>
     public enum EmmcEraseMethod : uint
     {
+        DisplayOnly = 0,
         HighCapacityEraseGroup = 1,
         Arased = 1,
+        /// <summary>Erase in steps of 0x2000 sectors, the 4 MiB high-capacity erase unit.</summary>
+        EshHcEu = 0x2001,
+        Trim = 2,
+        /// <summary>Trim in steps of 0x100000 sectors.</summary>
+        Trim_old = 0x00100002,
         Discard = 3,
+        SecureErase = 4,
         EraseMethod4 = 4,
+        SecureTrim = 5,
         TrimAndSecureErase = 5,
+        EraseSanitize = 6,
         EmmcSanitise = 6,
         NormalAndPhysicalErase = 6,
+        TrimSanitize = 7,
         Method07 = 7,
+        DiscardSanitize = 8,
+        /// <summary>A device-specific method: neither erase class has one, so it erases nothing.</summary>
+        DevSpecific = 0xFF,
     }
 
     /// <summary>Versions of the operations' behaviour, for drivers that need a later one.</summary>
@@ -88,10 +101,14 @@ namespace eMMC
         /// <summary>Read-backs after a switch.</summary>
         public byte[] EcsdTempData { get; private set; } = new byte[512];
 
+        /// <summary>Marks the bytes a comparison of the register takes in (0xFF) or leaves out (0).</summary>
+        public byte[] EcsdMask { get; private set; } = new byte[512];
+
         public void Init()
         {
             EcsdData = new byte[512];
             EcsdTempData = new byte[512];
+            EcsdMask = new byte[512];
         }
     }
 }

@@ -31,6 +31,10 @@ namespace Emmc450
             _powerDown = powerDown;
             _powerUp = powerUp;
             _initCard = initCard;
+            GenPurposePartSize1 = parms.GenPurposePartSize1;
+            GenPurposePartSize2 = parms.GenPurposePartSize2;
+            GenPurposePartSize3 = parms.GenPurposePartSize3;
+            GenPurposePartSize4 = parms.GenPurposePartSize4;
         }
 
         public override string Name => "eCSD[52,136-156] - Partition Configuration";

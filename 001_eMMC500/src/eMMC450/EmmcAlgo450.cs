@@ -7,3 +7,50 @@ namespace Emmc450
     {
     }
 }
+
+namespace Emmc450
+{
+    using System;
+    using DataIO.Viper.DriverInterface.Driver;
+    using eMMC;
+    using SdPhy;
+
+    /// <summary>The 4.50 driver base of the Toshiba 5.00 driver.</summary>
+    public class EmmcAlgo450Tos : EmmcAlgo450
+    {
+        [Configurable("BKOPS_EN default", ConfigurationAccess.AdminReadWriteEngineer, "eCSD[163]")]
+        public byte BkOpsDefaultValue { get; set; }
+
+        /// <summary>The page of the first user-area image, aligned down to 1024 pages (set by Validate).</summary>
+        public uint FirstImageMemoryAddress { get; set; }
+    }
+
+    /// <summary>
+    /// The Toshiba user-area read: the multi-block read starts at the first image's aligned page
+    /// (FirstImageMemoryAddress) and the pages before the range are read and dropped.
+    /// </summary>
+    [Serializable]
+    public class EmmcReadOperationTos(ISdApi sdApi, EmmcParameters parameters) : EmmcReadOperation(sdApi, parameters), IProduceData
+    {
+        public new void BeginRange(IMemoryRegion region, long startSliceIndex) =>
+            StartAtFirstImage(sdApi, parameters, region, startSliceIndex, base.BeginRange);
+
+        internal static void StartAtFirstImage(ISdApi api, EmmcParameters parameters, IMemoryRegion region, long start, Action<IMemoryRegion, long> beginRange)
+        {
+            long first = Math.Min(start, ((EmmcAlgo450Tos)parameters.BaseAlgoRef).FirstImageMemoryAddress);
+            beginRange(region, first);
+            if (start > first)
+            {
+                api.ReadData(start - first, region.SliceSizeBytes, new byte[(start - first) * region.SliceSizeBytes], parameters.BusyTimeoutMs);
+            }
+        }
+    }
+
+    /// <summary>The Toshiba user-area verify, starting its read as <see cref="EmmcReadOperationTos"/> does.</summary>
+    [Serializable]
+    public class EmmcVerifyOperationTos(ISdApi sdApi, EmmcParameters parameters) : EmmcVerifyOperation(sdApi, parameters), IConsumeData
+    {
+        public new void BeginRange(IMemoryRegion region, long startSliceIndex) =>
+            EmmcReadOperationTos.StartAtFirstImage(sdApi, parameters, region, startSliceIndex, base.BeginRange);
+    }
+}

@@ -4,15 +4,14 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using SdPhy.SdFpgaDesign;
-using Driver = AlbeRo.Viper.DriverInterface.Driver;
+using Driver = DataIO.Viper.DriverInterface.Driver;
 
 public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
 {
     public EmmcAlgo500Tos()
     {
         Name = "Toshiba 5.00 eMMC support";
-        EmmcVersion = eMMC.eMMCVersionType.Emmc500;
+        EmmcVersion = eMMC.eMMCVersionType.eMMC500;
         PsaManualOnly = false;                   // default no manual--only feature
         BkOpsDefaultValue = 0;  // Toshiba 5.00
         WriteReliabilitySettingDefaultValue = 0x1F;
@@ -34,7 +33,7 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
         HighCapEraseUnitSize = 8;
         ChipId = new byte[] { 0x11, 0x00, 0x30, 0x30, 0x34, 0x47, 0x41, 0x30 }; // 0x11, 0x00, '004GA0' 7 ID Blocks + 1 unused
         EraseMethod = eMMC.EmmcEraseMethod.EshHcEu; // always
-        IoVoltage = SdPhy.SdVoltage.NominalVoltage_18;
+        IoVoltage = SdPhy.SdVoltage.Low;
         PartNamesString = "THGBMNG5D1LBAIL";
 
         // This runs after DeviceId is set, so the id uses this device's value rather than the base
@@ -62,20 +61,20 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
     [Driver.Configurable(
         "MAX PRELOAD DATA SIZE",
         access: Driver.ConfigurationAccess.Developer,
-        format:
-        "eCSD[21:18] - HEX ",representationType: Driver.ConfigurationPresentation.Manual)]
+        description:
+        "eCSD[21:18] - HEX ",presentationType: Driver.ConfigurationPresentation.Manual)]
     public long MaxPreLoadingDataSize { get; set; }
 
     [Driver.Configurable(
         "PSA feature supported",
         access: Driver.ConfigurationAccess.Developer,
-        toolTip: "This flag will Enable/Disable the PSA feature selection")]
+        description: "This flag will Enable/Disable the PSA feature selection")]
     public bool PsaSupportEnabled { get; set; }
 
     [Driver.Configurable(
         "PSA feature - Manual Only Flag",
         access: Driver.ConfigurationAccess.Developer,
-        toolTip: "This flag will Enable/Disable the PSA Manual Only selection")]
+        description: "This flag will Enable/Disable the PSA Manual Only selection")]
     public bool PsaManualOnly { get; set; }
 
     [Driver.Configurable(access: Driver.ConfigurationAccess.Hidden)]
@@ -84,7 +83,7 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
     [Driver.Configurable(
         "NAND Technology Type",
         access: Driver.ConfigurationAccess.ReadOnly,
-        toolTip: "A selection for SLC / MLC or TLC")]
+        description: "A selection for SLC / MLC or TLC")]
     public eMMC.EmmcNandMemoryType EmmcNandMemType { get; set; }
 
     #endregion eMMC 5.00 specific public Properties
@@ -107,7 +106,7 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
         }
 
         // Without the license the clock is 25 MHz. With it the clock is 50 MHz.
-        ClockSpeed = DoubleSpeedLicense ? SdPhy.SdClock.Clk50Mhz : SdPhy.SdClock.Clk25Mhz;
+        ClockSpeed = DoubleSpeedLicense ? SdPhy.SdClock.HighSpeed : SdPhy.SdClock.Standard;
 
         // Parameters copies the current property values. Changes made to those properties after
         // Init do not reach the operations.
@@ -146,7 +145,7 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
 
         #region Sub Slice 1:  User Data Area
 
-        User = new AlbeRo.Viper.DriverBase.Driver.MemoryRegionV3(name: "User Data Area",
+        User = new DataIO.Viper.DriverBase.Driver.MemoryRegionV3(name: "User Data Area",
             pages: NumUserPages,
             pageSize: PageSize,
             memoryAddressOffset: 0,
@@ -382,7 +381,7 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
             PostRegionOperations.Add(new EmmcAlgo500PostProductStateAwarenessOperation(SdApi,
                 Parameters,
                 EmmcEcsd,
-                eMMC.EcsdEmmcProductStateAwareness.CURRENT_OPERATION_COMPLETE));
+                0));
         }
 
         // if this operation need, add to postset2
@@ -405,7 +404,7 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
         bool hasErrors = OverallValidate(ref errors);
 
         // only 5.00 supported by these algo
-        if (EmmcVersion != eMMC.eMMCVersionType.Emmc500)
+        if (EmmcVersion != eMMC.eMMCVersionType.eMMC500)
         {
             // This driver accepts only the eMMC 5.00 setting.
             errors.Add(new Driver.DriverValidationError(0x6F, "This Algo supports only version eMMC 5.00 "));
@@ -475,8 +474,8 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
         if (cmd == "algo_read")
         {
             Logger.Info("  ALGO --> Setup Algo for device 'Read' operation");
-            Parameters.JobType = eMMC.EcsdJobOperation.NoOperationAction;
-            Parameters.LoadType = eMMC.LoadOperationFlag.BootLoad;
+            Parameters.JobType = eMMC.EcsdJobOperation.Read;
+            Parameters.LoadType = eMMC.LoadOperationFlag.Read;
             result = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations,
                 PostRegionOperationsSet2);
         }
@@ -484,7 +483,7 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
         if (cmd == "algo_lfm")
         {
             Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
-            Parameters.JobType = eMMC.EcsdJobOperation.NoOperationAction;
+            Parameters.JobType = eMMC.EcsdJobOperation.Read;
             Parameters.LoadType = eMMC.LoadOperationFlag.LoadFromMaster;
             result = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations,
                 PostRegionOperationsSet2);

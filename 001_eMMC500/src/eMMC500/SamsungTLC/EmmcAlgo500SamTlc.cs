@@ -20,10 +20,10 @@ namespace Emmc500.SamsungTLC
         {
             this.ReleaseStatus = DriverReleaseStatus.Released;
             this.Name = "Standard 5.00 eMMC support";
-            this.EmmcVersion = eMMCVersionType.Emmc500;
+            this.EmmcVersion = eMMCVersionType.eMMC500;
 
             this.AlgoFlavor = 0x00;                                   // Is used to specify certain derivative of the algo e.g for specific material or test interface configuration;
-            this.EmmcNandMemType = EmmcNandMemoryType.TLC;
+            this.EmmcNandMemType = EmmcNandMemoryType.TLCModeCapability;
             this.AlgoTypeVersion = 0x08;
             this.Version = 1;
 
@@ -62,7 +62,7 @@ namespace Emmc500.SamsungTLC
             this.EraseMethod = EmmcEraseMethod.DevSpecific;
 
             // This option is used to setup the IO Voltage used during the communication to the device
-            this.IoVoltage = SdPhy.SdVoltage.OneEightV;
+            this.IoVoltage = SdPhy.SdVoltage.Low;
 
             this.PartNamesString = "THGBMBG8D4KBAIR";
 
@@ -70,8 +70,8 @@ namespace Emmc500.SamsungTLC
             // bit 32, AlgoTypeVersion from bit 20, AlgoFlavor from bit 8. Here 0x9750<<40 + 1<<32
             // + 8<<20 + 0 = 0x97500100800000. A field wider than its gap would run into the next
             // one.
-            this.DriverId = (this.DeviceId * 0x0000010000000000) + (this.Version * 0x0000000100000000) +
-                (this.AlgoTypeVersion * 0x0000000000100000) + (this.AlgoFlavor * 0x0000000000000100);
+            this.DriverId = (this.DeviceId * 0x0000010000000000UL) + (this.Version * 0x0000000100000000UL) +
+                (this.AlgoTypeVersion * 0x0000000000100000UL) + (this.AlgoFlavor * 0x0000000000000100UL);
             this.DriverFeature = "User Data Area, Boot Partition 1 & 2 and Boot Configuration, Reset "
                 + "Pin Configuration, Background Debug Operation";
             this.IsEmmc = true;
@@ -100,8 +100,8 @@ namespace Emmc500.SamsungTLC
 
             // This options are used for pre-boot setup :
             this.DataWidth = 8;
-            this.DataMode = SdPhy.SdDataMode.Sdr;           // SDR, DDR, HS type ( = Sdr)
-            this.ClockSpeed = SdPhy.SdClock.Data26M;     // 100k...52M Clock - possible
+            this.DataMode = SdPhy.SdDataMode.SdrMode;           // SDR, DDR, HS type ( = Sdr)
+            this.ClockSpeed = SdPhy.SdClock.Standard;     // 100k...52M Clock - possible
 
             // NotDefined makes Validate report an error until a processing type is chosen for the
             // job.
@@ -308,7 +308,7 @@ namespace Emmc500.SamsungTLC
             // init come before the ID check, erase and register configuration.
             this.PreRegionOperations.Add(new EmmcAlgo500InitEcsdMask(this.SdApi, this.Parameters, this.EmmcEcsd));
             this.PreRegionOperations.Add(new EmmcInitCardOperation(this.SdApi, this.Parameters, this.EmmcEcsd));
-            this.PreRegionOperations.Add(new EmmcAlgo500PrintEcsd(this.SdApi, this.Parameters, this.EmmcEcsd));
+            this.PreRegionOperations.Add(new EmmcAlgo500ReadEcsd(this.SdApi, this.Parameters, this.EmmcEcsd));
             this.PreRegionOperations.Add(new EmmcAlgo500IdCheckOperation(this.SdApi, this.Parameters, this.EmmcEcsd));
             // Erase and partition config both receive PreRegionOperations[1], which is the
             // EmmcInitCardOperation added two lines up. Adding or removing an operation before
@@ -422,7 +422,7 @@ namespace Emmc500.SamsungTLC
             }
 
             // Only eMMC 5.00 is accepted, matching the version set in the constructor.
-            if (this.EmmcVersion != eMMCVersionType.Emmc500)
+            if (this.EmmcVersion != eMMCVersionType.eMMC500)
             {
                 errors.Add(new DriverValidationError(
                         InvalidEmmcVersion,
@@ -586,7 +586,7 @@ namespace Emmc500.SamsungTLC
                 // JobType is cleared before handing down, so the operations act on a read and not
                 // on an eCSD processing job.
                 this.Parameters.JobType = eMMC.EcsdJobOperation.NotDefined;
-                this.Parameters.LoadType = eMMC.LoadOperationFlag.LoadTypeManualOperation;
+                this.Parameters.LoadType = eMMC.LoadOperationFlag.Read;
                 result = this.HandDownStringCommand(cmd);
             }
 
@@ -596,7 +596,7 @@ namespace Emmc500.SamsungTLC
                 BasicSdDriver.Logger.Info("  ALGO --> Setup Algo for 'Load from Master' device read operation");
                 this.Parameters.JobType = eMMC.EcsdJobOperation.NotDefined;
                 //// Temperatury Test errors: Changed from static LoadTypeManualOperation to LoadTypeEmbeddedOperation for LfM in ACC
-                this.Parameters.LoadType = eMMC.LoadOperationFlag.LoadTypeEmbeddedOperation;
+                this.Parameters.LoadType = eMMC.LoadOperationFlag.LoadFromMaster;
                 result = this.HandDownStringCommand(cmd);
             }
 
