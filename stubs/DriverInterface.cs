@@ -166,9 +166,12 @@ namespace DataIO.Viper.DriverInterface.Driver
         SettableByTester = 0x8000000,
         Developer = 0x10000000,
         Hidden = 0x20000000,
+        EditShow = 0x40000000,
+        EditShowBrowsable = 0x40000001,
+        ReadWritePermanent = 0x40000002,
     }
 
-    public enum ConfigurationPresentation { Default, DropdownDriverManufacturer, Hex, Hex32, HexInt, Hexadecimal, Manual, Page }
+    public enum ConfigurationPresentation { Default, DropdownDriverManufacturer, Hex, Hex32, HexInt, Hexadecimal, Manual, Page, SerializeAndShow8Digit16Base }
 
     /// <summary>Marks a property that a process step of the host reads, for the operations of a type.</summary>
     [AttributeUsage(AttributeTargets.Property)]
@@ -181,9 +184,18 @@ namespace DataIO.Viper.DriverInterface.Driver
     [AttributeUsage(AttributeTargets.Property)]
     public class ConfigurableAttribute : Attribute
     {
+        public ConfigurableAttribute() { }
+
         public ConfigurableAttribute(ConfigurationAccess access) { }
 
         public ConfigurableAttribute(string caption, ConfigurationAccess access, string description,
             ConfigurationPresentation presentationType = ConfigurationPresentation.Default) { }
+
+        public string Name { get; set; }
+        public ConfigurationAccess Access { get; set; }
+        public string Description { get; set; }
+        public ConfigurationPresentation PresentAs { get; set; }
+        public ConfigurationPresentation PresentationHints { get; set; }
+        public int Order { get; set; }
     }
 }

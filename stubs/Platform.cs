@@ -29,6 +29,16 @@ namespace AlgoFoundation
     public enum ErrorCodes
     {
         AccessError,
+        WriteTimeout,
+        CommandFailed,
+        ResultNotMatched,
+        TimedOutOnCardStatus,
+        CallingParameterInvalid,
+        SdResponseError,
+        Algo_PsaVerifyError,
+        SdTimeoutError,
+        Algo_PsaDutSettingsError,
+        ConfigError,
         EraseTimeout,
         DeviceMismatch,
         ErrorInReceivedData,

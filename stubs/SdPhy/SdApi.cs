@@ -17,11 +17,15 @@ namespace SdPhy
 
     public enum SdVoltage { Low, High }
 
+    /// <summary>What the FPGA's CRC register is loaded for.</summary>
+    public enum DutCrcMode { BisMap, LoadPreload, OneFive }
+
     /// <summary>A command's response; a 32-bit response is little-endian, an R2 is 16 bytes.</summary>
     public class SdResponse
     {
         public SdResponseStatus Status { get; set; }
         public byte[] ResponseData { get; set; }
+        public long ResponseTimeMs { get; set; }
     }
 
     public class SdApiResponse
@@ -60,6 +64,9 @@ namespace SdPhy
         SdApiResponse EndWriteData(long timeoutMs);
         SdApiResponse BeginVerifyData(long numberOfSlices, long pageSize, long sliceSize, long sliceOffset);
         SdApiResponse EndVerifyData(long timeoutMs, long checksum);
+
+        /// <summary>Loads the FPGA's CRC register for a mode; returns the value loaded.</summary>
+        long SetCrcLoadValue(long value, DutCrcMode mode);
 
         void VccPowerUp(float voltage);
         void VioPowerUp(float voltage);

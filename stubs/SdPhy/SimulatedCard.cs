@@ -62,6 +62,7 @@ namespace SdPhy
             _csd[15] = part.IsEmmc ? (byte)0xD0 : (byte)0x40;
             Ecsd[192] = part.ExtCsdRev;
             Ecsd[160] = 0x07;                 // partitioning and enhanced attribute supported
+            Ecsd[16] = 0x30;                  // secure removal type: vendor defined
             Ecsd[17] = 0x03;                  // PSA: manual and automatic mode supported
             Ecsd[181] = part.ErasedByte == 0xFF ? (byte)1 : (byte)0;
             Ecsd[221] = part.HcWpGroupSize;
@@ -395,6 +396,8 @@ namespace SdPhy
         }
 
         #endregion
+
+        public long SetCrcLoadValue(long value, DutCrcMode mode) => value;
 
         #region power
 

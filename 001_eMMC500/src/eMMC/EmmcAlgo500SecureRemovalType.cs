@@ -3,8 +3,8 @@ using System.Collections.ObjectModel;
 
 using AlgoFoundation;
 
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
 
 using Viper = ViperExceptions.ViperException;
@@ -14,7 +14,7 @@ namespace eMMC
     [Serializable]
     public class EmmcAlgo500SecureRemovalType : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private const byte ECsd16SecureRemovalTypeMask = 0x30;
 
@@ -112,13 +112,13 @@ namespace eMMC
                     Logger.Info("   DUT{0} - IGNORE Secure Removal Type setup - operation is NOT enabled", _parms.DutId);
                     break;
 
-                case EcsdJobOperation.BurnProgramOnlyJobType:
+                case EcsdJobOperation.Program:
 
                     Logger.Info("DUT{0}   Ecsd16 - Secure Removal Type ", _parms.DutId);
                     
                     //0x30 - default value is checked from device - no ops performed if they match.
                     //
-                    if (((EcsdJobOperation)_parms.JobType) == EcsdJobOperation.BurnProgramOnlyJobType && temp != (byte)SecureRemovalType)
+                    if (((EcsdJobOperation)_parms.JobType) == EcsdJobOperation.Program && temp != (byte)SecureRemovalType)
                     {
                         // The setting can only be changed away from the default; any other current
                         // value that differs from the configured one fails, since it cannot be
@@ -165,7 +165,7 @@ namespace eMMC
                     }
                     break;
 
-                case EcsdJobOperation.VerifyOnlyJobType:
+                case EcsdJobOperation.Verify:
                     
                     Logger.Info($"DUT{_parms.DutId}   Ecsd162 - Verify only - ResetN = {(byte)SecureRemovalType}  ");
 
@@ -178,12 +178,12 @@ namespace eMMC
 
                     break;
 
-                case EcsdJobOperation.SetFileTypeOnly:
+                case EcsdJobOperation.Read:
 
                     // When reading from a file the state is copied into the configuration:
                     // physical erase enables the step, the default disables it, and other values
                     // leave both unchanged.
-                    if (_parms.LoadType == LoadOperationFlag.LoadFileRead)
+                    if (_parms.LoadType == LoadOperationFlag.LoadFromMaster)
                     {
                         if (temp == (byte)SfValueSecRevType.RemovedInfoFromPhysicalMemory)
                         {

@@ -14,6 +14,8 @@ namespace eMMC
     [Serializable]
     public class EmmcParameters : SdParameters
     {
+        static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
+
         /// <summary>[0]: CID[127:120], [2..7]: CID[103:56], [1]: not used.</summary>
         public new byte[] ChipId { get; set; }
         /// <summary>A second accepted chip id, or null.</summary>
@@ -74,6 +76,16 @@ namespace eMMC
             if ((api.SendCommand(EmmcCommand.Cmd13SendStatus, Rca, SdResponseType.R1).ResponseData[0] & 0x80) != 0)
             {
                 throw new ViperException(ErrorCodes.SwitchError, $"DUT{DutId}: CMD6 0x{argument:X8} - Switch error.");
+            }
+        }
+
+        /// <summary>Logs the buffer under the header, bytesPerLine bytes a line.</summary>
+        public void WriteBufferToLogFile(string header, byte[] buffer, int bytesPerLine)
+        {
+            Logger.Info(header);
+            for (int i = 0; i < buffer.Length; i += bytesPerLine)
+            {
+                Logger.Info("{0:X4}: {1}", i, BitConverter.ToString(buffer, i, Math.Min(bytesPerLine, buffer.Length - i)));
             }
         }
 

@@ -84,6 +84,7 @@ namespace eMMC
         public static byte Cmd8SendExtCsd => 8;
         public static byte Cmd12StopTrans => 12;
         public static byte Cmd13SendStatus => 13;
+        public static byte Cmd16SetBlockLen => 16;
         public static byte Cmd18ReadMultiBlock => 18;
         public static byte Cmd35EraseGroupStart => 35;
         public static byte Cmd36EraseGroupEnd => 36;

@@ -373,8 +373,8 @@ namespace Emmc500
                         Logger.Info("DUT{0}: Verify Only - Set PSA Mode Flasg set to 0x{1:X}", _parms.DutId, _parms.PsaModeFlags);
                         break;
 
-                    case EcsdJobOperation.Load:
-                        if (_parms.LoadType == LoadOperationFlag.OnlyTestRunner)
+                    case EcsdJobOperation.Read:
+                        if (_parms.LoadType == LoadOperationFlag.LoadFromMaster)
                         {
                             Logger.Info("   DUT{0} - Read PSA setting from Master: eCSD[17]=0x{1:X} - eCSD[133]=0x{2:X} ", _parms.DutId, _emmcEcsd.EcsdData[17], _emmcEcsd.EcsdData[133]);
 

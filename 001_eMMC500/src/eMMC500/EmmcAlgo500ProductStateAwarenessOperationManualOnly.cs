@@ -129,10 +129,10 @@ namespace Emmc500
                 {
                     // Download does nothing here. Only GenerateOnly writes to the device, and only
                     // ReadFromMaster falls through to the master copy below.
-                    case eMMC.EcsdJobOperation.Download:
+                    case eMMC.EcsdJobOperation.Disabled:
                         return;
 
-                    case eMMC.EcsdJobOperation.GenerateOnly:
+                    case eMMC.EcsdJobOperation.Program:
                         // Size is shown in hex. The setup fails just below when the size is zero.
                         Console.WriteLine("DUT{0}   PSA  - Setup, Size: 0x{1:X} ", _parms.DutId, _psaDatasize);
 
@@ -170,7 +170,7 @@ namespace Emmc500
                         // (1<<24)+(17<<16)+(0x10<<8) = 0x01111000.
                         arg = (((uint)17 << 16) + (0x01 << 24) + (0x10 << 8)) & 0xFFFFFF00;
                         // API to send SWITCH command without CRC CHECK
-                        _api.SendCommand(eMMC.EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1B, false);
+                        _api.SendCommand(eMMC.EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1b, false);
                         // A true return from WaitForCardNotBusy is treated as the timeout, so the
                         // card is still busy when it returns true.
                         if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
@@ -184,7 +184,7 @@ namespace Emmc500
                         arg = (((uint)17 << 16) + (0x02 << 24) + (0x20 << 8)) & 0xFFFFFF00;
                         Logger.Info("DUT{0}: CMD6: Set PSA Mode to Manual - eCSD[17] - Bit 5 = '0'", _parms.DutId);
 
-                        _api.SendCommand(eMMC.EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1B, false);
+                        _api.SendCommand(eMMC.EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1b, false);
                         if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                         {
                             throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.TimedOutOnCardStatus,
@@ -199,7 +199,7 @@ namespace Emmc500
                             // size, least significant first, so a size of 0x00012345 writes 0x45,
                             // 0x23, 0x01, 0x00 to indices 22 to 25.
                             arg = (((uint)22 + dataByteCount << 16) + (3 << 24) + ((uint)preSize[dataByteCount] << 8)) & 0xFFFFFF00;
-                            _api.SendCommand(eMMC.EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1B, true);
+                            _api.SendCommand(eMMC.EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1b, true);
                             // Byte writes get five times the usual busy timeout, unlike the bit
                             // set and clear steps above.
                             if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs * 5))
@@ -221,7 +221,7 @@ namespace Emmc500
                             Logger.Info("DUT{0}: CMD6: Set PSA Mode to Manual - eCSD[133] = 0x03", _parms.DutId);
                         }
 
-                        _api.SendCommand(eMMC.EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1B, true);
+                        _api.SendCommand(eMMC.EmmcCommand.Cmd6SwitchFunc, arg, SdPhy.SdResponseType.R1b, true);
                         if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs * 5))
                         {
                             throw new ViperExceptions.ViperException(AlgoFoundation.ErrorCodes.TimedOutOnCardStatus,
@@ -278,20 +278,20 @@ namespace Emmc500
                         Logger.Info($"DUT{_parms.DutId}: Set PSA Mode Flasg set to 0x{_parms.PsaModeFlags:X}");
                         return;
 
-                    case eMMC.EcsdJobOperation.VerifyOnly:
+                    case eMMC.EcsdJobOperation.Verify:
                         // Verify-only records the expected mode flags without touching the device.
                         _parms.PsaModeFlags = PsaModeFlag == PsaMode.PsaModeManual ? 0x01 : 0x03;
                         Logger.Info($"DUT{_parms.DutId}: Verify Only - Set PSA Mode Flasg set to 0x{_parms.PsaModeFlags:X}");
                         return;
 
-                    case eMMC.EcsdJobOperation.ReadFromMaster:
+                    case eMMC.EcsdJobOperation.Read:
                         break;
 
                     default:
                         return;
                 }
 
-                if (_parms.LoadType == eMMC.LoadOperationFlag.Master)
+                if (_parms.LoadType == eMMC.LoadOperationFlag.LoadFromMaster)
                 {
                     Logger.Info("   DUT{0} - Read PSA setting from Master: eCSD[17]=0x{1:X} - eCSD[133]=0x{2:X} ",
                     _parms.DutId, _emmcEcsd.EcsdData[17], _emmcEcsd.EcsdData[133]);
