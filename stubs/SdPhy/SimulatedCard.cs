@@ -281,6 +281,7 @@ namespace SdPhy
             {
                 byte[] block = _dataOut;
                 _dataOut = null;
+                _state = Tran;
                 Array.Copy(block, buffer, Math.Min(block.Length, length));
                 return Result(block.Length != length, $"data block is {block.Length} bytes, {length} read");
             }
