@@ -295,7 +295,7 @@ namespace eMMC
             {
                 var data = new byte[pages * Parms.PageSize];
                 Parms.SelectPartition(Api, partition);
-                Api.SendCommand(EmmcCommand.Cmd18ReadMultiBlock, 0, SdResponseType.R1);
+                Api.SendCommand(EmmcCommand.ReadMultiBlock, 0, SdResponseType.R1);
                 SdApiResponse read = Api.ReadData(pages, Parms.PageSize, data, Parms.BusyTimeoutMs);
                 Api.SendCommand(EmmcCommand.Cmd12StopTrans, Parms.Rca, SdResponseType.R1b);
                 Parms.ReturnToUserArea(Api, partition);

@@ -85,7 +85,6 @@ namespace eMMC
         public static byte Cmd12StopTrans => 12;
         public static byte Cmd13SendStatus => 13;
         public static byte Cmd16SetBlockLen => 16;
-        public static byte Cmd18ReadMultiBlock => 18;
         public static byte Cmd35EraseGroupStart => 35;
         public static byte Cmd36EraseGroupEnd => 36;
         public static byte Cmd38Erase => 38;
