@@ -57,14 +57,17 @@ namespace Example
         }
 
         /// <summary>A card that matches the part the driver declares.</summary>
-        public static SimulatedCard CardFor(object driver)
+        public static SimulatedCard CardFor(object driver) => new SimulatedCard(PartOf(driver));
+
+        /// <summary>The part the driver declares, as a card is built from it.</summary>
+        public static CardDescription PartOf(object driver)
         {
             T Get<T>(string name, T otherwise)
             {
                 object value = driver.GetType().GetProperty(name)?.GetValue(driver);
                 return value == null ? otherwise : (T)Convert.ChangeType(value, typeof(T));
             }
-            return new SimulatedCard(new CardDescription
+            return new CardDescription
             {
                 IsEmmc = Get("IsEmmc", true),
                 ChipId = Get<byte[]>("ChipId", new byte[8]),
@@ -77,7 +80,7 @@ namespace Example
                 MaxPreLoadSize = Get("MaxPreLoadingDataSize", 0u),
                 ExtCsdRev = Get<byte>("EmmcVersion", 7),
                 ErasedByte = Get<byte>("BlankState", 0xFF),
-            });
+            };
         }
 
         /// <summary>
@@ -131,6 +134,12 @@ namespace Example
                 result.Failure = "validation failed";
                 return result;
             }
+            foreach (int index in images.Keys.Where(i => i < 0 || i >= dut.MemoryRegions.Count))
+            {
+                result.Failure = $"the driver has no region {index} (regions 0 to {dut.MemoryRegions.Count - 1})";
+                Console.WriteLine("JOB REFUSED: {0}", result.Failure);
+                return result;
+            }
             if (job == "read" || job == "lfm")
             {
                 Console.WriteLine("PUT: {0}", driver.Put(job == "read" ? "algo_read" : "algo_lfm"));
@@ -160,7 +169,7 @@ namespace Example
                 }
                 result.Passed = true;
             }
-            catch (Exception e) when (e is ViperExceptions.ViperException || e.InnerException is ViperExceptions.ViperException)
+            catch (Exception e)
             {
                 result.Failure = e.Message;
                 Console.WriteLine("DEVICE FAILED: {0}", e.Message);
@@ -189,8 +198,7 @@ namespace Example
                 for (long done = 0; done < slices; done += SlicesPerBatch)
                 {
                     long count = Math.Min(SlicesPerBatch, slices - done);
-                    byte[] data = Enumerable.Repeat((byte)0xFF, (int)(count * op.SliceSize)).ToArray();
-                    Array.Copy(image, done * op.SliceSize, data, 0, Math.Min(data.Length, image.Length - done * op.SliceSize));
+                    byte[] data = new byte[count * op.SliceSize];
                     var slice = new MultiSlice(count, start + done, data);
                     if (op is IProduceData producer)
                     {
@@ -198,6 +206,8 @@ namespace Example
                         Array.Copy(slice.Data, 0, read, done * op.SliceSize, data.Length);
                         continue;
                     }
+                    Array.Fill(data, (byte)0xFF);
+                    Array.Copy(image, done * op.SliceSize, data, 0, Math.Min(data.Length, image.Length - done * op.SliceSize));
                     Card.PutHostData(data);
                     ((IConsumeData)op).BeginWrite(slice);
                     ((IConsumeData)op).EndWrite(slice);
@@ -224,22 +234,35 @@ namespace Example
         static T Property<T>(object target, string name) where T : class =>
             target.GetType().GetProperty(name)?.GetValue(target) as T;
 
-        /// <summary>Sets a Configurable (or process) property from Name=Value, as the host's settings screen does.</summary>
+        /// <summary>
+        /// Sets a Configurable (or process) property from Name=Value, as the host's settings screen
+        /// does; an operation's Enabled, which the host's operation list switches, and any field of a
+        /// card's part.
+        /// </summary>
         public static void Set(object target, string setting)
         {
-            string name = setting.Substring(0, setting.IndexOf('=')), text = setting.Substring(name.Length + 1);
-            PropertyInfo property = target.GetType().GetProperty(name);
-            if (property == null || !(property.IsDefined(typeof(ConfigurableAttribute), true) || property.IsDefined(typeof(ProcessAttributesAttribute), true)))
+            int equals = setting.IndexOf('=');
+            if (equals < 0)
             {
-                throw new ArgumentException($"{target.GetType().Name} has no Configurable or process property '{name}'");
+                throw new ArgumentException($"'{setting}' is not Name=Value");
             }
-            Type type = property.PropertyType;
-            object value = type.IsEnum ? Enum.Parse(type, text)
-                : type == typeof(byte[]) ? Convert.FromHexString(text.Replace("-", ""))
-                : text.StartsWith("0x") ? Convert.ChangeType(Convert.ToUInt64(text, 16), type)
-                : Convert.ChangeType(text, type);
-            property.SetValue(target, value);
+            string name = setting.Substring(0, equals), text = setting.Substring(equals + 1);
+            PropertyInfo property = target.GetType().GetProperty(name);
+            if (property == null || !(target is CardDescription || (target is IOperation && name == "Enabled")
+                || property.IsDefined(typeof(ConfigurableAttribute), true) || property.IsDefined(typeof(ProcessAttributesAttribute), true)))
+            {
+                throw new ArgumentException($"{target.GetType().Name} has no settable property '{name}'");
+            }
+            property.SetValue(target, Value(property.PropertyType, text));
         }
+
+        /// <summary>A setting's value: numbers as decimal or 0x.., enums by name or number, byte arrays as hex digits.</summary>
+        public static object Value(Type type, string text) =>
+            type == typeof(byte[]) ? Convert.FromHexString(text.Replace("-", ""))
+            : text.StartsWith("0x") && type.IsEnum ? Enum.ToObject(type, Convert.ToUInt64(text, 16))
+            : text.StartsWith("0x") ? Convert.ChangeType(Convert.ToUInt64(text, 16), type)
+            : type.IsEnum ? Enum.Parse(type, text)
+            : Convert.ChangeType(text, type);
 
         record MultiSlice(long NumberOfSlices, long SliceOffset, byte[] Data) : IMultiSlice;
     }
