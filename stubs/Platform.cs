@@ -9,12 +9,8 @@ namespace DataIO.Logger
     {
         internal DAIOLogger(string name) { }
 
-        public void Info(string format, params object[] args) => Write("INFO", format, args);
-
-        public void Error(string format, params object[] args) => Write("ERROR", format, args);
-
-        static void Write(string level, string format, object[] args) =>
-            Console.WriteLine("{0}: {1}", level, args.Length == 0 ? format : string.Format(format, args));
+        public void Info(string format, params object[] args) =>
+            Console.WriteLine("INFO: {0}", args.Length == 0 ? format : string.Format(format, args));
     }
 
     public static class DAIOLogManager

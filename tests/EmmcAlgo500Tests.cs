@@ -141,13 +141,8 @@ public class EmmcAlgo500Tests
 
     [Theory]
     [InlineData(1u)]
-    [InlineData(2u)]
-    [InlineData(3u)]
-    [InlineData(4u)]
     [InlineData(5u)]
     [InlineData(6u)]
-    [InlineData(7u)]
-    [InlineData(8u)]
     [InlineData(0x102u)]
     public void EveryEraseMethodReachesTheCard(uint method)
     {

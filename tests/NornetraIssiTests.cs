@@ -14,7 +14,7 @@ public class NornetraIssiTests
     [InlineData("EmmcAlgo500Issi", true)]
     [InlineData("EmmcAlgo500Nornetra", true)]
     [InlineData("EmmcAlgo500NornetraNoPreCheck", false)]
-    public void ProgramJob(string driver, bool manualPsa)
+    public void ProgramThenVerifyJob(string driver, bool manualPsa)
     {
         var host = new Host(Host.CardFor(Host.CreateDriver(driver, new string[0])));
         var images = new Dictionary<int, byte[]> { [0] = Image(100, 3) };
@@ -26,6 +26,14 @@ public class NornetraIssiTests
         Assert.Equal(0, host.Card.Peek(0, 300, 1)[0]);
         Assert.Equal(manualPsa ? new byte[] { 0x13, 100, 2 } : new byte[] { 0x03, 0, 0 },
             new[] { host.Card.Ecsd[17], host.Card.Ecsd[22], host.Card.Ecsd[133] });
+        string[] verify = PsaSettings.Append("EcsdJobOperation=Verify").ToArray();
+        JobResult verified = host.Run(driver, "verify", images, verify);
+        Assert.True(verified.Passed, verified.Failure);
+        if (manualPsa)
+        {
+            host.Card.Ecsd[133] = 0;
+            Assert.Equal("eCSD[133]: PSA state should be 0x02 - from eMMC 0", host.Run(driver, "verify", images, verify).Failure);
+        }
     }
 
     [Theory]

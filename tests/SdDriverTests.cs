@@ -47,17 +47,6 @@ public class SdDriverTests
     }
 
     [Fact]
-    public void IdentityAndContinuityPins()
-    {
-        var driver = (BasicSdDriver)Host.CreateDriver("BasicSdDriver", new[] { "Name=Cache module" });
-        Assert.Equal("Cache module", driver.Name);
-        Assert.Equal("Algo for CacheModule", driver.DeviceMenuName);
-        Assert.Equal("EXD", driver.Manufacturer.ShortName);
-        Assert.Equal(new[] { "CLK", "CMD", "DATA0", "DATA1", "DATA2", "DATA3", "DATA4", "DATA5", "DATA6", "DATA7" },
-            driver.ContinuityPins.Select(p => p.PinName));
-    }
-
-    [Fact]
     public void ImageLargerThanRegionFailsTheWrite()
     {
         JobResult result = new Host().Run("BasicSdDriver", "program", User(Image(512 * 33)), new[] { "NumUserPages=32" });

@@ -14,11 +14,9 @@ public class TlcDriverTests
     [InlineData("EmmcAlgo500PSlc")]
     [InlineData("Emmc500.EmmcAlgo500SamTlc")]
     [InlineData("EmmcAlgo500SanDiskDualFw")]
-    [InlineData("EmmcAlgo500SdcTlc")]
     public void ProgramJob(string driver)
     {
         var host = new Host(Host.CardFor(Host.CreateDriver(driver, new string[0])));
-        host.Card.Ecsd[85] = 1;              // SanDisk vendor field: auto SLC mode
         host.Card.Poke(0, 300, 0, 0x12);
 
         Assert.True(host.Run(driver, "program", User(100), Program).Passed);
@@ -51,12 +49,23 @@ public class TlcDriverTests
     }
 
     [Fact]
-    public void TlcStatusIsCheckedBeforeAndAfterProgramming()
+    public void TlcStatusIsCheckedInEveryJobButARead()
     {
         var host = new Host();
+        var none = new string[0];
         Assert.Equal("DUT0 - Device is in TLC mode - unsafe condition for pre-programming. ",
-            host.Run("EmmcAlgo500SdcTlc", "program", User(4), Program).Failure);
-        Assert.True(host.Run("EmmcAlgo500SdcTlc", "program", User(4), Program.Append("TlcStatusCheck=false").ToArray()).Passed);
+            host.Run("EmmcAlgo500SdcTlc", "program", User(4), none).Failure);
+        Assert.NotEqual(User(4)[0], host.Card.Peek(0, 0, 4));
+        Assert.True(host.Run("EmmcAlgo500SdcTlc", "read", User(4), none).Passed);
+        Assert.True(host.Run("EmmcAlgo500SdcTlc", "program", User(4), new[] { "TlcStatusCheck=false" }).Passed);
+
+        host.Card.Ecsd[85] = 1;              // SanDisk vendor field: auto SLC mode
+        host.Card.Poke(0, 300, 0, 0x12);
+        Assert.True(host.Run("EmmcAlgo500SdcTlc", "program", User(100), none).Passed);
+        Assert.Equal(User(100)[0], host.Card.Peek(0, 0, 100));
+        Assert.Equal(0, host.Card.Peek(0, 300, 1)[0]);
+        Assert.True(host.Run("EmmcAlgo500SdcTlc", "verify", User(100), none).Passed);
+        Assert.Equal(User(100)[0], host.Run("EmmcAlgo500SdcTlc", "read", User(100), none).Read[0]);
     }
 
     [Fact]

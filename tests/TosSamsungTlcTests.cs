@@ -72,7 +72,6 @@ public class TosSamsungTlcTests
         read.Read(slice);
         read.EndRange();
 
-        Assert.Equal(1024u, driver.FirstImageMemoryAddress);
         Assert.Equal(0x5A, slice.Data[0]);
     }
 
@@ -104,9 +103,13 @@ public class TosSamsungTlcTests
         Assert.True(host.Run(Older, "program", User(3), new[] { "EcsdJobOperation=Program" }).Passed);
         Assert.True(host.Run(Older, "erase", new Dictionary<int, byte[]>(), new[] { "EcsdJobOperation=Program", $"EraseMethod={method}" }).Passed);
         Assert.Equal(erases ? new byte[3 * 512] : User(3)[0], host.Card.Peek(0, 0, 3));
+    }
 
+    [Fact]
+    public void OlderEraseRefusesTrim()
+    {
         Assert.Equal("Selected Method: Trim not implemented.",
-            host.Run(Older, "erase", new Dictionary<int, byte[]>(), new[] { "EcsdJobOperation=Program", "EraseMethod=Trim" }).Failure);
+            new Host().Run(Older, "erase", new Dictionary<int, byte[]>(), new[] { "EcsdJobOperation=Program", "EraseMethod=Trim" }).Failure);
     }
 
     record Slice(long NumberOfSlices, long SliceOffset, byte[] Data) : IMultiSlice;

@@ -30,7 +30,7 @@ public class UnconstructedOperationsTests
             SecureRemovalType = EmmcAlgo500SecureRemovalType.SfValueSecRevType.RemovedInfoFromPhysicalMemory,
         };
         _parms.JobType = EcsdJobOperation.Verify;
-        Assert.Throws<ViperExceptions.ViperException>(op.Run);
+        Assert.Equal("eCSD[16] RST_n_FUNCTION (R/W) Expected: 0x00 - from eMMC 0x30", Assert.Throws<ViperExceptions.ViperException>(op.Run).Message);
 
         _parms.JobType = EcsdJobOperation.Program;
         op.Run();

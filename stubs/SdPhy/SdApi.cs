@@ -13,12 +13,12 @@ namespace SdPhy
 
     public enum SdDataMode { SdrMode, DdrMode, FourBits }
 
-    public enum SdDataWidth { Bits1 = 1, Bits4 = 4, Bits8 = 8 }
+    public enum SdDataWidth { Bits8 = 8 }
 
     public enum SdVoltage { Low, High }
 
     /// <summary>What the FPGA's CRC register is loaded for.</summary>
-    public enum DutCrcMode { BisMap, LoadPreload, OneFive }
+    public enum DutCrcMode { BisMap }
 
     /// <summary>A command's response; a 32-bit response is little-endian, an R2 is 16 bytes.</summary>
     public class SdResponse

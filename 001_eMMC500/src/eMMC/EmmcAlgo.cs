@@ -39,7 +39,7 @@ namespace eMMC
         [Configurable("eCSD job operation", ConfigurationAccess.AdminReadWriteEngineerOperator, "How the job treats the eCSD settings: Program, Verify or Disabled")]
         public EcsdJobOperation EcsdJobOperation { get; set; }
 
-        [Configurable("Erase method", ConfigurationAccess.AdminReadWriteEngineer, "Bits 7..0: the method, bits 31..8: the step in erase groups")]
+        [Configurable("Erase method", ConfigurationAccess.AdminReadWriteEngineer, "Bits 7..0: the method, bits 31..8: the step in sectors")]
         public EmmcEraseMethod EraseMethod { get; set; }
 
         [Configurable(ConfigurationAccess.AdminReadWriteEngineer)]
@@ -164,7 +164,7 @@ namespace eMMC
         public bool OverallValidate(ref Collection<DriverValidationError> errors)
         {
             bool retValue = false;
-            foreach (MemoryRange range in MemoryRanges ?? new List<MemoryRange>())
+            foreach (MemoryRange range in MemoryRanges)
             {
                 if (range.MemoryRegionIndex < 0 || range.MemoryRegionIndex >= MemoryRegions.Count)
                 {
@@ -196,7 +196,7 @@ namespace eMMC
         public bool ValidateOperations(ref Collection<DriverValidationError> errors, params IList<IRun>[] lists)
         {
             bool retValue = false;
-            foreach (IOperation op in lists.Where(l => l != null).SelectMany(l => l))
+            foreach (IOperation op in lists.SelectMany(l => l))
             {
                 retValue |= op.Validate(errors);
             }
@@ -210,7 +210,7 @@ namespace eMMC
         public string HandDownStringCommand(string cmd, params IList<IRun>[] lists)
         {
             string retValue = "unknown command";
-            foreach (IOperation op in lists.Where(l => l != null).SelectMany(l => l).Append(EraseOperation).Where(o => o != null))
+            foreach (IOperation op in lists.SelectMany(l => l).Append(EraseOperation))
             {
                 string reply = op.Put(cmd);
                 if (reply == "fail")

@@ -281,6 +281,9 @@ namespace eMMC
     [Serializable]
     public class EmmcStandAloneCrc(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd) : EmmcEcsdOperation(api, parms, emmcEcsd)
     {
+        /// <summary>The pages read at a time, so that no image has to fit in memory at once.</summary>
+        const long PagesPerRead = 256;
+
         public override string Name => "Stand Alone CRC";
 
         protected override IEnumerable<(int, byte)> Settings => [];
@@ -293,24 +296,29 @@ namespace eMMC
             }
             foreach (var (partition, pages) in Parms.ImageSizes.Where(i => i.Value > 0))
             {
-                var data = new byte[pages * Parms.PageSize];
+                var data = new byte[PagesPerRead * Parms.PageSize];
+                uint crc = 0xFFFFFFFF;
                 Parms.SelectPartition(Api, partition);
                 Api.SendCommand(EmmcCommand.ReadMultiBlock, 0, SdResponseType.R1);
-                SdApiResponse read = Api.ReadData(pages, Parms.PageSize, data, Parms.BusyTimeoutMs);
+                SdApiResponse read = new SdApiResponse();
+                for (long done = 0; done < pages && !read.Fail; done += PagesPerRead)
+                {
+                    long count = Math.Min(PagesPerRead, pages - done);
+                    read = Api.ReadData(count, Parms.PageSize, data, Parms.BusyTimeoutMs);
+                    for (long i = 0; i < count * Parms.PageSize; i++)
+                    {
+                        crc ^= data[i];
+                        for (int bit = 0; bit < 8; bit++)
+                        {
+                            crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+                        }
+                    }
+                }
                 Api.SendCommand(EmmcCommand.Cmd12StopTrans, Parms.Rca, SdResponseType.R1b);
                 Parms.ReturnToUserArea(Api, partition);
                 if (read.Fail)
                 {
                     throw new ViperException(ErrorCodes.InvalidResult, $"DUT{Parms.DutId}: CRC read of partition {partition} - {read.ResponseString}");
-                }
-                uint crc = 0xFFFFFFFF;
-                foreach (byte b in data)
-                {
-                    crc ^= b;
-                    for (int bit = 0; bit < 8; bit++)
-                    {
-                        crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
-                    }
                 }
                 Logger.Info("DUT{0}: Partition {1}: 0x{2:X} pages, CRC-32 0x{3:X8}", Parms.DutId, partition, pages, ~crc);
             }

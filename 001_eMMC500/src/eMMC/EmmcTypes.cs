@@ -42,7 +42,7 @@ namespace eMMC
 
     /// <summary>
     /// Bits 7..0 pick the method: 1 erase, 2 trim, 3 discard, 4 secure erase, 5 secure trim, 6 to 8
-    /// erase, trim or discard each followed by a sanitize. Bits 31..8 are the step in erase groups;
+    /// erase, trim or discard each followed by a sanitize. Bits 31..8 are the step in sectors;
     /// 0 erases a whole partition with one command.
     /// </summary>
     public enum EmmcEraseMethod : uint

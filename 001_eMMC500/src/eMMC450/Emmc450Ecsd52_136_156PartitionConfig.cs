@@ -114,17 +114,6 @@ namespace Emmc450
             Logger.Info("DUT{0}: The device is partitioned already as configured", Parms.DutId);
             return true;
         }
-
-        public override bool Validate(Collection<DriverValidationError> errors)
-        {
-            if (Enabled && Parms.EnhUserDataAreaMaxSize != 0 && EnhancedUserSize > Parms.EnhUserDataAreaMaxSize)
-            {
-                errors.Add(new DriverValidationError(DriverValidationErrorType.SettingParameter,
-                    $"eCSD[142:140] - ENH_SIZE_MULT 0x{EnhancedUserSize:X} is larger than MAX_ENH_SIZE_MULT 0x{Parms.EnhUserDataAreaMaxSize:X}."));
-                return true;
-            }
-            return false;
-        }
     }
 
     /// <summary>The partition configuration without the check of the device's current partitioning.</summary>

@@ -316,8 +316,8 @@ namespace Emmc500
             if (cmd == "algo_read")
             {
                 SdFpgaDesign.Logger.Info($"  ALGO --> Setup Algo for device 'Read' operation");
-                // JobType None keeps the ECSD-changing operations from writing during a read.
-                // ForceNormalOp selects a direct read from the device.
+                // JobType Read keeps the ECSD-changing operations from writing during a read.
+                // LoadType Read selects a direct read from the device.
                 Parameters.JobType = EcsdJobOperation.Read;
                 Parameters.LoadType = LoadOperationFlag.Read;
                 stringReturn = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);
@@ -326,7 +326,7 @@ namespace Emmc500
             if (cmd == "algo_lfm")
             {
                 SdFpgaDesign.Logger.Info($"  ALGO --> Setup Algo for 'Load from Master' device read operation");
-                // Same as algo_read, but ForceLfmOp selects the load-from-master path.
+                // Same as algo_read, but LoadType LoadFromMaster selects the load-from-master path.
                 Parameters.JobType = EcsdJobOperation.Read;
                 Parameters.LoadType = LoadOperationFlag.LoadFromMaster;
                 stringReturn = HandDownStringCommand(cmd, PreRegionOperations, PreRegionOperationsSet2, PostRegionOperations, PostRegionOperationsSet2);

@@ -158,11 +158,11 @@ namespace Emmc500
       name: "User Data Area",
       pages: NumUserPages,
       pageSize: PageSize,
-      memoryAddressOffset: 0,  // not used when blankState = device-erased
+      memoryAddressOffset: 0,
       blank: BlankState,
       minPageProgrammingSize: MinimumProgrammingPageSize,
       workOnFollowingSlice: false,
-      extraEraseSizeBytes: 0  // not used when blankState = device-erased
+      extraEraseSizeBytes: 0
       );
 
       // ...boot partition 1 or
@@ -175,11 +175,11 @@ namespace Emmc500
         name: "Boot Area Partition 1",
         pages: NumBoot1Pages,
         pageSize: PageSize,
-        memoryAddressOffset: 0,  // not used when blankState = device-erased
+        memoryAddressOffset: 0,
         blank: BlankState,
         minPageProgrammingSize: MinimumProgrammingPageSize,
         workOnFollowingSlice: false,
-        extraEraseSizeBytes: 0  // not used when blankState = device-erased
+        extraEraseSizeBytes: 0
         );
       }
 
@@ -190,11 +190,11 @@ namespace Emmc500
         name: "Boot Area Partition 2",
         pages: NumBoot2Pages,
         pageSize: PageSize,
-        memoryAddressOffset: 0,  // not used when blankState = device-erased
+        memoryAddressOffset: 0,
         blank: BlankState,
         minPageProgrammingSize: MinimumProgrammingPageSize,
         workOnFollowingSlice: false,
-        extraEraseSizeBytes: 0  // not used when blankState = device-erased
+        extraEraseSizeBytes: 0
         );
       }
 
@@ -203,11 +203,11 @@ namespace Emmc500
         name: "General User Partition 1 (max. size)",
         pages: NumUserPages,  // Temp. value
         pageSize: PageSize,
-        memoryAddressOffset: 0,  // not used when blankState = device-erased
+        memoryAddressOffset: 0,
         blank: BlankState,
         minPageProgrammingSize: MinimumProgrammingPageSize,
         workOnFollowingSlice: false,
-        extraEraseSizeBytes: 0  // not used when blankState = device-erased
+        extraEraseSizeBytes: 0
         );
 
       // Each general user partition starts with the full user page count as its size. The size
@@ -216,33 +216,33 @@ namespace Emmc500
         name: "General User Partition 2 (max. size)",
         pages: NumUserPages,  // Temp. value
         pageSize: PageSize,
-        memoryAddressOffset: 0,  // not used when blankState = device-erased
+        memoryAddressOffset: 0,
         blank: BlankState,
         minPageProgrammingSize: MinimumProgrammingPageSize,
         workOnFollowingSlice: false,
-        extraEraseSizeBytes: 0  // not used when blankState = device-erased
+        extraEraseSizeBytes: 0
         );
 
       GeneralUser3 = new EmmcGeneralUser3MemoryRegion(
         name: "General User Partition 3 (max. size)",
         pages: NumUserPages,  // Temp. value
         pageSize: PageSize,
-        memoryAddressOffset: 0,  // not used when blankState = device-erased
+        memoryAddressOffset: 0,
         blank: BlankState,
         minPageProgrammingSize: MinimumProgrammingPageSize,
         workOnFollowingSlice: false,
-        extraEraseSizeBytes: 0  // not used when blankState = device-erased
+        extraEraseSizeBytes: 0
         );
 
       GeneralUser4 = new EmmcGeneralUser4MemoryRegion(
         name: "General User Partition 4 (max. size)",
         pages: NumUserPages,  // Temp. value
         pageSize: PageSize,
-        memoryAddressOffset: 0,  // not used when blankState = device-erased
+        memoryAddressOffset: 0,
         blank: BlankState,
         minPageProgrammingSize: MinimumProgrammingPageSize,
         workOnFollowingSlice: false,
-        extraEraseSizeBytes: 0  // not used when blankState = device-erased
+        extraEraseSizeBytes: 0
         );
 
       // Add the memory regions that where created above...

@@ -93,8 +93,7 @@ namespace Emmc500
                         Logger.Info("DUT{0}: Nothing to do - device is in AUTO_PRE_SOLDERING state ", _parms.DutId);
                     }
                     // eCSD is re-read into EcsdTempData so the state written above is confirmed
-                    // from the device. Verify jobs later check this buffer without reading it
-                    // again.
+                    // from the device.
                     ReadExtCsd();
                     if (psaFlags == 0x01)
                     {
@@ -118,7 +117,8 @@ namespace Emmc500
 
                 #region VerifyOperations
                 case EcsdJobOperation.Verify:
-                    // EcsdTempData is not refreshed here, so it must hold a recent eCSD read.
+                    // The state is checked as the device holds it now.
+                    ReadExtCsd();
                     if (psaFlags == 0x01)
                     {
                         if (_emmcEcsd.EcsdTempData[133] != 0x02)
@@ -137,9 +137,9 @@ namespace Emmc500
                 #endregion Verify_Operations
 
                 case EcsdJobOperation.Read:
-                    #region PreErase_Operations
-                    // For erase jobs this turns the operation on or off according to the current
-                    // eCSD[133] in EcsdData, not the temporary buffer.
+                    #region LoadFromMaster_Operations
+                    // For a load-from-master read this turns the operation on or off according to
+                    // the current eCSD[133] in EcsdData, not the temporary buffer.
                     if (_parms.LoadType == LoadOperationFlag.LoadFromMaster)
                     {
                         if (_emmcEcsd.EcsdData[133] != 0x00)
@@ -153,7 +153,7 @@ namespace Emmc500
                             Enabled = false;
                         }
                     }
-                    #endregion PostErase_Operations
+                    #endregion LoadFromMaster_Operations
                     break;
 
                 #region Unknown_Operations

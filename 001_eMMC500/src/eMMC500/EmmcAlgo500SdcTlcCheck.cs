@@ -69,7 +69,7 @@ namespace Emmc500
 
 		/// <summary>
 		/// Checks the TLC status held in the already read extended CSD
-		/// before a program, BIST or verify job.
+		/// before every job but a read.
 		/// </summary>
 		public void Run()
 		{
@@ -77,13 +77,13 @@ namespace Emmc500
 			if (!_parms.Simulate)
 			{
 				Console.WriteLine("DUT{0}   SanDisk TLC status: 0x{1:X} ", _parms.DutId, _emmcEcsd.EcsdData[85]);
-				// Only program, BIST and verify jobs are checked; read jobs set by Put pass
-				// through.
+				// Every job but a read is checked; read jobs set by Put pass through.
 				switch (_parms.JobType)
 				{
 					case EcsdJobOperation.Program:
 					case EcsdJobOperation.Disabled:
 					case EcsdJobOperation.Verify:
+					case EcsdJobOperation.NotDefined:
 						{
 
 							// Byte 85 of the ECSD held in EcsdData must equal 1; any other value

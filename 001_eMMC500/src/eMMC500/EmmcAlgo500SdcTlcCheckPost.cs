@@ -68,7 +68,7 @@ namespace Emmc500
 		}
 
 		/// <summary>
-		/// Reads the extended CSD again after a program, BIST or verify job
+		/// Reads the extended CSD again after every job but a read
 		/// and checks that the device is still not in TLC mode.
 		/// </summary>
 		public void Run()
@@ -81,6 +81,7 @@ namespace Emmc500
 					case EcsdJobOperation.Program:
 					case EcsdJobOperation.Disabled:
 					case EcsdJobOperation.Verify:
+					case EcsdJobOperation.NotDefined:
 						{
 							// Unlike the pre check, the log line and the ECSD read happen only
 							// when the option is on, so the device sees no command when it is off.
