@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
 using System.Xml.Serialization;
 using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
@@ -141,18 +140,30 @@ namespace eMMC
             return ((UInt64)deviceId << 40) + ((UInt64)version << 32) + ((UInt64)algoTypeVersion << 20) + ((UInt64)algoFlavor << 8);
         }
 
+        /// <summary>The adapter numbers of a comma-separated list.</summary>
         public List<UInt32> CreateAdapterListFromAdapterString(string adapters)
         {
-            return Split(adapters).Select(UInt32.Parse).ToList();
+            List<UInt32> adapterList = new List<UInt32>();
+            foreach (string adapter in CreatePartNamesListFromPartNamesString(adapters))
+            {
+                adapterList.Add(UInt32.Parse(adapter));
+            }
+            return adapterList;
         }
 
+        /// <summary>The names of a comma-separated list, trimmed, without empty entries.</summary>
         public List<string> CreatePartNamesListFromPartNamesString(string partNames)
         {
-            return Split(partNames).ToList();
+            List<string> partNamesList = new List<string>();
+            foreach (string partName in (partNames ?? string.Empty).Split(','))
+            {
+                if (partName.Trim().Length != 0)
+                {
+                    partNamesList.Add(partName.Trim());
+                }
+            }
+            return partNamesList;
         }
-
-        static IEnumerable<string> Split(string list) =>
-            (list ?? string.Empty).Split(',').Select(s => s.Trim()).Where(s => s.Length != 0);
 
         /// <summary>The bus clock: doubled only with the double speed licence.</summary>
         public void InitFpgaParameter(bool doubleSpeedLicense)
@@ -168,12 +179,14 @@ namespace eMMC
             {
                 if (range.MemoryRegionIndex < 0 || range.MemoryRegionIndex >= MemoryRegions.Count)
                 {
-                    errors.Add(new DriverValidationError(DriverValidationErrorType.ImageData, $"Image data for region {range.MemoryRegionIndex}, which this device does not have."));
+                    errors.Add(new DriverValidationError(DriverValidationErrorType.ImageData,
+                        string.Format("Image data for region {0}, which this device does not have.", range.MemoryRegionIndex)));
                     retValue = true;
                 }
                 else if (range.StartByteOffset + range.ByteLength > MemoryRegions[range.MemoryRegionIndex].SizeInPages * MemoryRegions[range.MemoryRegionIndex].SliceSizeBytes)
                 {
-                    errors.Add(new DriverValidationError(DriverValidationErrorType.ImageData, $"Image data ends past the end of '{MemoryRegions[range.MemoryRegionIndex].Name}'."));
+                    errors.Add(new DriverValidationError(DriverValidationErrorType.ImageData,
+                        string.Format("Image data ends past the end of '{0}'.", MemoryRegions[range.MemoryRegionIndex].Name)));
                     retValue = true;
                 }
             }
@@ -184,9 +197,14 @@ namespace eMMC
         public void StoreCurrentImageSizes(IList<MemoryRange> ranges, long pageSize)
         {
             Parameters.ImageSizes.Clear();
-            foreach (MemoryRange range in ranges.Where(r => r.MemoryRegionIndex >= 0 && r.MemoryRegionIndex < MemoryRegions.Count))
+            foreach (MemoryRange range in ranges)
             {
-                int partition = (MemoryRegions[range.MemoryRegionIndex] as EmmcPartitionMemoryRegion)?.Partition ?? 0;
+                if (range.MemoryRegionIndex < 0 || range.MemoryRegionIndex >= MemoryRegions.Count)
+                {
+                    continue;
+                }
+                EmmcPartitionMemoryRegion region = MemoryRegions[range.MemoryRegionIndex] as EmmcPartitionMemoryRegion;
+                int partition = region == null ? 0 : region.Partition;
                 long pages = (range.StartByteOffset + range.ByteLength + pageSize - 1) / pageSize;
                 Parameters.ImageSizes[partition] = Math.Max(pages, Parameters.ImageSizes.GetValueOrDefault(partition));
             }
@@ -196,9 +214,12 @@ namespace eMMC
         public bool ValidateOperations(ref Collection<DriverValidationError> errors, params IList<IRun>[] lists)
         {
             bool retValue = false;
-            foreach (IOperation op in lists.SelectMany(l => l))
+            foreach (IList<IRun> list in lists)
             {
-                retValue |= op.Validate(errors);
+                foreach (IOperation op in list)
+                {
+                    retValue |= op.Validate(errors);
+                }
             }
             return retValue;
         }
@@ -209,8 +230,15 @@ namespace eMMC
         /// </summary>
         public string HandDownStringCommand(string cmd, params IList<IRun>[] lists)
         {
+            List<IOperation> operations = new List<IOperation>();
+            foreach (IList<IRun> list in lists)
+            {
+                operations.AddRange(list);
+            }
+            operations.Add(EraseOperation);
+
             string retValue = "unknown command";
-            foreach (IOperation op in lists.SelectMany(l => l).Append(EraseOperation))
+            foreach (IOperation op in operations)
             {
                 string reply = op.Put(cmd);
                 if (reply == "fail")

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using AlgoFoundation;
+using DataIO.Logger;
 using Sd;
 using SdPhy;
 using ViperExceptions;
@@ -14,7 +15,13 @@ namespace eMMC
     [Serializable]
     public class EmmcParameters : SdParameters
     {
-        static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+
+        public EmmcParameters()
+        {
+            BkOpsDefaultValue = 0x01;
+            ImageSizes = new Dictionary<int, long>();
+        }
 
         /// <summary>[0]: CID[127:120], [2..7]: CID[103:56], [1]: not used.</summary>
         public new byte[] ChipId { get; set; }
@@ -42,7 +49,7 @@ namespace eMMC
         public uint GenPurposePartSize3 { get; set; }
         public uint GenPurposePartSize4 { get; set; }
         /// <summary>The default of BKOPS_EN, eCSD[163].</summary>
-        public byte BkOpsDefaultValue { get; set; } = 0x01;
+        public byte BkOpsDefaultValue { get; set; }
         public byte InterfaceDriveStrength { get; set; }
         public bool FullEnhancedFromFactory { get; set; }
         public bool ResetPsaCmd56 { get; set; }
@@ -50,20 +57,40 @@ namespace eMMC
         /// <summary>PSA state set up before the regions: 0 off, 1 manual, 3 automatic.</summary>
         public int PsaModeFlags { get; set; }
         /// <summary>The image size in pages by partition (eCSD[179] access value), from Validate.</summary>
-        public Dictionary<int, long> ImageSizes { get; } = new Dictionary<int, long>();
+        public Dictionary<int, long> ImageSizes { get; }
         public EmmcAlgo BaseAlgoRef { get; set; }
 
-        public void WriteCmd35StartEraseGroup(ISdApi api, uint address) => EraseCommand(api, EmmcCommand.Cmd35EraseGroupStart, address);
+        #region command sequences
 
-        public void WriteCmd36EndEraseGroup(ISdApi api, uint address) => EraseCommand(api, EmmcCommand.Cmd36EraseGroupEnd, address);
+        /// <summary>CMD35: the first erase group (sector address) of an erase.</summary>
+        public void WriteCmd35StartEraseGroup(ISdApi api, uint address)
+        {
+            EraseCommand(api, EmmcCommand.Cmd35EraseGroupStart, address);
+        }
 
-        public void WriteCmd38Erase(ISdApi api, uint argument) => EraseCommand(api, EmmcCommand.Cmd38Erase, argument);
+        /// <summary>CMD36: the last erase group (sector address) of an erase.</summary>
+        public void WriteCmd36EndEraseGroup(ISdApi api, uint address)
+        {
+            EraseCommand(api, EmmcCommand.Cmd36EraseGroupEnd, address);
+        }
+
+        /// <summary>CMD38 with the erase, trim, discard or secure argument.</summary>
+        public void WriteCmd38Erase(ISdApi api, uint argument)
+        {
+            EraseCommand(api, EmmcCommand.Cmd38Erase, argument);
+        }
 
         /// <summary>SANITIZE_START, eCSD[165] = 1.</summary>
-        public void WriteCmd6Sanitize(ISdApi api) => WriteCmd6(api, 0x03A50100);
+        public void WriteCmd6Sanitize(ISdApi api)
+        {
+            WriteCmd6(api, 0x03A50100);
+        }
 
         /// <summary>The error bits of an R1 status.</summary>
-        public uint GetErrorCodeValue(SdResponse response) => BitConverter.ToUInt32(response.ResponseData, 0) & 0xFFFF0080;
+        public uint GetErrorCodeValue(SdResponse response)
+        {
+            return BitConverter.ToUInt32(response.ResponseData, 0) & 0xFFFF0080;
+        }
 
         /// <summary>CMD6 switch, then the busy wait and the CMD13 switch-error check.</summary>
         public void WriteCmd6(ISdApi api, uint argument)
@@ -71,11 +98,11 @@ namespace eMMC
             api.SendCommand(EmmcCommand.Cmd6SwitchFunc, argument, SdResponseType.R1b);
             if (api.WaitForCardNotBusy(BusyTimeoutMs))
             {
-                throw new ViperException(ErrorCodes.TimeoutError, $"DUT{DutId}: CMD6 0x{argument:X8} - Time out error.");
+                throw new ViperException(ErrorCodes.TimeoutError, string.Format("DUT{0}: CMD6 0x{1:X8} - Time out error.", DutId, argument));
             }
             if ((api.SendCommand(EmmcCommand.Cmd13SendStatus, Rca, SdResponseType.R1).ResponseData[0] & 0x80) != 0)
             {
-                throw new ViperException(ErrorCodes.SwitchError, $"DUT{DutId}: CMD6 0x{argument:X8} - Switch error.");
+                throw new ViperException(ErrorCodes.SwitchError, string.Format("DUT{0}: CMD6 0x{1:X8} - Switch error.", DutId, argument));
             }
         }
 
@@ -95,7 +122,7 @@ namespace eMMC
             uint errors = GetErrorCodeValue(api.SendCommand(EmmcCommand.Cmd13SendStatus, Rca, SdResponseType.R1));
             if (errors != 0)
             {
-                throw new ViperException(code, $"Page: {page} - card status error 0x{errors:X8}");
+                throw new ViperException(code, string.Format("Page: {0} - card status error 0x{1:X8}", page, errors));
             }
         }
 
@@ -108,6 +135,7 @@ namespace eMMC
             }
         }
 
+        /// <summary>Clears the partition's access bits in eCSD[179] again: back to the user area.</summary>
         public void ReturnToUserArea(ISdApi api, int partition)
         {
             if (partition != 0)
@@ -122,17 +150,20 @@ namespace eMMC
             api.SendCommand(EmmcCommand.Cmd8SendExtCsd, SdResponseType.None);
             if (api.ReadDataEcsd(1, 512, buffer, BusyTimeoutMs).Fail)
             {
-                throw new ViperException(ErrorCodes.TimeoutError, $"DUT{DutId}: CMD8 - Read eCSD - Time out error.");
+                throw new ViperException(ErrorCodes.TimeoutError, string.Format("DUT{0}: CMD8 - Read eCSD - Time out error.", DutId));
             }
         }
 
-        void EraseCommand(ISdApi api, byte command, uint argument)
+        private void EraseCommand(ISdApi api, byte command, uint argument)
         {
             SdResponse response = api.SendCommand(command, argument, command == EmmcCommand.Cmd38Erase ? SdResponseType.R1b : SdResponseType.R1);
             if ((response.ResponseData[3] & 0xF8) != 0)
             {
-                throw new ViperException(ErrorCodes.EraseError, $"DUT{DutId}: CMD{command} 0x{argument:X8} - Error status 0x{GetErrorCodeValue(response):X8}.");
+                throw new ViperException(ErrorCodes.EraseError, string.Format("DUT{0}: CMD{1} 0x{2:X8} - Error status 0x{3:X8}.",
+                    DutId, command, argument, GetErrorCodeValue(response)));
             }
         }
+
+        #endregion
     }
 }

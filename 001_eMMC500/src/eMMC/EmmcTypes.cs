@@ -80,30 +80,36 @@ namespace eMMC
     /// <summary>eMMC command indexes; the SD names stand for the commands both share.</summary>
     public class EmmcCommand : SdCommand
     {
-        public static byte Cmd6SwitchFunc => 6;
-        public static byte Cmd8SendExtCsd => 8;
-        public static byte Cmd12StopTrans => 12;
-        public static byte Cmd13SendStatus => 13;
-        public static byte Cmd16SetBlockLen => 16;
-        public static byte Cmd35EraseGroupStart => 35;
-        public static byte Cmd36EraseGroupEnd => 36;
-        public static byte Cmd38Erase => 38;
-        public static byte Cmd56GenCmd => 56;
+        public static byte Cmd6SwitchFunc { get { return 6; } }
+        public static byte Cmd8SendExtCsd { get { return 8; } }
+        public static byte Cmd12StopTrans { get { return 12; } }
+        public static byte Cmd13SendStatus { get { return 13; } }
+        public static byte Cmd16SetBlockLen { get { return 16; } }
+        public static byte Cmd35EraseGroupStart { get { return 35; } }
+        public static byte Cmd36EraseGroupEnd { get { return 36; } }
+        public static byte Cmd38Erase { get { return 38; } }
+        public static byte Cmd56GenCmd { get { return 56; } }
     }
 
     /// <summary>The eCSD register as read from the device, shared by a driver's operations.</summary>
     [Serializable]
     public class EmmcEcsdAndCo
     {
+        public EmmcEcsdAndCo()
+        {
+            Init();
+        }
+
         /// <summary>The register read before the regions (EmmcAlgo500ReadEcsd).</summary>
-        public byte[] EcsdData { get; private set; } = new byte[512];
+        public byte[] EcsdData { get; private set; }
 
         /// <summary>Read-backs after a switch.</summary>
-        public byte[] EcsdTempData { get; private set; } = new byte[512];
+        public byte[] EcsdTempData { get; private set; }
 
         /// <summary>Marks the bytes a comparison of the register takes in (0xFF) or leaves out (0).</summary>
-        public byte[] EcsdMask { get; private set; } = new byte[512];
+        public byte[] EcsdMask { get; private set; }
 
+        /// <summary>Clears the three buffers.</summary>
         public void Init()
         {
             EcsdData = new byte[512];

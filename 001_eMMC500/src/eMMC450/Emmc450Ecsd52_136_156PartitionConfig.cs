@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
 using AlgoFoundation;
 using DataIO.Viper.DriverInterface.Driver;
 using eMMC;
@@ -21,13 +19,25 @@ namespace Emmc450
     [Serializable]
     public class Emmc450Ecsd52_136_156PartitionConfig : EmmcEcsdOperation
     {
-        readonly IRun _powerDown;
-        readonly IRun _powerUp;
-        readonly IRun _initCard;
+        #region private fields
+
+        private ISdApi _api;
+        private EmmcParameters _parms;
+        private EmmcEcsdAndCo _emmcEcsd;
+        private IRun _powerDown;
+        private IRun _powerUp;
+        private IRun _initCard;
+
+        #endregion
+
+        #region constructor
 
         public Emmc450Ecsd52_136_156PartitionConfig(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, IRun powerDown, IRun powerUp, IRun initCard)
             : base(api, parms, emmcEcsd)
         {
+            _api = api;
+            _parms = parms;
+            _emmcEcsd = emmcEcsd;
             _powerDown = powerDown;
             _powerUp = powerUp;
             _initCard = initCard;
@@ -36,6 +46,8 @@ namespace Emmc450
             GenPurposePartSize3 = parms.GenPurposePartSize3;
             GenPurposePartSize4 = parms.GenPurposePartSize4;
         }
+
+        #endregion
 
         public override string Name => "eCSD[52,136-156] - Partition Configuration";
 
@@ -66,70 +78,124 @@ namespace Emmc450
         /// <summary>Whether the device's current partitioning is checked before writing.</summary>
         protected virtual bool PreCheck => true;
 
-        protected override IEnumerable<(int Index, byte Value)> Settings =>
-            Bytes(52, 2, ExtPartitionsAttribute)
-                .Concat(Bytes(136, 4, EnhancedUserStart)).Concat(Bytes(140, 3, EnhancedUserSize))
-                .Concat(Bytes(143, 3, GenPurposePartSize1)).Concat(Bytes(146, 3, GenPurposePartSize2))
-                .Concat(Bytes(149, 3, GenPurposePartSize3)).Concat(Bytes(152, 3, GenPurposePartSize4))
-                .Append((156, PartitionsAttribute));
+        protected override IList<KeyValuePair<int, byte>> Settings
+        {
+            get
+            {
+                List<KeyValuePair<int, byte>> settings = new List<KeyValuePair<int, byte>>();
+                AddBytes(settings, 52, 2, ExtPartitionsAttribute);
+                AddBytes(settings, 136, 4, EnhancedUserStart);
+                AddBytes(settings, 140, 3, EnhancedUserSize);
+                AddBytes(settings, 143, 3, GenPurposePartSize1);
+                AddBytes(settings, 146, 3, GenPurposePartSize2);
+                AddBytes(settings, 149, 3, GenPurposePartSize3);
+                AddBytes(settings, 152, 3, GenPurposePartSize4);
+                settings.Add(new KeyValuePair<int, byte>(156, PartitionsAttribute));
+                return settings;
+            }
+        }
 
-        static IEnumerable<(int, byte)> Bytes(int index, int count, uint value) =>
-            Enumerable.Range(0, count).Select(i => (index + i, (byte)(value >> (8 * i))));
+        /// <summary>Adds a little-endian field of count bytes from index on.</summary>
+        private static void AddBytes(List<KeyValuePair<int, byte>> settings, int index, int count, uint value)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                settings.Add(new KeyValuePair<int, byte>(index + i, (byte)(value >> (8 * i))));
+            }
+        }
 
         public override void Run()
         {
-            if (Parms.Simulate || Settings.All(s => s.Value == 0))
+            bool configured = false;
+            foreach (KeyValuePair<int, byte> setting in Settings)
+            {
+                configured |= setting.Value != 0;
+            }
+            if (_parms.Simulate || !configured)
             {
                 return;
             }
-            if (Parms.JobType == EcsdJobOperation.Program && !(PreCheck && AlreadyPartitioned()))
+            if (_parms.JobType == EcsdJobOperation.Program && !(PreCheck && AlreadyPartitioned()))
             {
                 // Partition sizes count in high-capacity groups: ERASE_GROUP_DEF (eCSD[175]) first.
-                Parms.WriteCmd6(Api, 0x03AF0100);
+                _parms.WriteCmd6(_api, 0x03AF0100);
                 WriteSettings();
-                Logger.Info("DUT{0}: CMD6: PARTITION_SETTING_COMPLETED - eCSD[155] = 0x01 - cycle power", Parms.DutId);
-                Parms.WriteCmd6(Api, 0x039B0100);
+                Logger.Info("DUT{0}: CMD6: PARTITION_SETTING_COMPLETED - eCSD[155] = 0x01 - cycle power", _parms.DutId);
+                _parms.WriteCmd6(_api, 0x039B0100);
                 _powerDown.Run();
                 _powerUp.Run();
                 _initCard.Run();
             }
-            if (Parms.JobType == EcsdJobOperation.Program || Parms.JobType == EcsdJobOperation.Verify)
+            if (_parms.JobType == EcsdJobOperation.Program || _parms.JobType == EcsdJobOperation.Verify)
             {
                 VerifySettings();
             }
         }
 
+        #region Private_methods
+
         /// <summary>True when the device holds this partitioning already; throws on another one.</summary>
-        bool AlreadyPartitioned()
+        private bool AlreadyPartitioned()
         {
-            Parms.ReadExtCsd(Api, EmmcEcsd.EcsdTempData);
-            if (EmmcEcsd.EcsdTempData[155] == 0)
+            _parms.ReadExtCsd(_api, _emmcEcsd.EcsdTempData);
+            if (_emmcEcsd.EcsdTempData[155] == 0)
             {
                 return false;
             }
-            if (Settings.Any(s => EmmcEcsd.EcsdTempData[s.Index] != s.Value))
+            foreach (KeyValuePair<int, byte> setting in Settings)
             {
-                throw new ViperException(ErrorCodes.NotAllowed, $"DUT{Parms.DutId}: The device is partitioned already, in another way (eCSD[155] = 1).");
+                if (_emmcEcsd.EcsdTempData[setting.Key] != setting.Value)
+                {
+                    throw new ViperException(ErrorCodes.NotAllowed,
+                        string.Format("DUT{0}: The device is partitioned already, in another way (eCSD[155] = 1).", _parms.DutId));
+                }
             }
-            Logger.Info("DUT{0}: The device is partitioned already as configured", Parms.DutId);
+            Logger.Info("DUT{0}: The device is partitioned already as configured", _parms.DutId);
             return true;
         }
+
+        #endregion
     }
 
     /// <summary>The partition configuration without the check of the device's current partitioning.</summary>
     [Serializable]
-    public class Emmc450Ecsd52_136_156PartitionConfigSkipPreCheck(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, IRun powerDown, IRun powerUp, IRun initCard)
-        : Emmc450Ecsd52_136_156PartitionConfig(api, parms, emmcEcsd, powerDown, powerUp, initCard)
+    public class Emmc450Ecsd52_136_156PartitionConfigSkipPreCheck : Emmc450Ecsd52_136_156PartitionConfig
     {
+        public Emmc450Ecsd52_136_156PartitionConfigSkipPreCheck(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, IRun powerDown, IRun powerUp, IRun initCard)
+            : base(api, parms, emmcEcsd, powerDown, powerUp, initCard)
+        {
+        }
+
         protected override bool PreCheck => false;
     }
 
     /// <summary>The partition configuration without the enhanced user area (eCSD[142:136], eCSD[156] bit 0).</summary>
     [Serializable]
-    public class Emmc450Ecsd52_136_156PartitionConfigNoUserEnhancement(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, IRun powerDown, IRun powerUp, IRun initCard)
-        : Emmc450Ecsd52_136_156PartitionConfig(api, parms, emmcEcsd, powerDown, powerUp, initCard)
+    public class Emmc450Ecsd52_136_156PartitionConfigNoUserEnhancement : Emmc450Ecsd52_136_156PartitionConfig
     {
-        protected override IEnumerable<(int Index, byte Value)> Settings =>
-            base.Settings.Where(s => s.Index < 136 || s.Index > 142).Select(s => s.Index == 156 ? (s.Index, (byte)(s.Value & 0xFE)) : s);
+        public Emmc450Ecsd52_136_156PartitionConfigNoUserEnhancement(ISdApi api, EmmcParameters parms, EmmcEcsdAndCo emmcEcsd, IRun powerDown, IRun powerUp, IRun initCard)
+            : base(api, parms, emmcEcsd, powerDown, powerUp, initCard)
+        {
+        }
+
+        protected override IList<KeyValuePair<int, byte>> Settings
+        {
+            get
+            {
+                List<KeyValuePair<int, byte>> settings = new List<KeyValuePair<int, byte>>();
+                foreach (KeyValuePair<int, byte> setting in base.Settings)
+                {
+                    if (setting.Key == 156)
+                    {
+                        settings.Add(new KeyValuePair<int, byte>(156, (byte)(setting.Value & 0xFE)));
+                    }
+                    else if (setting.Key < 136 || setting.Key > 142)
+                    {
+                        settings.Add(setting);
+                    }
+                }
+                return settings;
+            }
+        }
     }
 }

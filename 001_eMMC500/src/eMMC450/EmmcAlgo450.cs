@@ -1,4 +1,7 @@
+using System;
+using DataIO.Viper.DriverInterface.Driver;
 using eMMC;
+using SdPhy;
 
 namespace Emmc450
 {
@@ -6,14 +9,6 @@ namespace Emmc450
     public class EmmcAlgo450 : EmmcAlgo
     {
     }
-}
-
-namespace Emmc450
-{
-    using System;
-    using DataIO.Viper.DriverInterface.Driver;
-    using eMMC;
-    using SdPhy;
 
     /// <summary>The 4.50 driver base of the Toshiba 5.00 driver.</summary>
     public class EmmcAlgo450Tos : EmmcAlgo450
@@ -30,11 +25,35 @@ namespace Emmc450
     /// (FirstImageMemoryAddress) and the pages before the range are read and dropped.
     /// </summary>
     [Serializable]
-    public class EmmcReadOperationTos(ISdApi sdApi, EmmcParameters parameters) : EmmcReadOperation(sdApi, parameters), IProduceData
+    public class EmmcReadOperationTos : EmmcReadOperation, IProduceData
     {
-        public new void BeginRange(IMemoryRegion region, long startSliceIndex) =>
-            StartAtFirstImage(sdApi, parameters, region, startSliceIndex, base.BeginRange);
+        #region private fields
 
+        private ISdApi _api;
+        private EmmcParameters _parms;
+
+        #endregion
+
+        #region constructor
+
+        public EmmcReadOperationTos(ISdApi sdApi, EmmcParameters parameters) : base(sdApi, parameters)
+        {
+            _api = sdApi;
+            _parms = parameters;
+        }
+
+        #endregion
+
+        #region IProduceData
+
+        public new void BeginRange(IMemoryRegion region, long startSliceIndex)
+        {
+            StartAtFirstImage(_api, _parms, region, startSliceIndex, base.BeginRange);
+        }
+
+        #endregion
+
+        /// <summary>Starts the range's read at the first image's page and drops the pages before the range.</summary>
         internal static void StartAtFirstImage(ISdApi api, EmmcParameters parameters, IMemoryRegion region, long start, Action<IMemoryRegion, long> beginRange)
         {
             long first = Math.Min(start, ((EmmcAlgo450Tos)parameters.BaseAlgoRef).FirstImageMemoryAddress);
@@ -48,9 +67,32 @@ namespace Emmc450
 
     /// <summary>The Toshiba user-area verify, starting its read as <see cref="EmmcReadOperationTos"/> does.</summary>
     [Serializable]
-    public class EmmcVerifyOperationTos(ISdApi sdApi, EmmcParameters parameters) : EmmcVerifyOperation(sdApi, parameters), IConsumeData
+    public class EmmcVerifyOperationTos : EmmcVerifyOperation, IConsumeData
     {
-        public new void BeginRange(IMemoryRegion region, long startSliceIndex) =>
-            EmmcReadOperationTos.StartAtFirstImage(sdApi, parameters, region, startSliceIndex, base.BeginRange);
+        #region private fields
+
+        private ISdApi _api;
+        private EmmcParameters _parms;
+
+        #endregion
+
+        #region constructor
+
+        public EmmcVerifyOperationTos(ISdApi sdApi, EmmcParameters parameters) : base(sdApi, parameters)
+        {
+            _api = sdApi;
+            _parms = parameters;
+        }
+
+        #endregion
+
+        #region IConsumeData
+
+        public new void BeginRange(IMemoryRegion region, long startSliceIndex)
+        {
+            EmmcReadOperationTos.StartAtFirstImage(_api, _parms, region, startSliceIndex, base.BeginRange);
+        }
+
+        #endregion
     }
 }
