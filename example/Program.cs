@@ -2,7 +2,6 @@ using DataIO.Viper.DriverInterface.Driver;
 using Example;
 using SdPhy;
 
-// dotnet run --project example -- DRIVER JOB... --image FILE [--region N=FILE] [--set Name=Value] [--card Name=Value] [--ecsd N=V] [--out FILE]
 const string Usage = "usage: DRIVER JOB... --image FILE [--region N=FILE] [--set Name=Value] [--card Name=Value] [--ecsd N=V] [--out FILE]\n"
     + "  JOB: program, verify, read, lfm or erase";
 string[] knownJobs = { "program", "verify", "read", "lfm", "erase" };

@@ -5,12 +5,11 @@ using Emmc450;
 using Emmc500;
 using Example;
 using SdPhy;
+using static Images;
 
 public class EmmcAlgo500Tests
 {
     const string Driver = "EmmcAlgo500";
-
-    static byte[] Image(int pages, int seed) => Enumerable.Range(0, pages * 512).Select(i => (byte)(i * seed + i / 512)).ToArray();
 
     static readonly string[] ProgramSettings =
     {

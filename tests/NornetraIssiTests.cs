@@ -1,9 +1,8 @@
 using Example;
+using static Images;
 
 public class NornetraIssiTests
 {
-    static byte[] Image(int pages, int seed) => Enumerable.Range(0, pages * 512).Select(i => (byte)(i * seed + i / 512)).ToArray();
-
     static readonly string[] PsaSettings =
     {
         "EcsdJobOperation=Program",

@@ -1,13 +1,10 @@
 using Emmc500;
 using Example;
 using SdPhy;
+using static Images;
 
 public class TlcDriverTests
 {
-    static byte[] Image(int pages, int seed) => Enumerable.Range(0, pages * 512).Select(i => (byte)(i * seed + i / 512)).ToArray();
-
-    static Dictionary<int, byte[]> User(int pages) => new() { [0] = Image(pages, 3) };
-
     static readonly string[] Program = { "EcsdJobOperation=Program" };
 
     [Theory]

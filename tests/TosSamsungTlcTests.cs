@@ -2,15 +2,12 @@ using System.Collections.ObjectModel;
 using DataIO.Viper.DriverInterface.Driver;
 using Emmc500;
 using Example;
+using static Images;
 
 public class TosSamsungTlcTests
 {
     const string Tos = "EmmcAlgo500Tos";
     const string Older = "Emmc500.SamsungTLC.EmmcAlgo500SamTlc";
-
-    static byte[] Image(int pages, int seed) => Enumerable.Range(0, pages * 512).Select(i => (byte)(i * seed + i / 512)).ToArray();
-
-    static Dictionary<int, byte[]> User(int pages) => new() { [0] = Image(pages, 3) };
 
     [Fact]
     public void TosProgramJobSetsWriteReliabilityAndBootProtection()
