@@ -113,6 +113,7 @@ namespace Emmc500
         private byte VerifyChipId(byte[] idMask)
         {
             byte ret = 0x00;
+            string earlierErr = _err;
             byte myChipId = _parms.ChipId[0];
             if (_parms.Cid[15] != myChipId)
             {
@@ -182,8 +183,9 @@ namespace Emmc500
 
                 Logger.Info("Expected ID not found - check for secondary ID in CID");
                 // Reset before the secondary check so that a primary failure alone does not fail
-                // the job.
+                // the job, nor its message stand for an earlier check's failure.
                 ret = 0;
+                _err = earlierErr;
 
                 ok = false;
                 myChipId = _parms.ChipId2Nd[0];

@@ -64,13 +64,13 @@ namespace Emmc500
 
                 #region Programming_Operations
                 case EcsdJobOperation.Program:
-                    Logger.Info("DUT{0}   PSA - Post Setup for Programming and Verify. PSA-Flash: 0x{1}", _parms.DutId, psaFlags);
+                    Logger.Info("DUT{0}   PSA - Post Setup for Programming and Verify. PSA-Flash: 0x{1:X}", _parms.DutId, psaFlags);
                     #region Programming_Operations_Setup
                     // Only 0x01, which switches state now, and 0x03, which is left to the device,
                     // are accepted for programming.
                     if (psaFlags != 0x01 && psaFlags != 0x03)
                     {
-                        throw new ViperException(ErrorCodes.BadInputs, string.Format("DUT{0} - Invalid PSA Flag - should be 0x01 or 0x03 - Flag = 0x{1} ", _parms.DutId, psaFlags));
+                        throw new ViperException(ErrorCodes.BadInputs, string.Format("DUT{0} - Invalid PSA Flag - should be 0x01 or 0x03 - Flag = 0x{1:X} ", _parms.DutId, psaFlags));
                     }
                     if (psaFlags == 0x01)//switch state to PRE_SOLDERING_POST_WRITES: eCSD[133] = 02h
                     {

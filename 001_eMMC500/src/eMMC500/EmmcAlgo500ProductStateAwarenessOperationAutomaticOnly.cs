@@ -23,7 +23,7 @@ namespace Emmc500
         // Logger instance for logging operations related to PSA configuration.
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
-        // eCSD[17] Bit 2: Automatic User Mode (AUTO_USER_MODE) - supported/not-supported
+        // eCSD[17] Bit 1: Automatic User Mode (AUTO_USER_MODE) - supported/not-supported
         private const byte Ecsd17AutomaticUserModeSupportedMask = 0x2;
 
         // Enum representing the PSA enablement states.
@@ -137,7 +137,7 @@ namespace Emmc500
         /// </summary>
         [Configurable(
             Name = "eCSD[17] - Bit 4: PSA enable (E/R/W)",
-            Access = ConfigurationAccess.ReadOnly,
+            Access = ConfigurationAccess.ReadWrite,
             Description = "Enablement for PSA - Product State Awareness")
         ]
         public PsaEnablement PsaEnablementFlag { get; set; }
@@ -211,7 +211,7 @@ namespace Emmc500
                         // eCSD[17] Device Support
                         // Bit 4: PSA_ENABLED (R/W/E) with default value '0x0' - disabled
                         // Bit 5: PSA_MODE (R/W) with default value '0x0' - manual
-                        // Bit 2: AUTO_USER_MODE (R) = '0' not supported = ('32': deep sleep needed),'1' supported = (-> no deep sleep needed)
+                        // Bit 1: AUTO_USER_MODE (R) = '0' not supported = ('32': deep sleep needed),'1' supported = (-> no deep sleep needed)
                         if (_psaDatasize == 0)
                         {
                             throw new ViperException(
@@ -243,7 +243,7 @@ namespace Emmc500
 
                         // ----------------------------------- 1. CMD6: Set PSA Mode to Automatic at eMMC (PSA_AUTO_MODE)---------
                         // eCSD[17] - Bit 5: PSA_MODE (R/W/E) = '1' and Bit 4: PSA_ENABLED (R/W/E) <= '1'
-                        // Bit 2: AUTO_USER_MODE (R) = '1' supported
+                        // Bit 1: AUTO_USER_MODE (R) = '1' supported
                         cmdArg = 0x03000000 | // EcsdPsaModeOffsetInMInByte is offset 0x11 / 17 in eCSD - data size 8 bit - write 0x30
                                  (uint)(17 << 16) | // EcsdPsaModeOffsetInMInByte data size
                                  (uint)(0x30 << 8);

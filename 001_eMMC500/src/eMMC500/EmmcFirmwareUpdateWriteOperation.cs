@@ -116,6 +116,7 @@ namespace eMMC500
                 //    WriteMultBlock(Slice Count);
                 if ((_api.SendCommand(EmmcCommand.WriteMultBlock, sectorAddress, SdResponseType.R1, false).ResponseData[3] & 0x80) == 0x80)
                 {
+                    SetFfuMode(false);
                     throw new ViperException(ErrorCodes.WriteError, string.Format("Page: {0} - ADDRESS_OUT_OF_RANGE", sectorAddress));
                 }
 
@@ -123,8 +124,11 @@ namespace eMMC500
                 if (dataResp.Fail == true)
                 {
                     // Puts the CRC unit back to preload. A failed transfer then leaves no partial
-                    // CRC for the next range to pick up.
+                    // CRC for the next range to pick up; the transfer and FFU mode are stopped as
+                    // EndWrite does.
                     _api.SetCrcLoadValue(0, DutCrcMode.LoadPreload);
+                    _api.SendCommand(EmmcCommand.Cmd12StopTrans, _parms.Rca, SdResponseType.R1b, false);
+                    SetFfuMode(false);
                     throw new ViperException(ErrorCodes.WriteError, string.Format("Page: {0} - {1}", slice.SliceOffset, dataResp.ResponseString));
                 }
             }
