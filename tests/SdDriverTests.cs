@@ -54,6 +54,15 @@ public class SdDriverTests
         Assert.StartsWith("Cache begin write error at Page: 32", result.Failure);
     }
 
+    [Fact]
+    public void ReadPastTheCardsEndFails()
+    {
+        CardDescription part = Host.PartOf(new BasicSdDriver());
+        Host.Set(part, "SectorCount=32");
+        JobResult result = new Host(new SimulatedCard(part)).Run("BasicSdDriver", "read", User(Image(512 * 41)), new string[0]);
+        Assert.Equal("Read error at Page: 32 - read past the end of the partition at sector 0x20", result.Failure);
+    }
+
     static (SimulatedCard, SdParameters) InitializedCard(bool sdHc, SdDataMode mode = SdDataMode.DdrMode)
     {
         var card = new SimulatedCard(new CardDescription { SectorCount = 64, HighCapacity = sdHc });

@@ -91,6 +91,7 @@ namespace Sd
 			}
 
 			_api.SendCommand(SdCommand.SwitchFunc, cmd_param, SdResponseType.R1b, false);
+			_api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
 		}
 
 		private void GetCsd()
@@ -156,10 +157,10 @@ namespace Sd
 
 		private void GetRca()
 		{
-			SdResponse res = _api.SendCommand(SdCommand.SendRca, SdResponseType.R1, false);
-			// The RCA comes from response bytes 2 (low) and 3 (high) and is placed in the upper 16
-			// bits. Bytes 0x01, 0x00 give 0x00010000.
-			_parms.Rca = (uint)(res.ResponseData[2] + (res.ResponseData[3] << 8)) << 16;
+			// On an eMMC the host assigns the address: RCA 1, placed in the upper 16 bits as the
+			// addressed commands take it (0x00010000).
+			_parms.Rca = 1u << 16;
+			_api.SendCommand(SdCommand.SendRca, _parms.Rca, SdResponseType.R1, false);
 
 			_api.SendCommand(SdCommand.SendCsd, _parms.Rca, SdResponseType.R2, false);
 		}

@@ -72,9 +72,9 @@ namespace Sd
             // Argument bit 31 set means switch rather than query; function group 1 is set to 1
             // (high speed) and all other groups to 0xF, which leaves them unchanged.
             _api.SendCommand(SdCommand.SwitchFunc, 0x80fffff1, SdResponseType.R1);
-            // The switch command returns a 512-byte status block that must be read off the data
+            // The switch command returns a 64-byte status block that must be read off the data
             // lines before the next command.
-            _api.ReadData(1, 512, _buffer, _parameters.BusyTimeoutMs);
+            _api.ReadData(1, 64, _buffer, _parameters.BusyTimeoutMs);
         }
 
         void SelectCard()
@@ -158,8 +158,9 @@ namespace Sd
                 throw new TimeoutException("Sd card timed out during initalize");
 
             // Bit 30 of the OCR (bit 6 of byte 3) reports a high-capacity card; SdHc is
-            // overwritten with the card's answer, whatever value was passed in.
-            if ((res.ResponseData[3] & 0x40) == 0x40)
+            // overwritten with the card's answer (false when the last response had no data),
+            // whatever value was passed in.
+            if (res.ResponseData != null && (res.ResponseData[3] & 0x40) == 0x40)
                 _parameters.SdHc = true;
             else
                 _parameters.SdHc = false;

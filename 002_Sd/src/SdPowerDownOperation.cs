@@ -24,9 +24,9 @@ namespace Sd
 
         public void Run()
         {
-            // Vcc is turned off before Vio, the reverse of the power-up order.
-            _api.VccPowerDown();
+            // Vio is turned off before Vcc, the reverse of the power-up order.
             _api.VioPowerDown();
+            _api.VccPowerDown();
         }
 
         public bool Validate(Collection<DriverValidationError> errors)

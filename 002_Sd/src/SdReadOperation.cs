@@ -1,6 +1,8 @@
 using System;
+using AlgoFoundation;
 using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
+using ViperExceptions;
 
 namespace Sd
 {
@@ -75,9 +77,14 @@ namespace Sd
 		public void Read(DataIO.Viper.DriverInterface.Driver.IMultiSlice dataSlice)
 		{
 		    // This uses the region remembered by BeginRange, so calling Read before BeginRange
-		    // dereferences a null region.
-		    _api.ReadData(dataSlice.NumberOfSlices, _currentRegion.SliceSizeBytes,
+		    // dereferences a null region. A batch the card cannot serve fails the read.
+		    SdApiResponse response = _api.ReadData(dataSlice.NumberOfSlices, _currentRegion.SliceSizeBytes,
 		                      dataSlice.Data, _parameters.BusyTimeoutMs);
+		    if (response.Fail)
+		    {
+		        throw new ViperException(ErrorCodes.ReadFromFlashFailure,
+		            string.Format("Read error at Page: {0} - {1}", dataSlice.SliceOffset, response.ResponseString));
+		    }
 		}
 
 		public void BeginRange(IMemoryRegion region, long startSliceIndex)

@@ -111,6 +111,11 @@ namespace SdPhy
             int stateBefore = _state;
             bool app = _appCmd;
             _appCmd = false;
+            if (_state == Stby && !app && cmd is 6 or 8 or 17 or 18 or 24 or 25 or 35 or 36 or 38)
+            {
+                _errors |= 1u << 22;                        // ILLEGAL_COMMAND: the card is not selected
+                return Status(stateBefore, app);
+            }
             switch (cmd)
             {
                 case 0:
@@ -144,7 +149,7 @@ namespace SdPhy
                     _dataOut = new byte[64];                // SD: switch function status
                     break;
                 case 7:
-                    _state = (arg >> 16) == _rca ? Tran : Stby;
+                    _state = arg >> 16 != 0 && arg >> 16 == _rca ? Tran : Stby;   // RCA 0 deselects
                     break;
                 case 8 when _part.IsEmmc:
                     _dataOut = (byte[])Ecsd.Clone();
@@ -286,8 +291,9 @@ namespace SdPhy
                 return Result(block.Length != length, $"data block is {block.Length} bytes, {length} read");
             }
             bool ok = Transfer(Ecsd[179] & 7, _readSector, buffer, length, false);
+            SdApiResponse result = Result(!ok, $"read past the end of the partition at sector 0x{_readSector:X}");
             _readSector += length / SectorSize;
-            return Result(!ok, $"read past the end of the partition at sector 0x{_readSector:X}");
+            return result;
         }
 
         public SdApiResponse ReadDataEcsd(long numberOfSlices, long sliceSize, byte[] buffer, long timeoutMs) =>
