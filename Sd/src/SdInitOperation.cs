@@ -173,7 +173,7 @@ namespace Sd
             uint supportedV = 0x000001AA;
             // Check SD2.0 support
             SdResponse checkResponse = _api.SendCommand(
-                SdCommand.SendIntCond,
+                SdCommand.SendIfCond,
                 supportedV,
                 SdResponseType.R7,
                 true);

@@ -118,7 +118,7 @@ namespace Sd
 			// hardware.
 			if (!_parameters.Simulate)
 			{
-				SdResponse res = _api.SendCommand(SdCommand.WriteMultBlock, address, SdResponseType.R1, false);
+				SdResponse res = _api.SendCommand(SdCommand.WriteMultiBlock, address, SdResponseType.R1, false);
 
 				// Bit 7 of response byte 3 is taken as the out-of-range flag. The message reports
 				// the address that was sent, not the slice index.

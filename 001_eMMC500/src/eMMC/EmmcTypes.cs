@@ -85,9 +85,6 @@ namespace eMMC
         public static byte Cmd12StopTrans { get { return 12; } }
         public static byte Cmd13SendStatus { get { return 13; } }
         public static byte Cmd16SetBlockLen { get { return 16; } }
-        public static byte Cmd35EraseGroupStart { get { return 35; } }
-        public static byte Cmd36EraseGroupEnd { get { return 36; } }
-        public static byte Cmd38Erase { get { return 38; } }
         public static byte Cmd56GenCmd { get { return 56; } }
     }
 

@@ -113,8 +113,8 @@ namespace eMMC500
 
                 // Step 3:
                 //    Send CMD25 - Multi-block Write
-                //    WriteMultBlock(Slice Count);
-                if ((_api.SendCommand(EmmcCommand.WriteMultBlock, sectorAddress, SdResponseType.R1, false).ResponseData[3] & 0x80) == 0x80)
+                //    WriteMultiBlock(Slice Count);
+                if ((_api.SendCommand(EmmcCommand.WriteMultiBlock, sectorAddress, SdResponseType.R1, false).ResponseData[3] & 0x80) == 0x80)
                 {
                     SetFfuMode(false);
                     throw new ViperException(ErrorCodes.WriteError, string.Format("Page: {0} - ADDRESS_OUT_OF_RANGE", sectorAddress));
