@@ -333,8 +333,7 @@ namespace Sd
 		{
 			// Every command is only logged. The reply is always "unknown command".
 			Logger.Info("Dut {0}: BasicSdDriver --> Put(string cmd) is called with: '{1}'", DutId, cmd);
-			string returnString = "unknown command";
-			return returnString;
+			return "unknown command";
 		}
 
 		#endregion

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using AlgoFoundation;
 using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
@@ -66,7 +67,7 @@ namespace Sd
 
 		private void SetHighSpeedMode()
 		{
-			SdResponse res = _api.SendCommand(SdCommand.SwitchFunc, 0x03B90100, SdResponseType.R1b, false);
+			_api.SendCommand(SdCommand.SwitchFunc, 0x03B90100, SdResponseType.R1b, false);
 			_api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
 		}
 
@@ -126,7 +127,7 @@ namespace Sd
 			// Timing out needs both the deadline passed and more than 10 tries. One further
 			// attempt follows before the throw, so at least 13 commands are sent even when
 			// InitTimeoutMs is 0.
-			DateTime toAt = (DateTime.Now) + TimeSpan.FromMilliseconds(_parms.InitTimeoutMs);
+			DateTime toAt = DateTime.Now + TimeSpan.FromMilliseconds(_parms.InitTimeoutMs);
 		    int tries = 0;
 		    bool timedOut = false;
 			while (true)
@@ -184,7 +185,7 @@ namespace Sd
             _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
 		}
 
-		public bool Validate(System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
+		public bool Validate(Collection<DriverValidationError> errors)
 		{
 			return false;
 		}
@@ -221,7 +222,7 @@ namespace Sd
 
         public bool RunSerial { get { return false; } } 
 
-		public virtual bool Test(System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
+		public virtual bool Test(Collection<DriverValidationError> errors)
 		{
 			return false;
 		}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using AlgoFoundation;
 using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
@@ -74,7 +75,7 @@ namespace Sd
 			get { return _parameters.PageSize; }
 		}
 
-		public void Read(DataIO.Viper.DriverInterface.Driver.IMultiSlice dataSlice)
+		public void Read(IMultiSlice dataSlice)
 		{
 		    // This uses the region remembered by BeginRange, so calling Read before BeginRange
 		    // dereferences a null region. A batch the card cannot serve fails the read.
@@ -111,13 +112,13 @@ namespace Sd
             _api.WaitForCardNotBusy(_parameters.BusyTimeoutMs);
 		}
         
-		public bool Validate(System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
+		public bool Validate(Collection<DriverValidationError> errors)
 		{
 			return true;
 		}
 
 
-		public virtual bool Test(System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
+		public virtual bool Test(Collection<DriverValidationError> errors)
 		{
 			return false;
 		}

@@ -40,17 +40,15 @@ namespace Sd
 
         public void BeginWrite(IMultiSlice slice)
         {
-            SdApiResponse response;
-            response = _api.BeginVerifyData(slice.NumberOfSlices, _parameters.PageSize, SliceSize, slice.SliceOffset);
+            SdApiResponse response = _api.BeginVerifyData(slice.NumberOfSlices, _parameters.PageSize, SliceSize, slice.SliceOffset);
             if(response.Fail)
                 throw new ViperException(ErrorCodes.OperationVerifyError, "Page: " + slice.SliceOffset + " - " + response.ResponseString);
         }
 
         public void EndWrite(IMultiSlice slice)
         {
-            SdApiResponse response;
             // The 0 passed after the timeout is the checksum argument.
-            response = _api.EndVerifyData(_parameters.BusyTimeoutMs, 0); // Checksum
+            SdApiResponse response = _api.EndVerifyData(_parameters.BusyTimeoutMs, 0); // Checksum
             if(response.Fail)
                 throw new ViperException(ErrorCodes.OperationVerifyError, "Page: " + slice.SliceOffset + " - " + response.ResponseString);
         }

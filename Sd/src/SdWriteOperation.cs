@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using AlgoFoundation;
 using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
@@ -139,12 +140,12 @@ namespace Sd
 				_api.SendCommand(SdCommand.StopTrans, _parameters.Rca, SdResponseType.R1b, false);
 			}
 		}
-		public bool Validate(System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
+		public bool Validate(Collection<DriverValidationError> errors)
 		{
 			return false;
 		}
 
-		public virtual bool Test(System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
+		public virtual bool Test(Collection<DriverValidationError> errors)
 		{
 			return false;
 		}
