@@ -127,7 +127,7 @@ namespace Sd
 			// Timing out needs both the deadline passed and more than 10 tries. One further
 			// attempt follows before the throw, so at least 13 commands are sent even when
 			// InitTimeoutMs is 0.
-			DateTime toAt = DateTime.Now + TimeSpan.FromMilliseconds(_parms.InitTimeoutMs);
+			DateTime deadline = DateTime.Now + TimeSpan.FromMilliseconds(_parms.InitTimeoutMs);
 		    int tries = 0;
 		    bool timedOut = false;
 			while (true)
@@ -147,7 +147,7 @@ namespace Sd
 					throw new Exception("Sd card timed out during initalize");
 				}
 
-				if (DateTime.Now > toAt && tries > 10) // timeout
+				if (DateTime.Now > deadline && tries > 10) // timeout
 				{
 					timedOut = true;
 				}
@@ -169,13 +169,13 @@ namespace Sd
 		private void GetStatus()
 		{
 			SdResponse res = _api.SendCommand(SdCommand.SendStatus, _parms.Rca, SdResponseType.R1, false);
-			int sta_cur = ((res.ResponseData[1] >> 1) & 0xF);
+			int state = ((res.ResponseData[1] >> 1) & 0xF);
 			Console.WriteLine("CMD13 Stat (31-0): {0:X} {1:X} {2:X} {3:X} - STATE: {4}",
 				res.ResponseData[3],
 				res.ResponseData[2],
 				res.ResponseData[1],
 				res.ResponseData[0],
-				sta_cur);
+				state);
 		}
 
 		private void SelectCard()

@@ -28,15 +28,15 @@ namespace Sd
             // the end of Run, once the bus width and high speed have been set.
             _api.ClockSpeed = SdClock.Slow;
 
-            // Initalize card into SD Mode
+            // Initialize card into SD Mode
             Thread.Sleep(1);
             _api.SendCommand(SdCommand.GoIdle, SdResponseType.None);
 
             // Issue voltage check and identify SD2.0 support
             CheckSd20Support();
 
-            // Issue go to operation commands until card is initalized
-            InitalizeCard();
+            // Issue go to operation commands until card is initialized
+            InitializeCard();
 
             // Retrieve Card ID number
             GetCid();
@@ -110,17 +110,17 @@ namespace Sd
 
             // The CSD is read again now that the card has an address, replacing whatever an
             // earlier read stored.
-            SdResponse res2 = _api.SendCommand(SdCommand.SendCsd, _parameters.Rca, SdResponseType.R2);
-            _parameters.Csd = res2.ResponseData;
-            Console.WriteLine("   DUT{16} - CMD9  CSD (127-0): {0:X} {1:X} {2:X} {3:X} {4:X} {5:X} {6:X} {7:X} {8:X} {9:X} {10:X} {11:X} {12:X} {13:X} {14:X} {15:X}", res2.ResponseData[15], res2.ResponseData[14], res2.ResponseData[13], res2.ResponseData[12], res2.ResponseData[11], res2.ResponseData[10], res2.ResponseData[9], res2.ResponseData[8], res2.ResponseData[7], res2.ResponseData[6], res2.ResponseData[5], res2.ResponseData[4], res2.ResponseData[3], res2.ResponseData[2], res2.ResponseData[1], res2.ResponseData[0],_parameters.DutId); 
+            SdResponse csdResponse = _api.SendCommand(SdCommand.SendCsd, _parameters.Rca, SdResponseType.R2);
+            _parameters.Csd = csdResponse.ResponseData;
+            Console.WriteLine("   DUT{16} - CMD9  CSD (127-0): {0:X} {1:X} {2:X} {3:X} {4:X} {5:X} {6:X} {7:X} {8:X} {9:X} {10:X} {11:X} {12:X} {13:X} {14:X} {15:X}", csdResponse.ResponseData[15], csdResponse.ResponseData[14], csdResponse.ResponseData[13], csdResponse.ResponseData[12], csdResponse.ResponseData[11], csdResponse.ResponseData[10], csdResponse.ResponseData[9], csdResponse.ResponseData[8], csdResponse.ResponseData[7], csdResponse.ResponseData[6], csdResponse.ResponseData[5], csdResponse.ResponseData[4], csdResponse.ResponseData[3], csdResponse.ResponseData[2], csdResponse.ResponseData[1], csdResponse.ResponseData[0],_parameters.DutId); 
         }
 
-        void InitalizeCard()
+        void InitializeCard()
         {
             // Without SdHc the argument leaves the capacity bit clear, so the card is not told the
             // host accepts high capacity.
             uint opcond = 0x00FC0000; // eliminate CCS and busy set - current implementation can't handle 2GB since CCS=1 is not implemented
-            int _cnt = 0;
+            int tries = 0;
             bool ready = false;
 
             // 0x50FC0000 adds bit 30 (host capacity support) and bit 28 to the voltage window
@@ -133,7 +133,7 @@ namespace Sd
             do
             {
                 
-                _cnt++;
+                tries++;
                 // ACMD41 must be preceded by CMD55 on every pass, so both commands are sent inside
                 // the loop.
                 _api.SendCommand(SdCommand.AppCmd, SdResponseType.R1, true);
@@ -146,7 +146,7 @@ namespace Sd
                     FpgaBit31Issue == false &&
                     (res.ResponseData[3] & 0x80) != 0)
                 {
-                    Console.WriteLine("   DUT{5} - ACMD41  OCR ( 31-0): {0:X}-{1:X}-{2:X}-{3:X} Cnt:{4:X}", res.ResponseData[3], res.ResponseData[2], res.ResponseData[1], res.ResponseData[0],_cnt,_parameters.DutId);
+                    Console.WriteLine("   DUT{5} - ACMD41  OCR ( 31-0): {0:X}-{1:X}-{2:X}-{3:X} Cnt:{4:X}", res.ResponseData[3], res.ResponseData[2], res.ResponseData[1], res.ResponseData[0],tries,_parameters.DutId);
                     ready = true;
                     break;
                 }
