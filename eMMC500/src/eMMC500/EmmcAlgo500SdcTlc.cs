@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using eMMC;
-using DNS = DataIO.Viper.DriverInterface.Driver;
-using PSD = Emmc450;
+using Driver = DataIO.Viper.DriverInterface.Driver;
+using Emmc450;
 
 namespace Emmc500
 {
@@ -92,10 +92,10 @@ namespace Emmc500
         /// The attribute exposes this flag to the user as a run option; its texts are what the user
         /// sees.
         /// </summary>
-        [DNS.ProcessAttributes(
+        [Driver.ProcessAttributes(
             "Auto SLC mode check - Status will be checked before and after proramming:",
             "'Auto SLC' vs 'TLC' mode check, The irreversible TLC mode is unsafe for pre programming",
-            typeof(DNS.IRun))]
+            typeof(Driver.IRun))]
         public bool TlcStatusCheck { get; set; }
 
         #endregion
@@ -235,7 +235,7 @@ namespace Emmc500
             EraseOperation = new EmmcAlgo500EraseOperationFull(SdApi, Parameters, EmmcEcsd, EraseMethod, PowerDown, PowerUp, PreRegionOperations[0]);
 
             //Set2 of Pre-Region Operations ...
-            PreRegionOperationsSet2.Add(new PSD.Emmc450Ecsd52_136_156PartitionConfigNoUserEnhancement(SdApi, Parameters, EmmcEcsd, PowerDown, PowerUp, PreRegionOperations[0]));
+            PreRegionOperationsSet2.Add(new Emmc450Ecsd52_136_156PartitionConfigNoUserEnhancement(SdApi, Parameters, EmmcEcsd, PowerDown, PowerUp, PreRegionOperations[0]));
 
             // Each ECSD setup step below writes its own configuration field after the partition
             // configuration.
@@ -305,7 +305,7 @@ namespace Emmc500
         /// </summary>
         /// <param name="errors"></param>
         /// <returns></returns>
-        public override bool Validate(ref Collection<DNS.DriverValidationError> errors)
+        public override bool Validate(ref Collection<Driver.DriverValidationError> errors)
         {
             // A true return means validation failed; every later check only ever sets retVal to
             // true and never clears it.
@@ -314,7 +314,7 @@ namespace Emmc500
             // Ensure that the device is an eMMC 5.00 device
             if (EmmcVersion != eMMCVersionType.eMMC500)
             {
-                errors.Add(new DNS.DriverValidationError(ValidationErrorCodes.AlgoNotCorrectForDevice, "This Algo supports only version eMMC 5.00 "));
+                errors.Add(new Driver.DriverValidationError(ValidationErrorCodes.AlgoNotCorrectForDevice, "This Algo supports only version eMMC 5.00 "));
                 retVal = true;
             }
 
@@ -349,7 +349,7 @@ namespace Emmc500
             if (MaxPreLoadingDataSize > NumUserPages)
             {
                 var valStr = "Max Pre Loading Data Size('" + string.Format("{0:X}", MaxPreLoadingDataSize) + "') can not exceed the User Area Size('" + string.Format("{0:X}", NumUserPages) + "')";
-                errors.Add(new DNS.DriverValidationError(ValidationErrorCodes.GenericAlgoSpecificValidationError, valStr));
+                errors.Add(new Driver.DriverValidationError(ValidationErrorCodes.GenericAlgoSpecificValidationError, valStr));
                 retVal = true;
             }
             else if ((MaxPreLoadingDataSize != NumUserPages) && (MaxPreLoadingDataSize > 0))
@@ -358,7 +358,7 @@ namespace Emmc500
                 if ((dataInBytes1 / PageSize) == MaxPreLoadingDataSize)
                 {
                     var dataStr = "Info: The data added in the 'User Data Area' reached exact the limit of the eMMC device 'Max PreLoading Data Size' of: 0x" + string.Format("{0:X}", PageSize * MaxPreLoadingDataSize) + ".";
-                    errors.Add(new DNS.DriverValidationError(ValidationErrorCodes.Success, dataStr));
+                    errors.Add(new Driver.DriverValidationError(ValidationErrorCodes.Success, dataStr));
                 }
                 
                 // Over the limit, the warning is added on every run, but validation fails only
@@ -371,12 +371,12 @@ namespace Emmc500
                     if (dataInBytes1 != sumForAllDataInBytes)
                     {
                         var dataStr = "Note: The data added in the 'User Data Area' (size from file(s): 0x" + string.Format("{0:X}", sumForAllDataInBytes) + ", optimized data size: 0x" + string.Format("{0:X}", dataInBytes1) + ") will exceed the eMMC device 'Max PreLoading Data Size' of: 0x" + string.Format("{0:X}", PageSize * MaxPreLoadingDataSize) + ". Not recommended - Chip will enter TLC mode.";
-                        errors.Add(new DNS.DriverValidationError(ValidationErrorCodes.GenericAlgoSpecificValidationError, dataStr));
+                        errors.Add(new Driver.DriverValidationError(ValidationErrorCodes.GenericAlgoSpecificValidationError, dataStr));
                     }
                     else
                     {
                         var dataStr = "Note: The data added in the 'User Data Area' (size: 0x" + string.Format("{0:X}", dataInBytes1) + ") will exceed the eMMC device 'Max PreLoading Data Size' of: 0x" + string.Format("{0:X}", PageSize * MaxPreLoadingDataSize) + ". Not recommended - Chip will enter TLC mode.";
-                        errors.Add(new DNS.DriverValidationError(ValidationErrorCodes.GenericAlgoSpecificValidationError, dataStr));
+                        errors.Add(new Driver.DriverValidationError(ValidationErrorCodes.GenericAlgoSpecificValidationError, dataStr));
                     }
 
                     if (TlcStatusCheck)
