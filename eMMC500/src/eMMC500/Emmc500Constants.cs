@@ -19,16 +19,16 @@ namespace Emmc500
     /// <summary>eCSD byte indexes of the 5.00 product state awareness fields.</summary>
     public static class Emmc500Constants
     {
-        public const int Byte17398Ecsd17 = 17;
-        public const int Byte18398Ecsd18 = 18;
-        public const int Byte19398Ecsd19 = 19;
-        public const int Byte20398Ecsd20 = 20;
-        public const int Byte21398Ecsd21 = 21;
-        public const int Byte22398Ecsd22 = 22;
-        public const int Byte23398Ecsd23 = 23;
-        public const int Byte24398Ecsd24 = 24;
-        public const int Byte25398Ecsd25 = 25;
-        public const int Byte133398Ecsd133 = 133;
+        public const int ProductStateAwarenessEnablement = 17;
+        public const int MaxPreLoadingDataSize0 = 18;
+        public const int MaxPreLoadingDataSize1 = 19;
+        public const int MaxPreLoadingDataSize2 = 20;
+        public const int MaxPreLoadingDataSize3 = 21;
+        public const int PreLoadingDataSize0 = 22;
+        public const int PreLoadingDataSize1 = 23;
+        public const int PreLoadingDataSize2 = 24;
+        public const int PreLoadingDataSize3 = 25;
+        public const int ProductStateAwareness = 133;
     }
 
     /// <summary>The codes of driver validation entries.</summary>

@@ -171,20 +171,20 @@ namespace Emmc500
                         byteBuffer[2], byteBuffer[1], byteBuffer[0]);
 
                     // Check device PSA capability - here only auto mode is supported
-                    if (PsaModeFlag == PsaMode.PsaModeAutomatic && (_emmcEcsd.EcsdData[Emmc500Constants.Byte17398Ecsd17] &
+                    if (PsaModeFlag == PsaMode.PsaModeAutomatic && (_emmcEcsd.EcsdData[Emmc500Constants.ProductStateAwarenessEnablement] &
                                                                     Ecsd17AutomaticUserModeSupportedMask) != 0x02)
                     {
                         throw new ViperException(ErrorCodes.BadParameter, string.Format(
                             "DUT{0} - eCSD[17] - PSA (R/W/E & R) - Device does not support selelected 'Automatic Mode' - from eMMC: eCSD[17]:{1}",
-                            _parms.DutId, _emmcEcsd.EcsdData[Emmc500Constants.Byte17398Ecsd17]));
+                            _parms.DutId, _emmcEcsd.EcsdData[Emmc500Constants.ProductStateAwarenessEnablement]));
                     }
 
                     // When PSA data is written to the device, the device shall not be busy or in a program mode - verify that
-                    if (_emmcEcsd.EcsdData[Emmc500Constants.Byte133398Ecsd133] != 0)
+                    if (_emmcEcsd.EcsdData[Emmc500Constants.ProductStateAwareness] != 0)
                     {
                         throw new ViperException(ErrorCodes.BadParameter, string.Format(
                             "DUT{0} - eCSD[133] - PSA (R/W/E) - Device is not in 'NORMAL(Field)' state to begin PSA setup - state eCSD[133]:{1} ",
-                            _parms.DutId, _emmcEcsd.EcsdData[Emmc500Constants.Byte133398Ecsd133]));
+                            _parms.DutId, _emmcEcsd.EcsdData[Emmc500Constants.ProductStateAwareness]));
                     }
 
                     Logger.Info("DUT{0}: CMD6: Enable PSA - eCSD[17] - Bit 4", _parms.DutId);
@@ -222,7 +222,7 @@ namespace Emmc500
                         // This uses the CMD6 argument layout: access mode 0x03 (write byte) in
                         // bits 25:24, register index in bits 23:16 and value in bits 15:8. Each
                         // pass writes one byte of the size, at index 22 through 25 in turn.
-                        cmdArg = 0x03000000u | ((uint)(Emmc500Constants.Byte22398Ecsd22 + loopIndex) << 16) | ((uint)byteBuffer[loopIndex] << 8);
+                        cmdArg = 0x03000000u | ((uint)(Emmc500Constants.PreLoadingDataSize0 + loopIndex) << 16) | ((uint)byteBuffer[loopIndex] << 8);
                         _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArg, SdResponseType.R1b, false);
                         if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                         {
@@ -251,41 +251,41 @@ namespace Emmc500
                     ReadExtCsd();
                     // Each check throws IncorrectState on the first mismatch, so PsaModeFlags is
                     // only set to 0x03 when everything read back matches.
-                    if ((_emmcEcsd.EcsdTempData[Emmc500Constants.Byte17398Ecsd17] & 0x10)
+                    if ((_emmcEcsd.EcsdTempData[Emmc500Constants.ProductStateAwarenessEnablement] & 0x10)
                         != 0x10)
                     {
                         throw new ViperException(ErrorCodes.IncorrectState,
                             string.Format("eCSD[17] - Bit4: PSA enable bit is not set - from eMMC {0}",
-                                _emmcEcsd.EcsdTempData[Emmc500Constants.Byte17398Ecsd17]));
+                                _emmcEcsd.EcsdTempData[Emmc500Constants.ProductStateAwarenessEnablement]));
                     }
-                    if ((_emmcEcsd.EcsdTempData[Emmc500Constants.Byte17398Ecsd17] & 0x20)
+                    if ((_emmcEcsd.EcsdTempData[Emmc500Constants.ProductStateAwarenessEnablement] & 0x20)
                         != 0x20)
                     {
                         throw new ViperException(ErrorCodes.IncorrectState,
                             string.Format("eCSD[17] - Bit5: PSA mode bit is not set to '1' - from eMMC {0}",
-                                _emmcEcsd.EcsdTempData[Emmc500Constants.Byte17398Ecsd17]));
+                                _emmcEcsd.EcsdTempData[Emmc500Constants.ProductStateAwarenessEnablement]));
                     }
-                    if (_emmcEcsd.EcsdTempData[Emmc500Constants.Byte133398Ecsd133] != 0x03)
+                    if (_emmcEcsd.EcsdTempData[Emmc500Constants.ProductStateAwareness] != 0x03)
                     {
                         throw new ViperException(ErrorCodes.IncorrectState,
                             string.Format("eCSD[133]: PSA status is not set to '0x03' - from eMMC {0}",
-                                _emmcEcsd.EcsdTempData[Emmc500Constants.Byte133398Ecsd133]));
+                                _emmcEcsd.EcsdTempData[Emmc500Constants.ProductStateAwareness]));
                     }
                     // Compares the size byte by byte, in the same little-endian order in which it
                     // was written.
                     for (byte index = 0; index < 4; index++)
                     {
-                        if (_emmcEcsd.EcsdTempData[Emmc500Constants.Byte22398Ecsd22 + index] !=
+                        if (_emmcEcsd.EcsdTempData[Emmc500Constants.PreLoadingDataSize0 + index] !=
                             byteBuffer[index])
                         {
                             throw new ViperException(ErrorCodes.IncorrectState,
                                 string.Format(
                                     "eCSD[25-22]: PRE_LOADING_DATA_SIZE error (R/W/E) Expected:{0}-{1}-{2}-{3} - from eMMC {4}-{5}-{6}-{7} - from eMMC {0}",
                                     byteBuffer[3], byteBuffer[2], byteBuffer[1], byteBuffer[0],
-                                    _emmcEcsd.EcsdTempData[Emmc500Constants.Byte25398Ecsd25],
-                                    _emmcEcsd.EcsdTempData[Emmc500Constants.Byte24398Ecsd24],
-                                    _emmcEcsd.EcsdTempData[Emmc500Constants.Byte23398Ecsd23],
-                                    _emmcEcsd.EcsdTempData[Emmc500Constants.Byte22398Ecsd22]));
+                                    _emmcEcsd.EcsdTempData[Emmc500Constants.PreLoadingDataSize3],
+                                    _emmcEcsd.EcsdTempData[Emmc500Constants.PreLoadingDataSize2],
+                                    _emmcEcsd.EcsdTempData[Emmc500Constants.PreLoadingDataSize1],
+                                    _emmcEcsd.EcsdTempData[Emmc500Constants.PreLoadingDataSize0]));
                         }
                     }
 
@@ -301,15 +301,15 @@ namespace Emmc500
                     {
                         Logger.Info(
                             "   DUT{0} - Read PSA setting from Master: eCSD[17]=0x{1:X} - eCSD[133]=0x{2:X} ",
-                            _parms.DutId, _emmcEcsd.EcsdData[Emmc500Constants.Byte17398Ecsd17],
-                            _emmcEcsd.EcsdData[Emmc500Constants.Byte133398Ecsd133]);
+                            _parms.DutId, _emmcEcsd.EcsdData[Emmc500Constants.ProductStateAwarenessEnablement],
+                            _emmcEcsd.EcsdData[Emmc500Constants.ProductStateAwareness]);
 
                         Enabled = false;
                         PsaEnablementFlag = PsaEnablement.PsaEnableOff;
                         PsaModeFlag = PsaMode.PsaModeAutomatic;
 
                         //If device is already programmed: Check the bits
-                        if (_emmcEcsd.EcsdData[Emmc500Constants.Byte133398Ecsd133] == 0x03)
+                        if (_emmcEcsd.EcsdData[Emmc500Constants.ProductStateAwareness] == 0x03)
                         {
                             Logger.Info("   DUT{0} - PSA Automatic Mode enabled ", _parms.DutId);
                             Enabled = true;
@@ -489,18 +489,18 @@ namespace Emmc500
                 throw new ViperException(ErrorCodes.DutTimeout, string.Format("DUT{0}: CMD8 - Read eCSD - Time out error.", _parms.DutId));
             }
 
-            Logger.Info("DUT{0} - [17] Product State Awareness En.:      0x{1:X}", _parms.DutId, _emmcEcsd.EcsdTempData[Emmc500Constants.Byte17398Ecsd17]);
+            Logger.Info("DUT{0} - [17] Product State Awareness En.:      0x{1:X}", _parms.DutId, _emmcEcsd.EcsdTempData[Emmc500Constants.ProductStateAwarenessEnablement]);
             Logger.Info("DUT{0} - [21-18] Max Pre Loading Data Size:     0x{1:X}-{2:X}-{3:X}-{4:X}", _parms.DutId,
-                _emmcEcsd.EcsdTempData[Emmc500Constants.Byte21398Ecsd21],
-                _emmcEcsd.EcsdTempData[Emmc500Constants.Byte20398Ecsd20],
-                _emmcEcsd.EcsdTempData[Emmc500Constants.Byte19398Ecsd19],
-                _emmcEcsd.EcsdTempData[Emmc500Constants.Byte18398Ecsd18]);
+                _emmcEcsd.EcsdTempData[Emmc500Constants.MaxPreLoadingDataSize3],
+                _emmcEcsd.EcsdTempData[Emmc500Constants.MaxPreLoadingDataSize2],
+                _emmcEcsd.EcsdTempData[Emmc500Constants.MaxPreLoadingDataSize1],
+                _emmcEcsd.EcsdTempData[Emmc500Constants.MaxPreLoadingDataSize0]);
             Logger.Info("DUT{0} - [25-22] Pre Loading Data Size:         0x{1:X}-{2:X}-{3:X}-{4:X}", _parms.DutId,
-                _emmcEcsd.EcsdTempData[Emmc500Constants.Byte25398Ecsd25],
-                _emmcEcsd.EcsdTempData[Emmc500Constants.Byte24398Ecsd24],
-                _emmcEcsd.EcsdTempData[Emmc500Constants.Byte23398Ecsd23],
-                _emmcEcsd.EcsdTempData[Emmc500Constants.Byte22398Ecsd22]);
-            Logger.Info("DUT{0} - [133] Production State Awareness       0x{1:X}", _parms.DutId, _emmcEcsd.EcsdTempData[Emmc500Constants.Byte133398Ecsd133]);
+                _emmcEcsd.EcsdTempData[Emmc500Constants.PreLoadingDataSize3],
+                _emmcEcsd.EcsdTempData[Emmc500Constants.PreLoadingDataSize2],
+                _emmcEcsd.EcsdTempData[Emmc500Constants.PreLoadingDataSize1],
+                _emmcEcsd.EcsdTempData[Emmc500Constants.PreLoadingDataSize0]);
+            Logger.Info("DUT{0} - [133] Production State Awareness       0x{1:X}", _parms.DutId, _emmcEcsd.EcsdTempData[Emmc500Constants.ProductStateAwareness]);
         }
     }
 }
