@@ -314,7 +314,7 @@ namespace Emmc500
 
       if (EmmcVersion != eMMCVersionType.eMMC500)
       {
-        errors.Add(new DriverValidationError(111, "This Algo supports only version eMMC 5.00 "));
+        errors.Add(new DriverValidationError(DriverValidationErrorType.InvalidVersionSetting, "This Algo supports only version eMMC 5.00 "));
         errorOccured = true;
       }
 

@@ -371,9 +371,9 @@ namespace Emmc500
       bool validationFailed = OverallValidate(ref errors);
       if (EmmcVersion != eMMCVersionType.eMMC500)
       {
-        // Any other eMMC version is rejected with error code 111. The remaining checks still run,
-        // so all errors are collected in one pass.
-        errors.Add(new DriverValidationError(111, "This Algo supports only version eMMC 5.00 "));
+        // Any other eMMC version is rejected as an invalid version setting. The remaining checks
+        // still run, so all errors are collected in one pass.
+        errors.Add(new DriverValidationError(DriverValidationErrorType.InvalidVersionSetting, "This Algo supports only version eMMC 5.00 "));
         validationFailed = true;
       }
 

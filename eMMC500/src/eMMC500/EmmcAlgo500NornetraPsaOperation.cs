@@ -376,7 +376,7 @@ namespace Emmc500
                 {
                     // The informational entry still sets foundError, so a caller that checks the
                     // return value treats it like an error.
-                    errors.Add(new DriverValidationError(0,
+                    errors.Add(new DriverValidationError(DriverValidationErrorType.Reserved,
                         "FYI: eCSD[17] - Bit4 feature is enabled, but "
                                 + "'eCSD[17] - Product State Awareness Enablement' operation is not enabled."));
                     foundError = true;

@@ -300,7 +300,7 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 		// which is not intended.  
 		if (EmmcVersion != eMMCVersionType.eMMC500)
 		{
-			errors.Add(new DriverValidationError(111, $"This Algo supports only version eMMC 5.00 "));
+			errors.Add(new DriverValidationError(DriverValidationErrorType.InvalidVersionSetting, $"This Algo supports only version eMMC 5.00 "));
 			isError = true;
 		}
 
@@ -449,7 +449,7 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 				if (result.Length != 0 && result[0] != 0)
 				{
 					string error = "Error while placing data insite Pre-Region Operation";
-					errors.Add(new DriverValidationError(1000017, error));
+					errors.Add(new DriverValidationError(DriverValidationErrorType.ImageData, error));
 					isError = true;
 				}
 			}
@@ -473,7 +473,7 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 		if (parameters.MaxPreLoadSize > parameters.NumUserPages)
 		{
 			var error = string.Format("Max Pre Loading Data Size('{0:X}') can not exceed the User Area Size('{1:X}')", parameters.MaxPreLoadSize, NumUserPages);
-			errors.Add(new DriverValidationError(1000018, error));
+			errors.Add(new DriverValidationError(DriverValidationErrorType.SettingParameter, error));
 			isError = true;
 		}
 		else if (parameters.MaxPreLoadSize != parameters.NumUserPages && parameters.MaxPreLoadSize > 0)
@@ -486,10 +486,10 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 				// ########################################################################################
 				// Info Sub-Event: Inform user, dataSize for UDA has equaled Limit for UDA Max PreLoaded Data,
 				var error = string.Format("Info: The data added in the 'User Data Area' reached exact the limit of the eMMC device 'Max PreLoading Data Size' of: 0x{0:X}.", PageSize * parameters.MaxPreLoadSize);
-				// Code 0 marks an informational entry rather than a failure.
-				errors.Add(new DriverValidationError(0, error));
+				// Reserved marks an informational entry rather than a failure.
+				errors.Add(new DriverValidationError(DriverValidationErrorType.Reserved, error));
 			}
-			// Exceeding the limit adds an error entry with code 1000018 but does not set isError,
+			// Exceeding the limit adds a SettingParameter entry but does not set isError,
 			// so the method only returns true when the limit itself is larger than the User Area.
 			if (allDatSize / parameters.PageSize > parameters.MaxPreLoadSize)
 			{
@@ -500,13 +500,13 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 				{
 					var error = string.Format("Note: The data added in the 'User Data Area' (size from file(s): 0x{0:X}, optimized data size: 0x{1:X})" +
 						" will exceed the eMMC device 'Max PreLoading Data Size' of: 0x{2:X}.", allFileSize, allDatSize, parameters.PageSize * parameters.MaxPreLoadSize);
-					errors.Add(new DriverValidationError(1000018, error));
+					errors.Add(new DriverValidationError(DriverValidationErrorType.SettingParameter, error));
 				}
 				else
 				{
 					var error = string.Format("Note: The data added in the 'User Data Area' (size: 0x{0:X}) will exceed the eMMC device 'Max PreLoading Data Size' of: " +
 						"0x{1:X}.", allDatSize, parameters.PageSize * parameters.MaxPreLoadSize);
-					errors.Add(new DriverValidationError(1000018, error));
+					errors.Add(new DriverValidationError(DriverValidationErrorType.SettingParameter, error));
 				}
 			}
 		}

@@ -429,19 +429,19 @@ namespace Emmc500
                 // size and JobProcessEnum equal to 0.
                 if (_enforcePsa && _psaDatasize != 0 && Convert.ToInt32(((BasicSdDriver)_parms.BaseAlgoRef).JobProcessEnum) == 0)
                 {
-                    errors.Add(new DriverValidationError(0, "INFO: eCSD[17] - This device requires Product State Awareness to be enabled."));
+                    errors.Add(new DriverValidationError(DriverValidationErrorType.Reserved, "INFO: eCSD[17] - This device requires Product State Awareness to be enabled."));
                 }
                 // The operation is off but flags are still set. These are reported as FYI entries,
                 // yet rv still becomes true.
                 if (PsaEnablementFlag == PsaEnablement.PsaEnableOn)
                 {
-                    errors.Add(new DriverValidationError(0, "FYI: eCSD[17] - Bit4 feature is enabled, but 'eCSD[17] - Product State Awareness Enablement' operation is not enabled."));
+                    errors.Add(new DriverValidationError(DriverValidationErrorType.Reserved, "FYI: eCSD[17] - Bit4 feature is enabled, but 'eCSD[17] - Product State Awareness Enablement' operation is not enabled."));
                     rv = true;
                 }
 
                 if (PsaModeFlag == PsaMode.PsaModeAutomatic)
                 {
-                    errors.Add(new DriverValidationError(0, "FYI: eCSD[17] - Bit5 feature is enabled, but 'eCSD[17] - Product State Awareness Enablement' operation is not enabled."));
+                    errors.Add(new DriverValidationError(DriverValidationErrorType.Reserved, "FYI: eCSD[17] - Bit5 feature is enabled, but 'eCSD[17] - Product State Awareness Enablement' operation is not enabled."));
                     rv = true;
                 }
             }

@@ -409,12 +409,12 @@ namespace Emmc500
                 // false, so it does not fail validation by itself.
                 if (_enforcePsa && _psaDatasize != 0 && Convert.ToInt32(((BasicSdDriver)_parms.BaseAlgoRef).JobProcessEnum) == 0)
                 {
-                    errors.Add(new DriverValidationError(0, "INFO: eCSD[17] - This device requires Product State Awareness to be enabled."));
+                    errors.Add(new DriverValidationError(DriverValidationErrorType.Reserved, "INFO: eCSD[17] - This device requires Product State Awareness to be enabled."));
                 }
 
                 if (PsaEnablementFlag == PsaEnablement.PsaEnableOn)
                 {
-                    errors.Add(new DriverValidationError(0, "FYI: eCSD[17] - Bit4 feature is enabled, but 'eCSD[17] - Product State Awareness Enablement' operation is not enabled."));
+                    errors.Add(new DriverValidationError(DriverValidationErrorType.Reserved, "FYI: eCSD[17] - Bit4 feature is enabled, but 'eCSD[17] - Product State Awareness Enablement' operation is not enabled."));
                     // An enabled PSA bit with the operation disabled is reported and makes
                     // validation return true.
                     result = true;
@@ -427,7 +427,7 @@ namespace Emmc500
                 {
                     // Enforced PSA with a nonzero size conflicts with the job process value 0x10,
                     // and is reported as an error.
-                    errors.Add(new DriverValidationError(0, "Process Error: We can not ignore eCSD programming - PSA is enabled"));
+                    errors.Add(new DriverValidationError(DriverValidationErrorType.Reserved, "Process Error: We can not ignore eCSD programming - PSA is enabled"));
                     result = true;
                 }
 
@@ -435,7 +435,7 @@ namespace Emmc500
                 {
                     errors.Add(
                         new DriverValidationError(
-                            17,
+                            DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection,
                             "ERROR: eCSD[17] PSA operation is enabled, but eCSD[17] - Bit 4 is not enabled. Enable eCSD[17] - Bit 4: PSE enable (E/R/W)."));
                     result = true;
                 }
@@ -445,7 +445,7 @@ namespace Emmc500
                 if (_psaDatasize == 0)
                 {
                     string tstr = string.Format("ERROR: eCSD[22-18] PSA error - no data has been added. ");
-                    errors.Add(new DriverValidationError(17, tstr));
+                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection, tstr));
                     result = true;
                 }
 
@@ -457,7 +457,7 @@ namespace Emmc500
                         "ERROR: eCSD[22-18] PSA error - too much data has been added. Actual Image data (0x{0:X} sectors) is greater than the MAX_PRE_LOADING_DATA_SIZE (0x{1:X} sectors) ",
                         _psaDatasize,
                         _parms.MaxPreLoadSize);
-                    errors.Add(new DriverValidationError(17, tstr));
+                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection, tstr));
                     result = true;
                 }
             }

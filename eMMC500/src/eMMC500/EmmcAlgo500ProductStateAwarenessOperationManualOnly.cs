@@ -334,13 +334,13 @@ namespace Emmc500
                     // a note, and validation still passes.
                     if ((_psaDatasize != 0) && (Convert.ToInt32(((Sd.BasicSdDriver)_parms.BaseAlgoRef).JobProcessEnum) == 0))
                     {
-                        errors.Add(new DriverValidationError(0, "INFO: eCSD[17] - This device requires Product State Awareness to be enabled."));
+                        errors.Add(new DriverValidationError(DriverValidationErrorType.Reserved, "INFO: eCSD[17] - This device requires Product State Awareness to be enabled."));
                     }
                 }
 
                 if (PsaEnablementFlag == PsaEnablement.PsaEnableOn)
                 {
-                    errors.Add(new DriverValidationError(0, "FYI: eCSD[17] - Bit4 feature is enabled, but 'eCSD[17] - Product State Awareness Enablement' operation is not enabled."));
+                    errors.Add(new DriverValidationError(DriverValidationErrorType.Reserved, "FYI: eCSD[17] - Bit4 feature is enabled, but 'eCSD[17] - Product State Awareness Enablement' operation is not enabled."));
                     error = true;
                 }
             }
@@ -351,7 +351,7 @@ namespace Emmc500
                     // Exitst if we are ignoring the 'eCSD[17] Generate only' operation
                     if ((_psaDatasize != 0) && (Convert.ToInt32(_parms.BaseAlgoRef.EcsdJobOperation) == 16))
                     {
-                        errors.Add(new DriverValidationError(0, "Process Error: We can not ignore eCSD programming - PSA is enabled"));
+                        errors.Add(new DriverValidationError(DriverValidationErrorType.Reserved, "Process Error: We can not ignore eCSD programming - PSA is enabled"));
                         error = true;
                     }
                 }
@@ -359,7 +359,7 @@ namespace Emmc500
                 // Check if the 'Enable' Bit4: is not enabled
                 if (PsaEnablementFlag == PsaEnablement.PsaEnableOff)
                 {
-                    errors.Add(new DriverValidationError(17, "ERROR: eCSD[17] PSA operation is enabled, but eCSD[17] - Bit 4 is not enabled. Enable eCSD[17] - Bit 4: PSE enable (E/R/W)."));
+                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection, "ERROR: eCSD[17] PSA operation is enabled, but eCSD[17] - Bit 4 is not enabled. Enable eCSD[17] - Bit 4: PSE enable (E/R/W)."));
                     error = true;
                 }
 
@@ -368,7 +368,7 @@ namespace Emmc500
                 {
                     string errMsg = $"ERROR: eCSD[22-18] PSA error - no data has been added. ";
 
-                    errors.Add(new DriverValidationError(17, errMsg));
+                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection, errMsg));
                     error = true;
                 }
 
@@ -377,7 +377,7 @@ namespace Emmc500
                 {
                     string errMsg = $"ERROR: eCSD[22-18] PSA error - too much data has been added. Actual Image data (0x{_psaDatasize:X} sectors) is " +
                         $"greater than the MAX_PRE_LOADING_DATA_SIZE (0x{_parms.MaxPreLoadSize:X} sectors) ";
-                    errors.Add(new DriverValidationError(17, errMsg));
+                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection, errMsg));
                     error = true;
                 }
             }

@@ -340,7 +340,7 @@ namespace Emmc500
             {
                 if (PsaEnablementFlag == PsaEnablement.PsaEnableOn)
                 {
-                    errors.Add(new DriverValidationError(0, "FYI: eCSD[17] - Bit4 feature is enabled, but 'eCSD[17] - Product State Awareness Enablement' operation is not enabled."));
+                    errors.Add(new DriverValidationError(DriverValidationErrorType.Reserved, "FYI: eCSD[17] - Bit4 feature is enabled, but 'eCSD[17] - Product State Awareness Enablement' operation is not enabled."));
                     algoCheck = true;
                 }
             }
@@ -348,7 +348,7 @@ namespace Emmc500
             {
                 if (PsaEnablementFlag == PsaEnablement.PsaEnableOff)
                 {
-                    errors.Add(new DriverValidationError(17,
+                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection,
                         "ERROR: eCSD[17] PSA operation is enabled, but eCSD[17] - Bit 4 is not enabled. Enable eCSD[17] - Bit 4: PSE enable (E/R/W)."));
                     algoCheck = true;
                 }
@@ -360,7 +360,7 @@ namespace Emmc500
                     string compareErrrorString = string.Format(
                         "ERROR: eCSD[22-18] PSA error - too much data has been added. Actual Image data (0x{0:X} sectors) is greater than the MAX_PRE_LOADING_DATA_SIZE (0x{1:X} sectors) ",
                         _psaDatasize, _parms.MaxPreLoadSize);
-                    errors.Add(new DriverValidationError(17, compareErrrorString));
+                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection, compareErrrorString));
                     algoCheck = true;
                 }
             }

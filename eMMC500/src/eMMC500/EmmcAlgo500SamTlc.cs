@@ -228,7 +228,7 @@ namespace Emmc500
 
             if (EmmcVersion != eMMCVersionType.eMMC500)
             {
-                errors.Add(new DriverValidationError(111,
+                errors.Add(new DriverValidationError(DriverValidationErrorType.InvalidVersionSetting,
                     "This Algo supports only version eMMC 5.00 "));
                 // True here marks a failure. Validation still continues so that the later errors
                 // are reported too.

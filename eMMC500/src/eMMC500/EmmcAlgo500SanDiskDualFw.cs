@@ -237,7 +237,7 @@ public class EmmcAlgo500SanDiskDualFw : EmmcAlgo500
 
         if (EmmcVersion != eMMCVersionType.eMMC500)
         {
-            errors.Add(new DriverValidationError(0x6f,
+            errors.Add(new DriverValidationError(DriverValidationErrorType.InvalidVersionSetting,
                                                  "This Algo supports only version eMMC 5.00 "));
             foundErrors = true;
         }

@@ -407,7 +407,7 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
         if (EmmcVersion != eMMC.eMMCVersionType.eMMC500)
         {
             // This driver accepts only the eMMC 5.00 setting.
-            errors.Add(new Driver.DriverValidationError(0x6F, "This Algo supports only version eMMC 5.00 "));
+            errors.Add(new Driver.DriverValidationError(Driver.DriverValidationErrorType.InvalidVersionSetting, "This Algo supports only version eMMC 5.00 "));
             hasErrors = true;
         }
 
@@ -538,7 +538,7 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
                     if (par[0] != 0x00)
                     {
                         string message = $"Error while placing data insite Pre-Region Operation";
-                        errors.Add(new Driver.DriverValidationError(0x000F4251, message));
+                        errors.Add(new Driver.DriverValidationError(Driver.DriverValidationErrorType.ImageData, message));
                         foundError = true;
                     }
                 }
@@ -566,7 +566,7 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
         {
             string message =
                 $"Max Pre Loading Data Size('{parameters.MaxPreLoadSize:X}') can not exceed the User Area Size('{NumUserPages:X}')";
-            errors.Add(new Driver.DriverValidationError(0x000F4252, message));
+            errors.Add(new Driver.DriverValidationError(Driver.DriverValidationErrorType.SettingParameter, message));
             foundError = true;
         }
         else if (parameters.MaxPreLoadSize != parameters.NumUserPages && parameters.MaxPreLoadSize > 0)
@@ -577,7 +577,7 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
             {
                 string message = $"Info: The data added in the 'User Data Area' reached exact the limit " +
                     $"of the eMMC device 'Max PreLoading Data Size' of: 0x{(PageSize * parameters.MaxPreLoadSize):X}.";
-                errors.Add(new Driver.DriverValidationError(0x00000000, message));
+                errors.Add(new Driver.DriverValidationError(Driver.DriverValidationErrorType.Reserved, message));
             }
 
             // Exceeding the limit adds a note. When optimized data is smaller than the file data,
@@ -589,13 +589,13 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
                     string message = $"Note: The data added in the 'User Data Area' (size from file(s): 0x{allFileSize:X}, " +
                         $"optimized data size: 0x{allDatSize:X}) will exceed " +
                         $"the eMMC device 'Max PreLoading Data Size' of: 0x{(parameters.PageSize * parameters.MaxPreLoadSize):X}.";
-                    errors.Add(new Driver.DriverValidationError(0x000F4252, message));
+                    errors.Add(new Driver.DriverValidationError(Driver.DriverValidationErrorType.SettingParameter, message));
                 }
                 else
                 {
                     string message = $"Note: The data added in the 'User Data Area' (size: 0x{allDatSize:X}) will exceed " +
                         $"the eMMC device 'Max PreLoading Data Size' of: 0x{(parameters.PageSize * parameters.MaxPreLoadSize):X}.";
-                    errors.Add(new Driver.DriverValidationError(0x000F4252, message));
+                    errors.Add(new Driver.DriverValidationError(Driver.DriverValidationErrorType.SettingParameter, message));
                 }
             }
         }
