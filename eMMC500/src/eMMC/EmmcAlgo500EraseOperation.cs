@@ -389,7 +389,7 @@ namespace eMMC
                 // groups of 1024 sectors. The first chunk covers groups 0..8191.
                 uint endLba =  0x007fffff;  // 8388607
                 uint arg;
-                uint divider_4MB = 1024;  // sectors per 4MB
+                uint sectorsPerGroup = 1024;  // sectors per erase group
 
 
                 while (startLba < (_usableUserPages - 1))
@@ -401,10 +401,10 @@ namespace eMMC
                     Console.Write(".");
 
                     // Step 1: CMD35 - erase group start - start sector 0x00000000
-                    _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, startLba / divider_4MB, SdResponseType.R1, false);
+                    _api.SendCommand(EmmcCommand.Cmd35EraseGroupStart, startLba / sectorsPerGroup, SdResponseType.R1, false);
                     
                     // Step 2: CMD36 - erase group end - end sector
-                    _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, (endLba+1) / divider_4MB - 1, SdResponseType.R1, false);
+                    _api.SendCommand(EmmcCommand.Cmd36EraseGroupEnd, (endLba+1) / sectorsPerGroup - 1, SdResponseType.R1, false);
                     
                     // Step 3: CMD38 - erase group - arg = 0x00000000
                     arg = 0x00000000;
@@ -498,10 +498,10 @@ namespace eMMC
                 Logger.Info("DUT{0} - eCSD[133] - PSA (R/W/E) - Device is not in 'NORMAL(Field)' state - will reset device - current state eCSD[133]:{1} ", parms.DutId, _EmmcEcsd.EcsdData[133]);
 
                 //          CMD6 - swith function - to 'Field'
-                uint swch_arg = 0x03850000;
+                uint cmdArg = 0x03850000;
 
                 Logger.Info("DUT{0}: CMD6: Set PSA Mode to Normal - eCSD[133] = 0x00", parms.DutId);
-                _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, swch_arg, SdResponseType.R1b, false);
+                _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArg, SdResponseType.R1b, false);
                 // Busy is awaited before CMD13. Otherwise the status could be read while the
                 // switch is still in progress.
                 if (_api.WaitForCardNotBusy(parms.BusyTimeoutMs))

@@ -128,22 +128,22 @@ namespace eMMC
             // The low byte of the erase method picks the command and the upper 24 bits are the
             // step size in erase groups; for example 0x00000102 means trim in steps of 0x100, and
             // an upper part of zero erases each partition in one command.
-            uint t = ((uint)EraseMethod & (uint)0xFF);
-            uint s = ((uint)EraseMethod & (uint)0xFFFFFF00);
+            uint method = (uint)EraseMethod & 0xFF;
+            uint step = (uint)EraseMethod & 0xFFFFFF00;
 
-            switch (t)
+            switch (method)
             {
                 case 1:
-                    DoErase(ERASE, s);
+                    DoErase(ERASE, step);
                     break;
                 case 2:
-                    DoErase(TRIM, s);
+                    DoErase(TRIM, step);
                     break;
                 case 3:
-                    DoErase(DISCARD, s);
+                    DoErase(DISCARD, step);
                     break;
                 case 4:
-                    DoErase(SECURE, s);
+                    DoErase(SECURE, step);
                     break;
 
                 case 5:
@@ -153,15 +153,15 @@ namespace eMMC
                 // Methods 6, 7 and 8 send the same erase, trim or discard argument as 1, 2 and 3,
                 // then run a sanitize after every range.
                 case 7:
-                    DoErase(0x01, s, SANITIZE);
+                    DoErase(TRIM, step, SANITIZE);
                     break;
 
                 case 6:
-                    DoErase(0x0, s, SANITIZE);
+                    DoErase(ERASE, step, SANITIZE);
                     break;
 
                 case 8:
-                    DoErase(0x03, s, SANITIZE);
+                    DoErase(DISCARD, step, SANITIZE);
                     break;
 
                 // Any other low-byte value, including zero, erases nothing but still logs
@@ -387,9 +387,9 @@ namespace eMMC
         {
             //Set access bits field ("Write bits")
             //              Index to high density ERASE_GROUP_DEF field
-            uint endMod = 0x01AF0100;
+            uint cmdArg = 0x01AF0100;
 
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, endMod);
+            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArg);
             if (_api.WaitForCardNotBusy(parms.BusyTimeoutMs))
                 throw new Viper(ErrorCodes.TimeoutError, $"DUT{parms.DutId}: CMD6 - Set High-density earse group definition - Time out error.");
 
@@ -417,7 +417,7 @@ namespace eMMC
         /// </summary>
         void ResetPsaCmd56()
         {
-            var emmcEmisc = new byte[512];
+            var passwordBlock = new byte[512];
             _api.ClockSpeed = SdClock.Slow;
             var response = _api.SendCommand(EmmcCommand.Cmd56GenCmd, 0x0, SdPhy.SdResponseType.R1);
             if (response.Status != SdPhy.SdResponseStatus.Success)
@@ -426,12 +426,12 @@ namespace eMMC
             }
 
             /// Send Password (placeholder)
-            emmcEmisc[0] = 0x19;
-            emmcEmisc[4] = 0x00;
-            emmcEmisc[5] = 0x00;
-            emmcEmisc[6] = 0x00;
-            emmcEmisc[7] = 0x00;
-            _api.WriteDataFifo(emmcEmisc);
+            passwordBlock[0] = 0x19;
+            passwordBlock[4] = 0x00;
+            passwordBlock[5] = 0x00;
+            passwordBlock[6] = 0x00;
+            passwordBlock[7] = 0x00;
+            _api.WriteDataFifo(passwordBlock);
 
             // This tests the earlier CMD56 response again, because the data write returns no
             // status to check.
@@ -463,9 +463,9 @@ namespace eMMC
         void ResetPsaToNormal()
         {
             Logger.Info($"DUT{parms.DutId} - eCSD[133] - PSA (R/W/E) - Device is not in 'NORMAL(Field)' state - will reset device - current state eCSD[133]:{_EmmcEcsd.EcsdData[133]} ");
-            uint endMod = 0x03850000;  // Return to normal power mode eCSD[133] = 0x00
+            uint cmdArg = 0x03850000;  // Return to normal power mode eCSD[133] = 0x00
             Logger.Info($"DUT{parms.DutId}: CMD6: Set PSA Mode to Normal - eCSD[133] = 0x00");
-            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, endMod);
+            _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArg);
             if (_api.WaitForCardNotBusy(parms.BusyTimeoutMs))
                 throw new Viper(ErrorCodes.TimeoutError, $"DUT{parms.DutId}: CMD6 - Set PSA mode - Time out error.");
 

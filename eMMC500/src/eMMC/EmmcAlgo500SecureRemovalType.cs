@@ -131,10 +131,10 @@ namespace eMMC
                         // This CMD6 write clears the masked bits of eCSD 16, so it can only set
                         // the physical-erase type; choosing the vendor type never reaches it
                         // because it already matches.
-                        uint endMod = 0x02103000;  // Secure Removal Type - 0x00  RemovedInfoFromPhysicalMemory  eCSD[16] = 0x00
+                        uint cmdArg = 0x02103000;  // Secure Removal Type - 0x00  RemovedInfoFromPhysicalMemory  eCSD[16] = 0x00
 
                         Logger.Info($"DUT{_parms.DutId}: CMD6: Set Secure Removal Type = 0 - eCSD[16]");
-                        _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, endMod);
+                        _api.SendCommand(EmmcCommand.Cmd6SwitchFunc, cmdArg);
                         if (_api.WaitForCardNotBusy(_parms.BusyTimeoutMs))
                             throw new Viper(ErrorCodes.TimeoutError, $"DUT{_parms.DutId}: CMD6 - Set Secure Removal Type - Time out error.");
 
