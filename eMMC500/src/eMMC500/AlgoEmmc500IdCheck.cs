@@ -133,7 +133,7 @@ namespace Emmc500
                 fileID[i] = _parms.ChipId[2 + i];
             }
 
-            bool ok = false;
+            bool mismatch = false;
 
             string strFileID = "Expected: '";
             string strActualID = "' From Chip '";
@@ -154,15 +154,15 @@ namespace Emmc500
 
                 // A byte matches when the bits set in its mask byte agree. With the default
                 // all-0xFF mask every bit must match. A mask byte of 0x00 makes that byte always
-                // match. Despite its name, ok is true when there is a mismatch.
+                // match.
                 if ((actualID[i] & idMask[i]) != (fileID[i] & idMask[i]))
                 {
-                    ok = true;
+                    mismatch = true;
                 }
             }
             strActualID += "'.";
 
-            if (ok)
+            if (mismatch)
             {
                 _err = $"{strFileID}{strActualID}";
                 Logger.Info(_err);
@@ -187,7 +187,7 @@ namespace Emmc500
                 ret = 0;
                 _err = earlierErr;
 
-                ok = false;
+                mismatch = false;
                 myChipId = _parms.ChipId2Nd[0];
                 if (_parms.Cid[15] != myChipId)
                 {
@@ -218,12 +218,12 @@ namespace Emmc500
 
                     if ((actualID[i] & idMask[i]) != (fileID[i] & idMask[i]))
                     {
-                        ok = true;
+                        mismatch = true;
                     }
                 }
                 strActualID += "'.";
 
-                if (ok)
+                if (mismatch)
                 {
                     _err = $"{strFileID}{strActualID}";
                     Logger.Info(_err);
@@ -241,7 +241,7 @@ namespace Emmc500
             long mem_size = (_emmcEcsd.EcsdData[212] + (_emmcEcsd.EcsdData[213] << 8) + (_emmcEcsd.EcsdData[214] << 16) + (_emmcEcsd.EcsdData[215] << 24)) & 0xFFFFFFFFL;
             // Sums the five 3-byte little-endian fields in eCSD[140..154], each scaled by
             // eCSD[221] * eCSD[224] * 1024. Only whether the total is nonzero matters here.
-            long genaralPurposePartitionSizes = (long)((_emmcEcsd.EcsdData[140] + (_emmcEcsd.EcsdData[141] << 8) + (_emmcEcsd.EcsdData[142] << 16)) * _emmcEcsd.EcsdData[221] * _emmcEcsd.EcsdData[224] * 1024)
+            long generalPurposePartitionSizes = (long)((_emmcEcsd.EcsdData[140] + (_emmcEcsd.EcsdData[141] << 8) + (_emmcEcsd.EcsdData[142] << 16)) * _emmcEcsd.EcsdData[221] * _emmcEcsd.EcsdData[224] * 1024)
                                                + ((_emmcEcsd.EcsdData[143] + (_emmcEcsd.EcsdData[144] << 8) + (_emmcEcsd.EcsdData[145] << 16)) * _emmcEcsd.EcsdData[221] * _emmcEcsd.EcsdData[224] * 1024)
                                                + ((_emmcEcsd.EcsdData[146] + (_emmcEcsd.EcsdData[147] << 8) + (_emmcEcsd.EcsdData[148] << 16)) * _emmcEcsd.EcsdData[221] * _emmcEcsd.EcsdData[224] * 1024)
                                                + ((_emmcEcsd.EcsdData[149] + (_emmcEcsd.EcsdData[150] << 8) + (_emmcEcsd.EcsdData[151] << 16)) * _emmcEcsd.EcsdData[221] * _emmcEcsd.EcsdData[224] * 1024)
@@ -250,7 +250,7 @@ namespace Emmc500
             // When any of those partitions is configured and the part was not fully enhanced at
             // the factory, SECTOR_COUNT no longer matches the configured user size, so the check
             // is skipped and only logged.
-            if (genaralPurposePartitionSizes > 0 && !_parms.FullEnhancedFromFactory)
+            if (generalPurposePartitionSizes > 0 && !_parms.FullEnhancedFromFactory)
             {
                 Logger.Info(" Enhancements detected - Skip SECTOR_COUNT size test. Value from device: 0x{0:X}", mem_size);
             }
@@ -297,14 +297,14 @@ namespace Emmc500
             {
                 // eCSD[18..21] is little-endian and masked to an unsigned 32-bit value.
                 long maxPreLoadSize = (_emmcEcsd.EcsdData[18] + (_emmcEcsd.EcsdData[19] << 8) + (_emmcEcsd.EcsdData[20] << 16) + (_emmcEcsd.EcsdData[21] << 24)) & 0xFFFFFFFFL;
-                long genaralPurposePartitionSizes = (long)((_emmcEcsd.EcsdData[140] + (_emmcEcsd.EcsdData[141] << 8) + (_emmcEcsd.EcsdData[142] << 16)) * _emmcEcsd.EcsdData[221] * _emmcEcsd.EcsdData[224] * 1024)
+                long generalPurposePartitionSizes = (long)((_emmcEcsd.EcsdData[140] + (_emmcEcsd.EcsdData[141] << 8) + (_emmcEcsd.EcsdData[142] << 16)) * _emmcEcsd.EcsdData[221] * _emmcEcsd.EcsdData[224] * 1024)
                                                + ((_emmcEcsd.EcsdData[143] + (_emmcEcsd.EcsdData[144] << 8) + (_emmcEcsd.EcsdData[145] << 16)) * _emmcEcsd.EcsdData[221] * _emmcEcsd.EcsdData[224] * 1024)
                                                + ((_emmcEcsd.EcsdData[146] + (_emmcEcsd.EcsdData[147] << 8) + (_emmcEcsd.EcsdData[148] << 16)) * _emmcEcsd.EcsdData[221] * _emmcEcsd.EcsdData[224] * 1024)
                                                + ((_emmcEcsd.EcsdData[149] + (_emmcEcsd.EcsdData[150] << 8) + (_emmcEcsd.EcsdData[151] << 16)) * _emmcEcsd.EcsdData[221] * _emmcEcsd.EcsdData[224] * 1024)
                                                + ((_emmcEcsd.EcsdData[152] + (_emmcEcsd.EcsdData[153] << 8) + (_emmcEcsd.EcsdData[154] << 16)) * _emmcEcsd.EcsdData[221] * _emmcEcsd.EcsdData[224] * 1024);
 
                 // This uses the same partition-size skip rule as VerifySectorCount.
-                if (genaralPurposePartitionSizes > 0 && !_parms.FullEnhancedFromFactory)
+                if (generalPurposePartitionSizes > 0 && !_parms.FullEnhancedFromFactory)
                 {
                     Logger.Info(" Enhancements detected - Skip MAX_PRE_LOADING_DATA_SIZE test. Value from device: 0x{0:X}", maxPreLoadSize);
                 }
@@ -406,13 +406,11 @@ namespace Emmc500
 
         public void Run()
         {
-            int rtn = 0x00;
             if (_parms.Simulate) return;
 
             System.Console.WriteLine("DUT{0}   I D   C H E C K  ", _parms.DutId);
             byte id = (byte)(
-                rtn
-                | VerifyHighCapEraseUnitSize()
+                VerifyHighCapEraseUnitSize()
                 | VerifyHighCapWriteProtGroupSize()
                 | VerifyEnhUserAreaMaxSize()
                 | VerifyEmmcType()

@@ -10,7 +10,7 @@ namespace Emmc500
         EnhancedUserAreaSizeMult0 = 140,
         EnhancedUserAreaSizeMult1 = 141,
         EnhancedUserAreaSizeMult2 = 142,
-        CsdStructureRevision = 192,
+        ExtCsdRevision = 192,
         HighCapacityWriteProtectGroupSize = 221,
         HighCapacityEraseGroupSize = 224,
         BootSizeMult = 226,

@@ -193,7 +193,7 @@ namespace Emmc500
         /// </summary>
         private bool VerifySectorCount()
         {
-            long theImageHadToFit = (  _emmcEcsd.EcsdData[212]          // Sector Count (byte 0)
+            long sectorCount = (  _emmcEcsd.EcsdData[212]          // Sector Count (byte 0)
                                     + (_emmcEcsd.EcsdData[213] << 8)    // Sector Count (byte 1)
                                     + (_emmcEcsd.EcsdData[214] << 16)   // Sector Count (byte 2)
                                     + (_emmcEcsd.EcsdData[215] << 24))  // Sector Count (byte 3)
@@ -238,19 +238,19 @@ namespace Emmc500
                 long minSizeWindow = _parms.NumUserPages- ((_parms.EmmcMemoryType == EmmcNandMemoryType.TLCModeCapability) ? 3 : 2) * enhancedUserRegionSize;  // 3 for TLC(2bits), 2 for MLC(1bit)
                 long maxSizeWindow = _parms.NumUserPages;
 
-                Logger.Info($" Enhancements detected - Memory size from device - 0x{theImageHadToFit:X} needs to be within Min: 0x{minSizeWindow:X} and Max: 0x{maxSizeWindow:X}");
-                if (theImageHadToFit < minSizeWindow || theImageHadToFit > maxSizeWindow)
+                Logger.Info($" Enhancements detected - Memory size from device - 0x{sectorCount:X} needs to be within Min: 0x{minSizeWindow:X} and Max: 0x{maxSizeWindow:X}");
+                if (sectorCount < minSizeWindow || sectorCount > maxSizeWindow)
                 {
-                    _err = $"Memory size from device - 0x{theImageHadToFit:X} is not within the expected size window of Min: 0x{ minSizeWindow:X} and Max: 0x{maxSizeWindow:X}";
+                    _err = $"Memory size from device - 0x{sectorCount:X} is not within the expected size window of Min: 0x{ minSizeWindow:X} and Max: 0x{maxSizeWindow:X}";
                     Logger.Info(_err);
                     return true;
                 }
             }
-            else if (theImageHadToFit != _parms.NumUserPages)
+            else if (sectorCount != _parms.NumUserPages)
             {
                 // This path sets _err but does not print it to the console, unlike the other
                 // checks.
-                _err = $"Memory size from device - 0x{theImageHadToFit:X} - does not match expected size of 0x{_parms.NumUserPages:X}";
+                _err = $"Memory size from device - 0x{sectorCount:X} - does not match expected size of 0x{_parms.NumUserPages:X}";
                 return true;
             }
 
@@ -263,20 +263,20 @@ namespace Emmc500
         /// </summary>
         private bool VerifyBootSize()
         {
-            byte bootSize = _emmcEcsd.EcsdData[(int)Emmc5Ecsd.BootSizeMult];
+            byte sizeMult = _emmcEcsd.EcsdData[(int)Emmc5Ecsd.BootSizeMult];
             // For example, 32 * 131072 / 512 = 8192 pages.
-            long actualBootSize = (bootSize * 128 * 1024) / _parms.PageSize;  // BOOT_SIZE_MULT is in 128kbyte units
+            long bootSize = (sizeMult * 128 * 1024) / _parms.PageSize;  // BOOT_SIZE_MULT is in 128kbyte units
 
-            if (_parms.NumBoot1Pages != 0 && actualBootSize != _parms.NumBoot1Pages)
+            if (_parms.NumBoot1Pages != 0 && bootSize != _parms.NumBoot1Pages)
             {
-                _err = $"BOOT_SIZE_MULT from device: {bootSize}*128k does not match expected size of Boot1 {_parms.NumBoot1Pages}*{_parms.PageSize}.";
+                _err = $"BOOT_SIZE_MULT from device: {sizeMult}*128k does not match expected size of Boot1 {_parms.NumBoot1Pages}*{_parms.PageSize}.";
                 Console.WriteLine(_err);
                 return true;
             }
 
-            if (_parms.NumBoot2Pages != 0 && actualBootSize != _parms.NumBoot2Pages)
+            if (_parms.NumBoot2Pages != 0 && bootSize != _parms.NumBoot2Pages)
             {
-                _err = $"BOOT_SIZE_MULT from device: {bootSize}*128k does not match expected size of Boot2 {_parms.NumBoot2Pages}*{_parms.PageSize}.";
+                _err = $"BOOT_SIZE_MULT from device: {sizeMult}*128k does not match expected size of Boot2 {_parms.NumBoot2Pages}*{_parms.PageSize}.";
                 Console.WriteLine(_err);
                 return true;
             }
@@ -353,12 +353,12 @@ namespace Emmc500
         /// </summary>
         private bool VerifyEmmcType()
         {
-            if ((byte)_parms.EmmcVersion != _emmcEcsd.EcsdData[(int)Emmc5Ecsd.CsdStructureRevision])
+            if ((byte)_parms.EmmcVersion != _emmcEcsd.EcsdData[(int)Emmc5Ecsd.ExtCsdRevision])
             {
                 Logger.Info("   DUT{0} - eCSD 'Extended CSD REVISIONS' does not match {1} - 1.{2}",
                     _parms.DutId,
                     _parms.EmmcVersion,
-                    _emmcEcsd.EcsdData[(int)Emmc5Ecsd.CsdStructureRevision]);
+                    _emmcEcsd.EcsdData[(int)Emmc5Ecsd.ExtCsdRevision]);
             }
 
             return false;
