@@ -362,8 +362,7 @@ namespace Emmc500
                     SdFpgaDesign.Logger.Info(" Put Data - Operation number {0} - with result ", optnum);
                     if (dat.Length != 0 && dat[0] != 0)
                     {
-                        string str2 = "Error while placing data insite Pre-Region Operation";
-                        errors.Add(new DriverValidationError(DriverValidationErrorType.ImageData, str2));
+                        errors.Add(new DriverValidationError(DriverValidationErrorType.ImageData, "Error while placing data insite Pre-Region Operation"));
                         retValue = true;
                     }
                 }

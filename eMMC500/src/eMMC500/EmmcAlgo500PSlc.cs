@@ -10,8 +10,8 @@ using SdPhy;
 namespace Emmc500;
 
 /// <summary>
-/// This class provides the E•MMC5.00 support for the new PÒ-SLC eMMC 5.0 devices.  This support was added to provide the  
-/// PÒ-SLC eMMC hardware checks, JEDEC and NAND operations.  Plus, other new errata checks were also added for this new optimisation.
+/// This class provides the eMMC 5.00 support for the new P-SLC eMMC 5.0 devices.  This support was added to provide the  
+/// P-SLC eMMC hardware checks, JEDEC and NAND operations.  Plus, other new errata checks were also added for this new optimisation.
 /// </summary>
 public class EmmcAlgo500PSlc : EmmcAlgo450
 {
@@ -311,7 +311,7 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 			.Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
 		// Total byte length of the User Area ranges as loaded from file, which can differ from the
 		// summed sub-range lengths above.
-		long allFilteSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.ByteLength);
+		long allFileSize = MemoryRanges.Where(range => range.MemoryRegionIndex == 0).Sum(range => range.ByteLength);
 		// Integer division truncates, so a trailing partial page is not counted. Example: 16384 +
 		// 100 bytes with a 512-byte page gives 32 pages, not 33.
 		DataSizeInImages = allDataSize / PageSize;
@@ -332,7 +332,7 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 			isError = true;
 		}
 
-		if (MaxPreLoadDataSizeCheck(ref errors, allDataSize, allFilteSize, Parameters))
+		if (MaxPreLoadDataSizeCheck(ref errors, allDataSize, allFileSize, Parameters))
 		{
 			isError = true;
 		}
@@ -415,32 +415,32 @@ public class EmmcAlgo500PSlc : EmmcAlgo450
 			// Build Command + Parameter Structure
 			// pre-region
 			// ReadConfig Class
-			var commandArrayLoad1 = new byte[12];
+			var commandArray = new byte[12];
 
 			// Need to set the command number for the .
 			// Set Command number, index = 0 to 3. 
 			// Needs to be before build parameters.
-			commandArrayLoad1[0] = 0x01;
+			commandArray[0] = 0x01;
 
 			// Number of parameter bytes to follow command block, ignore unused bytes
 			// in command block, e.g. set bytesToFollow = 12, even when not needed.
 			// index = 4 to 7
-			commandArrayLoad1[4] = 0x0C;
+			commandArray[4] = 0x0C;
 			// Bytes 8 and 9 are set here but always overwritten by the loop below, which writes
 			// the low four bytes of dataSize into indexes 8 to 11.
-			commandArrayLoad1[8] = 0x20;
-			commandArrayLoad1[9] = 0x33;
+			commandArray[8] = 0x20;
+			commandArray[9] = 0x33;
 
 			// Note, FPGA device, PC is little endian native.
 			for (var j = 0; j < 4; j++)
 			{
 				// Little-endian packing of the low 32 bits of dataSize; bits above 32 are dropped.
 				// Example: 0x1CA000 pages gives bytes 00 A0 1C 00.
-				commandArrayLoad1[8 + j] = (byte)((dataSize >> (8 * j)) & 0xFF);
+				commandArray[8 + j] = (byte)((dataSize >> (8 * j)) & 0xFF);
 			}
 
 			// Send command using Put method
-			var result = preSet2[i].PutData(commandArrayLoad1);
+			var result = preSet2[i].PutData(commandArray);
 			// A null or empty reply is taken as success; only a non-zero first byte is reported as
 			// an error.
 			if (result != null)

@@ -444,8 +444,8 @@ namespace Emmc500
                 // before a job starts.
                 if (_psaDatasize == 0)
                 {
-                    string tstr = string.Format("ERROR: eCSD[22-18] PSA error - no data has been added. ");
-                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection, tstr));
+                    string message = "ERROR: eCSD[22-18] PSA error - no data has been added. ";
+                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection, message));
                     result = true;
                 }
 
@@ -453,11 +453,11 @@ namespace Emmc500
                 // equal to MaxPreLoadSize is accepted.
                 if (_psaDatasize > _parms.MaxPreLoadSize)
                 {
-                    string tstr = string.Format(
+                    string message = string.Format(
                         "ERROR: eCSD[22-18] PSA error - too much data has been added. Actual Image data (0x{0:X} sectors) is greater than the MAX_PRE_LOADING_DATA_SIZE (0x{1:X} sectors) ",
                         _psaDatasize,
                         _parms.MaxPreLoadSize);
-                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection, tstr));
+                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection, message));
                     result = true;
                 }
             }
@@ -552,17 +552,17 @@ namespace Emmc500
         /// <returns>Output data.</returns>
         public string Put(string cmd)
         {
-            string rstr = "unknown command";
+            string result = "unknown command";
 
             // Both commands enable the operation. Any other string leaves Enabled unchanged and
             // returns "unknown command".
             if ((cmd == "algo_read") || (cmd == "algo_lfm"))
             {
                 Enabled = true;
-                rstr = "ok";
+                result = "ok";
             }
 
-            return rstr;
+            return result;
         }
 
         /// <summary>

@@ -322,7 +322,7 @@ namespace Emmc500
             StoreCurrentImageSizes(MemoryRanges, PageSize);
 
             // get the total image size for user region, sum all ranges ...
-            var dataInBytes1 = MemoryRanges.Where(range => range.MemoryRegionIndex == 0)
+            var dataInBytes = MemoryRanges.Where(range => range.MemoryRegionIndex == 0)
                 .Sum(range => range.SubRangeIndexes.Sum(t => t.ByteLength));
 
             // Full size of the ranges in the files, used only in the message that appears when it
@@ -331,7 +331,7 @@ namespace Emmc500
 
 
             // for calculation of opt. param descriptor 6: 
-            DataSizeInImages = dataInBytes1 /PageSize; // divided by 512 byte - eMMC 4.5
+            DataSizeInImages = dataInBytes /PageSize; // divided by 512 byte - eMMC 4.5
 
 
             // The partition setup operations need the user data size before they can validate.
@@ -355,7 +355,7 @@ namespace Emmc500
             else if ((MaxPreLoadingDataSize != NumUserPages) && (MaxPreLoadingDataSize > 0))
             {
                 // Exactly at the limit counts only as information and does not fail validation.
-                if ((dataInBytes1 / PageSize) == MaxPreLoadingDataSize)
+                if ((dataInBytes / PageSize) == MaxPreLoadingDataSize)
                 {
                     var dataStr = "Info: The data added in the 'User Data Area' reached exact the limit of the eMMC device 'Max PreLoading Data Size' of: 0x" + string.Format("{0:X}", PageSize * MaxPreLoadingDataSize) + ".";
                     errors.Add(new Driver.DriverValidationError(ValidationErrorCodes.Success, dataStr));
@@ -364,18 +364,18 @@ namespace Emmc500
                 // Over the limit, the warning is added on every run, but validation fails only
                 // when TlcStatusCheck is on. Example: 0x2677000 data pages against a limit of
                 // 0x2676999 is over.
-                if ((dataInBytes1 / PageSize) > MaxPreLoadingDataSize)
+                if ((dataInBytes / PageSize) > MaxPreLoadingDataSize)
                 {
                     // Both sizes appear only when the optimized size differs from the full file
                     // size.
-                    if (dataInBytes1 != sumForAllDataInBytes)
+                    if (dataInBytes != sumForAllDataInBytes)
                     {
-                        var dataStr = "Note: The data added in the 'User Data Area' (size from file(s): 0x" + string.Format("{0:X}", sumForAllDataInBytes) + ", optimized data size: 0x" + string.Format("{0:X}", dataInBytes1) + ") will exceed the eMMC device 'Max PreLoading Data Size' of: 0x" + string.Format("{0:X}", PageSize * MaxPreLoadingDataSize) + ". Not recommended - Chip will enter TLC mode.";
+                        var dataStr = "Note: The data added in the 'User Data Area' (size from file(s): 0x" + string.Format("{0:X}", sumForAllDataInBytes) + ", optimized data size: 0x" + string.Format("{0:X}", dataInBytes) + ") will exceed the eMMC device 'Max PreLoading Data Size' of: 0x" + string.Format("{0:X}", PageSize * MaxPreLoadingDataSize) + ". Not recommended - Chip will enter TLC mode.";
                         errors.Add(new Driver.DriverValidationError(ValidationErrorCodes.GenericAlgoSpecificValidationError, dataStr));
                     }
                     else
                     {
-                        var dataStr = "Note: The data added in the 'User Data Area' (size: 0x" + string.Format("{0:X}", dataInBytes1) + ") will exceed the eMMC device 'Max PreLoading Data Size' of: 0x" + string.Format("{0:X}", PageSize * MaxPreLoadingDataSize) + ". Not recommended - Chip will enter TLC mode.";
+                        var dataStr = "Note: The data added in the 'User Data Area' (size: 0x" + string.Format("{0:X}", dataInBytes) + ") will exceed the eMMC device 'Max PreLoading Data Size' of: 0x" + string.Format("{0:X}", PageSize * MaxPreLoadingDataSize) + ". Not recommended - Chip will enter TLC mode.";
                         errors.Add(new Driver.DriverValidationError(ValidationErrorCodes.GenericAlgoSpecificValidationError, dataStr));
                     }
 

@@ -506,10 +506,10 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
         IList<Driver.IRun> preSet2)
     {
         bool foundError = false;
-        int numPres = preSet2.Count();
+        int numberOfOperations = preSet2.Count();
 
         Logger.Info(" Put Data - Data Image Size: 0x{0:X} in pages ", dataSize);
-        for (int i = 0; i < numPres; i++)
+        for (int i = 0; i < numberOfOperations; i++)
         {
             // A fresh 12-byte message is built for each operation, so a receiver that keeps or
             // alters the array cannot affect the next one. Bytes 8 to 11 are always overwritten
@@ -528,14 +528,14 @@ public class EmmcAlgo500Tos : Emmc450.EmmcAlgo450Tos
 
             // Every Set-2 pre-region operation receives the same image size. A null reply or an
             // empty reply counts as success, and only a nonzero first byte records an error.
-            byte[] par = preSet2[i].PutData(opPutData);
-            if (par != null)
+            byte[] reply = preSet2[i].PutData(opPutData);
+            if (reply != null)
             {
                 Logger.Info(" Put Data - Operation number {0} - with result ",
                     i);
-                if (par.Length != 0)
+                if (reply.Length != 0)
                 {
-                    if (par[0] != 0x00)
+                    if (reply[0] != 0x00)
                     {
                         string message = $"Error while placing data insite Pre-Region Operation";
                         errors.Add(new Driver.DriverValidationError(Driver.DriverValidationErrorType.ImageData, message));

@@ -437,7 +437,7 @@ namespace Emmc500.SamsungTLC
                 range => range.SubRangeIndexes.Sum(
                     t => t.ByteLength));
 
-            var totalDataLength2 = this.MemoryRanges.Where(
+            var totalRangeLength = this.MemoryRanges.Where(
                 range => range.MemoryRegionIndex == 0).Sum(
                 range => range.ByteLength);
 
@@ -528,16 +528,16 @@ namespace Emmc500.SamsungTLC
                 // so the return value stays false for it.
                 if (totalDataLength / this.PageSize > this.MaxPreLoadingDataSize)
                 {
-                    // totalDataLength sums the sub-ranges, and totalDataLength2 the whole ranges.
+                    // totalDataLength sums the sub-ranges, and totalRangeLength the whole ranges.
                     // When they differ, both are shown so the file size and the size actually
                     // loaded can be told apart.
-                    if (totalDataLength != totalDataLength2)
+                    if (totalDataLength != totalRangeLength)
                     {
                         string err = string.Format(
                             "Note: The data added in the 'User Data Area' (size from file(s): 0x{0:X}, optimized "
                             + "data size: 0x{1:X}) will exceed the eMMC device 'Max PreLoading Data Size' "
                             + "of: 0x{2:X}.",
-                            totalDataLength2,
+                            totalRangeLength,
                             totalDataLength,
                             this.PageSize * this.MaxPreLoadingDataSize);
                         errors.Add(new DriverValidationError(
