@@ -75,9 +75,8 @@ public class EmmcAlgo500ReadSsr : IRun
         // before the general command.
         SdResponse r1 = _api.SendCommand (EmmcCommand.Cmd13SendStatus, _parms.Rca, SdResponseType.R1);
 
-        byte statusPost;    //read CMD13 response[23:16]
         // Takes byte index 1 of the response data, which the inline note places at bits 23:16.
-        statusPost = r1.ResponseData[1];
+        byte statusPost = r1.ResponseData[1];    //read CMD13 response[23:16]
 
         // Only a value of exactly 11 leads to a CMD12 stop. Any other value goes straight on to
         // the block length setup.
