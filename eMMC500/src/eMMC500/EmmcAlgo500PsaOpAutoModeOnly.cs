@@ -357,10 +357,10 @@ namespace Emmc500
                 // are compared as plain numbers, with no unit conversion.
                 if (_psaDatasize > _parms.MaxPreLoadSize)
                 {
-                    string compareErrrorString = string.Format(
+                    string compareErrorString = string.Format(
                         "ERROR: eCSD[22-18] PSA error - too much data has been added. Actual Image data (0x{0:X} sectors) is greater than the MAX_PRE_LOADING_DATA_SIZE (0x{1:X} sectors) ",
                         _psaDatasize, _parms.MaxPreLoadSize);
-                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection, compareErrrorString));
+                    errors.Add(new DriverValidationError(DriverValidationError.PropertyName.Ecsd17PsaEnableDisableSelection, compareErrorString));
                     algoCheck = true;
                 }
             }
